@@ -1,0 +1,304 @@
+using System;
+using System.Collections.Generic;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Xamarin.Forms.PlatformConfiguration;
+using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+
+using System.Runtime.Serialization.Json;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Plugin.Connectivity;
+
+namespace App1
+{
+    public partial class ConectList : ContentPage
+    {
+        int page;
+
+        List < notificacoesList > ListNotificacoes = new List<notificacoesList>();
+
+        string retorno = "";
+
+        
+        public ConectList(string escola, string nome, string codigo, string foto, string curso, string tokem, string etapa, string turma)
+        {
+            try
+            {
+
+               
+                InitializeComponent();
+
+                ActivityIndicatorLayout.IsVisible = true;
+                activ.IsVisible = true;
+                activ.IsRunning = true;
+
+                if (Device.OS != TargetPlatform.iOS)
+                {
+                    NavigationPage.SetHasNavigationBar(this, false);
+                }
+                txtNome.Text = nome;
+                txtCurso.Text = curso;
+
+                imgFoto.Source = foto;
+                int PageNav = 0;
+
+                Application.Current.Properties["tur"] = turma;
+                Application.Current.Properties["cur"] = curso;
+                string websocketo = removerAcentos.remover(turma);
+                string cursosocketo = removerAcentos.remover(curso);
+             
+
+                montarLista(codigo, tokem, escola, nome, foto, cursosocketo, etapa, websocketo);
+                Device.StartTimer(TimeSpan.FromSeconds(1), () =>
+                {
+                    try
+                    {
+                        PageNav = Navigation.NavigationStack.Count;
+
+                    }
+                    catch { }
+                    return false;
+                });
+            }
+            catch { }
+        }
+
+        public async Task<List<String>> montarLista(string codigo, string token, string escola, string nomeAluno, string foto, string curso, string etapa, string turma)
+        {
+            List<String> saida = new List<String>();
+
+            try{
+
+                String escola1 = escola;
+                String etapa1 = etapa;
+                String curso1 = curso;
+                String turma1 = turma;
+                String codigo1 = codigo;
+                String nomeAluno1 = nomeAluno;
+                String foto1 = foto;
+                String token1 = token;
+
+            String url = string.Format("http://api.schoolportal.example/PortalAPI/Mensagens/listarNotificacoes/json?token="+ token1 + "&escola="+escola1+"&codigo="+codigo1+"");
+            HttpClient client = new HttpClient();
+            HttpResponseMessage responseMessage = new HttpResponseMessage();
+
+            client.DefaultRequestHeaders.Add("User-Agent", "Other");
+            HttpResponseMessage response = await client.GetAsync(url);
+            HttpStatusCode statusCode = response.StatusCode;
+            response.EnsureSuccessStatusCode();
+
+            string result = await response.Content.ReadAsStringAsync();
+
+            foreach (var itemx in JArray.Parse("[" + result + "]"))
+            {
+                var itemp = itemx["resultado"];
+                retorno = itemp.Value<string>("retorno");
+                if (retorno != "False")
+                {
+
+                    foreach (var item in itemx["lista"])
+                    {
+                        var tipo = item.Value<string>("tipo");
+                        var urlImagem = item.Value<string>("urlImagem");
+                        var descricao = item.Value<string>("descricao");
+                        var qtde = item.Value<string>("qtde");
+
+                        ListNotificacoes.Add(new notificacoesList(tipo, urlImagem, descricao, qtde));
+
+                        var imagemCadeado = new Image
+                        {
+                            Source = urlImagem,
+                            WidthRequest = 30
+                        };
+                        var descrload = new Label
+                        {
+                            VerticalOptions = LayoutOptions.Center,
+                            Text = descricao,
+                            FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+                            TextColor = Color.Black
+                        };
+
+                        var LayDesc = new StackLayout
+                        {
+                            Spacing = 1,
+                            HorizontalOptions = LayoutOptions.FillAndExpand,
+                            VerticalOptions = LayoutOptions.Center,
+                            Orientation = StackOrientation.Vertical,
+                            Children = {
+                            descrload
+                            }
+                        };
+                        var NotIcon = new Image
+                        {
+                            Source = "not2.png"
+                        };
+                        var numNot = new Label()
+                        {
+                            VerticalOptions = LayoutOptions.CenterAndExpand,
+                            HorizontalOptions = LayoutOptions.CenterAndExpand,
+                            Text = qtde,
+                            FontAttributes = FontAttributes.Bold,
+                            TextColor = Color.White
+                        };
+                        var ContNot = new StackLayout
+                        {
+                            VerticalOptions = LayoutOptions.CenterAndExpand,
+                            HorizontalOptions = LayoutOptions.CenterAndExpand,
+                            Children = { NotIcon }
+                        };
+
+                        var ContNumNot = new StackLayout()
+                        {
+                            VerticalOptions = LayoutOptions.CenterAndExpand,
+                            HorizontalOptions = LayoutOptions.CenterAndExpand,
+                            Children = { numNot }
+                        };
+
+                        var LaySobNot = new AbsoluteLayout
+                        {
+                            VerticalOptions = LayoutOptions.CenterAndExpand,
+                            HorizontalOptions = LayoutOptions.CenterAndExpand,
+                            Children =
+                        {
+                            { ContNot, new Rectangle(0,0, 1, 1),  AbsoluteLayoutFlags.All},
+                            { ContNumNot, new Rectangle(0,0, 1, 1), AbsoluteLayoutFlags.All}
+                        }
+
+                        };
+
+                        bool a = true;
+                        var NotStack = new StackLayout
+                        {
+                            HorizontalOptions = LayoutOptions.EndAndExpand,
+                            Orientation = StackOrientation.Horizontal,
+                            IsVisible = a,
+                            Children =
+                            {
+                            LaySobNot
+                            }
+                        };
+
+
+                        var BGpadding = new StackLayout
+                        {
+                            HorizontalOptions = LayoutOptions.FillAndExpand,
+                            BackgroundColor = Color.FromHex("#E6E6E6"),
+                            Spacing = 15,
+                            HeightRequest = 40,
+                            Padding = new Thickness(15, 15, 15, 15),
+                            Orientation = StackOrientation.Horizontal,
+                            Children =
+                            {
+                                imagemCadeado,
+                                LayDesc,
+                                NotStack
+                            }
+                        };
+
+
+                        var layPrincipal = new StackLayout
+                        {
+                            BackgroundColor = Color.Gray,
+                            Padding = 1,
+                            Children = {
+                            BGpadding
+                        }
+                        };
+                        var LaybordasArr = new Frame
+                        {
+                            BackgroundColor = Color.FromHex("#E6E6E6"),
+                            Content = new StackLayout
+                            {
+                                Children = { BGpadding }
+                            },
+                            OutlineColor = Color.Gray,
+                            Padding = new Thickness(3, 3, 3, 3)
+                        };
+
+
+                        LayList.Children.Add(LaybordasArr);
+
+                        var ClickableImagemCadeado = new TapGestureRecognizer();
+                        ClickableImagemCadeado.Tapped += async (sender, e) =>
+                        {
+                            if(tipo == "ATV")
+                            {
+                                try
+                                {
+                                    await Navigation.PushAsync(new Web("http://atividades.schoolportal.example/atividades/atividades_pais.html?escola="+escola +"&etapa="+etapa +"&curso="+ curso +"&mat="+curso +"&turma="+turma +"&req=0&aluno="+ codigo1 +""));
+                                }
+                                catch { }
+
+                            }
+                            else if(tipo == "MSG")
+                            {
+                                numNot.Text = "0";
+                                try
+                                {
+                                    if(CrossConnectivity.Current.IsConnected == true)
+
+                                    {
+                                        await Navigation.PushAsync(new ConectPessoas(escola, nomeAluno, codigo, foto, Application.Current.Properties["cur"].ToString(), token));
+                                    }
+                                    else
+                                    {
+                                       DisplayAlert("Erro", "Verifique sua Conexão com a internet", "OK");
+                                    }
+                                }
+                                catch { }
+                            }
+
+                        };
+
+                        BGpadding.GestureRecognizers.Add(ClickableImagemCadeado);
+                    }
+                }
+            }
+            if (retorno == "False")
+            {
+                var voltarROLetras = await this.DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK");
+                if (voltarROLetras == false)
+                {
+                    page = 1;
+                    if (Device.OS == TargetPlatform.iOS)
+                    {
+                        Navigation.InsertPageBefore(new Login("1"), this);
+                        await Navigation.PopAsync().ConfigureAwait(false);
+                    }
+
+                    else
+                    {
+                        Navigation.InsertPageBefore(new Login("1"), this);
+                        await Navigation.PopAsync().ConfigureAwait(false);
+                    }
+                }
+            }
+            }
+            catch { }
+            ActivityIndicatorLayout.IsVisible = false;
+            activ.IsVisible = false;
+            activ.IsRunning = false;
+            return saida;
+            
+        }
+
+        public class notificacoesList
+        {
+            public notificacoesList(string tipo, string urlImagem, string descricao, string qtde)
+            {
+                Tipo = tipo;
+                UrlImagem = urlImagem;
+                Descricao = descricao;
+                Qtde = qtde;
+            }
+            public string Tipo { get; set; }
+            public string UrlImagem { get; set; }
+            public string Descricao { get; set; }
+            public string Qtde { get; set; }
+
+        }
+    }
+}

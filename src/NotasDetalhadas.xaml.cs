@@ -1,0 +1,208 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+
+namespace App1
+{
+    public partial class NotasDetalhadas : ContentPage
+    {
+
+
+        int contador;
+        private List<Notas> NotasList = new List<Notas>();
+        public NotasDetalhadas(int position, String titulo)
+        {
+
+            InitializeComponent();
+            Title = "Notas Detalhadas - " + titulo;
+
+            var escola = Application.Current.Properties["Escola"];
+            var nome = Application.Current.Properties["NomeAluno"];
+            var token = Application.Current.Properties["Token"];
+            var codigo = Application.Current.Properties["Codigo"];
+            var curso = Application.Current.Properties["Curso"];
+            var etapa = Application.Current.Properties["Etapa"];
+            var fase = Application.Current.Properties["Fase"];
+
+            txtRodape.Text = nome.ToString();
+
+
+            notas(token.ToString(), escola.ToString(), etapa.ToString(), curso.ToString(), codigo.ToString(), fase.ToString(), position);
+
+
+
+
+        }
+        public async void notas(String token, String colegio, String etapa, String curso, String codigo, String fase, int position)
+        {
+            activ.IsRunning = true;
+            ActivityIndicatorLayout.IsVisible = true;
+            await GetAsync(position, "http://api.gradesportal.example/GradesApi/Aluno/NotasParciais?token=" + token + "&escola=" + colegio + "&etapa=" + etapa + "&curso=" + curso + "&codigo=" + codigo + "&fase=" + fase);
+            activ.IsRunning = false;
+            ActivityIndicatorLayout.IsVisible = false;
+        }
+
+        public class Notas
+        {
+
+            public Notas(string descricao, string calculo, string nota, string peso, string notaMax, String avaliacoes)
+            {
+                Descricao = descricao;
+                Calculo = calculo;
+                Nota = nota;
+                Peso = peso;
+                NotaMax = notaMax;
+                Avaliacoes = avaliacoes;
+            }
+            public String Descricao { get; private set; }
+            public String Calculo { get; private set; }
+            public String Nota { get; private set; }
+            public String Peso { get; private set; }
+            public String NotaMax { get; private set; }
+            public String Avaliacoes { get; private set; }
+
+
+        }
+
+        public async Task<List<string>> GetAsync(int position, string endereco)
+        {
+
+            var uri = string.Format(endereco);
+            var httpClient = new HttpClient(); var response = new HttpResponseMessage();
+
+            httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
+            List<string> ret = new List<string>();
+            try
+            {
+
+                //**** HTTP GET
+                response = await httpClient.GetAsync(uri);
+                // **** resposta texto   
+                var responseText = await response.Content.ReadAsStringAsync();
+                String resp = "[" + responseText + "]";
+
+                JArray jsonVal = JArray.Parse(resp);
+
+
+
+                foreach (var item in jsonVal)
+                {
+                    var disciplinas = item["disciplinas"];
+                    foreach (var item3 in disciplinas[position]["subDisciplinas"])
+                    {
+
+
+                        String descricao = item3.Value<string>("descricao");
+                        String nota = item3.Value<string>("nota");
+
+                        if (descricao == "")
+                        {
+                            descricao = disciplinas[position].Value<string>("descricao");
+                            nota = disciplinas[position].Value<string>("notaParcial");
+                        }
+                        NotasList.Add(new Notas(descricao, "", "Nota:" + nota, "", "", "0"));
+
+
+                        var grupos = item3["grupos"];
+
+                        int aux = 0;
+
+
+                        foreach (var itemn in grupos)
+                        {
+
+
+                            String Calculo = itemn.Value<string>("calculo");
+                            String Descricao = itemn.Value<string>("descricao");
+                            String Peso = itemn.Value<string>("peso");
+                            String Nota = itemn.Value<string>("nota");
+                            String NotaMax = itemn.Value<string>("notaMax");
+
+
+                            NotasList.Add(new Notas(Descricao, Calculo, Nota, Peso, NotaMax, "1"));
+
+
+                            foreach (var itemc in itemn["avaliacoes"])
+                            {
+
+
+                                String descricaoav = itemc.Value<string>("descricao");
+                                String notaav = itemc.Value<string>("nota");
+                                String pesoav = itemc.Value<string>("peso");
+                                String notamaxav = itemc.Value<string>("notaMax");
+
+
+                                NotasList.Add(new Notas(descricaoav, "", notaav, pesoav, notamaxav, ""));
+
+                                aux++;
+                            }
+                        }
+                    }
+                    if (contador == 0)
+                    {
+
+                        NotasList.Add(new Notas("", "Não existem nostas para esta disciplina nesta fase", "", "", "", ""));
+
+                    }
+                }
+
+
+                if (Device.OS == TargetPlatform.WinPhone)
+                {
+                    if (jsonVal[0].Value<string>("tokenValido") == "False")
+                    {
+                        var disp = await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK");
+                        if (disp == false)
+                        {
+                            Application.Current.Properties.Clear();
+                            Navigation.InsertPageBefore(new Login("0"), Navigation.NavigationStack.First());
+                            Navigation.PopToRootAsync(true);
+                        }
+                    }
+                }
+                BindingContext = NotasList;
+                list.ItemsSource = NotasList;
+                list.HasUnevenRows = true;
+                list.VerticalOptions = LayoutOptions.FillAndExpand;
+                list.ItemTemplate = new DataTemplate(typeof(notasDetalhadasLayout));
+
+
+
+                if (Device.OS == TargetPlatform.WinPhone)
+                {
+                    if (jsonVal[0].Value<string>("tokenValido") == "False")
+                    {
+                        var disp = await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK");
+                        if (disp == false)
+                        {
+                            Application.Current.Properties.Clear();
+                            var count = Navigation.NavigationStack.Count();
+                            Navigation.RemovePage(Navigation.NavigationStack[count - 1]);
+
+
+                        }
+                    }
+                }
+
+
+                jsonVal = null;
+
+            }
+            catch
+            {
+
+                DisplayAlert("Erro", "Opps aconteceu um erro inesperado, tente novamente !", "OK");
+                Navigation.PopToRootAsync();
+            }
+
+            return ret;
+        }
+
+
+    }
+}
