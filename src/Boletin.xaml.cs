@@ -299,7 +299,7 @@ namespace App1
                     tapAbrirAposta.Tapped += async (sender, e) =>
                     {
 
-                        ((Application.Current.Properties as IDictionary<string, object>).Clear());
+                        (Application.Current.Properties as IDictionary<string, object>).Clear();
                         await Application.Current.SavePropertiesAsync();
                         await Plugin.Geolocator.CrossGeolocator.Current.StopListeningAsync();
                         try
@@ -360,7 +360,7 @@ namespace App1
                         if (await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK") == false)
                         {
 
-                            ((Application.Current.Properties as IDictionary<string, object>).Clear());
+                            (Application.Current.Properties as IDictionary<string, object>).Clear();
                             if (true)
                             {
                                 try
@@ -635,7 +635,7 @@ namespace App1
                         if (await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK") == false)
                         {
 
-                            ((Application.Current.Properties as IDictionary<string, object>).Clear());
+                            (Application.Current.Properties as IDictionary<string, object>).Clear();
                             if (true)
                             {
                                 int count = Navigation.NavigationStack.Count();
@@ -674,4 +674,33 @@ namespace App1
         }
     }
 
+
+    public class bolLayout : ViewCell
+    {
+        protected override void OnBindingContextChanged()
+        {
+            base.OnBindingContextChanged();
+
+            dynamic notas = BindingContext;
+
+            var linha = new StackLayout
+            {
+                Orientation = StackOrientation.Horizontal,
+                Padding = new Thickness(5, 10, 5, 10),
+                Children =
+                {
+                    new Label { Text = notas.Descricao, WidthRequest = 150, HorizontalOptions = LayoutOptions.StartAndExpand, TextColor = Color.Black, FontSize = 11 }
+                }
+            };
+            foreach (string nota in new[] { notas.Not1, notas.Not2, notas.Not3, notas.Not4, notas.Not5, notas.Not6, notas.Not7 })
+            {
+                if (nota != "")
+                {
+                    linha.Children.Add(new Label { Text = nota, WidthRequest = 38, HorizontalTextAlignment = TextAlignment.Center, TextColor = Color.Black, FontSize = 11 });
+                }
+            }
+
+            View = linha;
+        }
+    }
 }

@@ -728,4 +728,36 @@ namespace App1
         }
 
     }
+
+    public class LayoutDinamico : ViewCell
+    {
+        protected override void OnBindingContextChanged()
+        {
+            base.OnBindingContextChanged();
+
+            dynamic comunicado = BindingContext;
+
+            var titulo = new Label
+            {
+                Text = comunicado.Title,
+                TextColor = Color.Gray,
+                FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
+                HorizontalOptions = LayoutOptions.StartAndExpand,
+                VerticalOptions = LayoutOptions.Center
+            };
+            var email = new Image
+            {
+                Source = comunicado.Image,
+                HeightRequest = 20,
+                IsVisible = comunicado.Image != ""
+            };
+
+            View = new StackLayout
+            {
+                Orientation = StackOrientation.Horizontal,
+                Padding = new Thickness(5, 10, 5, 10),
+                Children = { titulo, email }
+            };
+        }
+    }
 }

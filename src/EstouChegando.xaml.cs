@@ -258,7 +258,7 @@ namespace App1
 
             return aparelho;
         }
-        private void localizacao()
+        internal void localizacao()
         {
             var locator2 = CrossGeolocator.Current;
 
@@ -293,6 +293,56 @@ namespace App1
 
 
             }, TaskScheduler.FromCurrentSynchronizationContext());
+        }
+    }
+
+    public class LayoutDinamicoGPS : ViewCell
+    {
+        protected override void OnBindingContextChanged()
+        {
+            base.OnBindingContextChanged();
+
+            dynamic aluno = BindingContext;
+            string codigo = aluno.Codigo;
+
+            var nome = new Label
+            {
+                Text = aluno.Name,
+                TextColor = Color.Gray,
+                FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
+                HorizontalOptions = LayoutOptions.StartAndExpand,
+                VerticalOptions = LayoutOptions.Center
+            };
+            var ativo = new Switch { IsToggled = aluno.Ativo };
+
+            //liga ou desliga o compartilhamento da posicao para este aluno
+            ativo.Toggled += (sender, e) =>
+            {
+                if (e.Value)
+                {
+                    Application.Current.Properties["GPS" + codigo] = codigo;
+                    Application.Current.Properties["CodigoGps"] = codigo;
+                    Element pagina = Parent;
+                    while (!(pagina is EstouChegando))
+                    {
+                        pagina = pagina.Parent;
+                    }
+                    ((EstouChegando)pagina).localizacao();
+                }
+                else
+                {
+                    Application.Current.Properties.Remove("GPS" + codigo);
+                    Application.Current.Properties["CodigoGps"] = "";
+                    Application.Current.Properties["retirar"] = "1";
+                }
+            };
+
+            View = new StackLayout
+            {
+                Orientation = StackOrientation.Horizontal,
+                Padding = new Thickness(5, 10, 5, 10),
+                Children = { new Image { Source = aluno.Image, HeightRequest = 40 }, nome, ativo }
+            };
         }
     }
 }

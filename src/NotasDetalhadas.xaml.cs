@@ -205,4 +205,48 @@ namespace App1
 
 
     }
+
+    public class notasDetalhadasLayout : ViewCell
+    {
+        protected override void OnBindingContextChanged()
+        {
+            base.OnBindingContextChanged();
+
+            dynamic notas = BindingContext;
+            string avaliacoes = notas.Avaliacoes;
+
+            var descricao = new Label { Text = notas.Descricao, TextColor = Color.Gray, HorizontalOptions = LayoutOptions.StartAndExpand };
+            var linha = new StackLayout
+            {
+                Orientation = StackOrientation.Horizontal,
+                Padding = new Thickness(5, 10, 5, 10),
+                Children = { descricao }
+            };
+
+            //"0" disciplina, "1" grupo de avaliacoes, "" avaliacao
+            if (avaliacoes == "0")
+            {
+                descricao.FontAttributes = FontAttributes.Bold;
+                linha.BackgroundColor = Color.FromHex("#E6E6E6");
+                linha.Children.Add(new Label { Text = notas.Nota, FontAttributes = FontAttributes.Bold });
+            }
+            else
+            {
+                if (avaliacoes == "1")
+                {
+                    descricao.FontAttributes = FontAttributes.Bold;
+                }
+                else
+                {
+                    linha.Padding = new Thickness(20, 5, 5, 5);
+                }
+                linha.Children.Add(new Label { Text = notas.Calculo, TextColor = Color.Gray });
+                linha.Children.Add(new Label { Text = notas.Peso, WidthRequest = 40 });
+                linha.Children.Add(new Label { Text = notas.Nota, WidthRequest = 40 });
+                linha.Children.Add(new Label { Text = notas.NotaMax, WidthRequest = 40 });
+            }
+
+            View = linha;
+        }
+    }
 }

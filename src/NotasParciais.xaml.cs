@@ -595,5 +595,26 @@ namespace App1
 		}
 
 	}
+
+    public class notasParciaisLayout : ViewCell
+    {
+        protected override void OnBindingContextChanged()
+        {
+            base.OnBindingContextChanged();
+
+            dynamic disciplina = BindingContext;
+
+            View = new StackLayout
+            {
+                Orientation = StackOrientation.Horizontal,
+                Padding = new Thickness(5, 10, 5, 10),
+                Children =
+                {
+                    new Label { Text = disciplina.Descricao, TextColor = Color.Gray, HorizontalOptions = LayoutOptions.StartAndExpand },
+                    new Label { Text = disciplina.Notas, TextColor = Color.Gray, FontAttributes = FontAttributes.Bold }
+                }
+            };
+        }
+    }
 }
 //END NotasParciais

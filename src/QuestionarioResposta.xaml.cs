@@ -162,4 +162,26 @@ namespace App1
 			this.ActivityIndicatorLayout.IsVisible = false;
 		}
     }
+
+	public class RespLayout : ViewCell
+	{
+		protected override void OnBindingContextChanged()
+		{
+			base.OnBindingContextChanged();
+
+			dynamic resposta = BindingContext;
+
+			View = new StackLayout
+			{
+				Spacing = 0,
+				Padding = new Thickness(5, 10, 5, 10),
+				Children =
+				{
+					new Label { Text = resposta.Titulo, TextColor = Color.Gray, FontAttributes = FontAttributes.Bold },
+					new Label { Text = resposta.TituloResp, TextColor = Color.Gray, IsVisible = resposta.IndTexto },
+					new Image { Source = resposta.ImagemResp, IsVisible = resposta.IndImg }
+				}
+			};
+		}
+	}
 }

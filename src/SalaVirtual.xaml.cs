@@ -367,4 +367,26 @@ namespace App1
             public string NomeTurma { get; private set; }
         }
     }
+
+    public class salaVirtualLayout : ViewCell
+    {
+        protected override void OnBindingContextChanged()
+        {
+            base.OnBindingContextChanged();
+
+            dynamic sala = BindingContext;
+
+            View = new StackLayout
+            {
+                Spacing = 0,
+                Padding = new Thickness(5, 10, 5, 10),
+                Children =
+                {
+                    new Label { Text = sala.Title, TextColor = Color.Gray, FontAttributes = FontAttributes.Bold },
+                    new Label { Text = sala.Description, TextColor = Color.Gray },
+                    new Label { Text = sala.Prazo, TextColor = Color.Gray, FontSize = 11 }
+                }
+            };
+        }
+    }
 }

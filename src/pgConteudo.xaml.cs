@@ -360,4 +360,25 @@ namespace App1
 		}
 
 	}
+
+	public class ConteudotualLayout : ViewCell
+	{
+		protected override void OnBindingContextChanged()
+		{
+			base.OnBindingContextChanged();
+
+			dynamic conteudo = BindingContext;
+
+			View = new StackLayout
+			{
+				Spacing = 0,
+				Padding = new Thickness(5, 10, 5, 10),
+				Children =
+				{
+					new Label { Text = conteudo.Title, TextColor = Color.Gray, FontAttributes = FontAttributes.Bold },
+					new Label { Text = conteudo.Description, TextColor = Color.Gray }
+				}
+			};
+		}
+	}
 }

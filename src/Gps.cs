@@ -1,0 +1,44 @@
+using System;
+using System.Globalization;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Plugin.Geolocator.Abstractions;
+using Xamarin.Forms;
+
+namespace App1
+{
+    public class Gps
+    {
+        //guarda a posicao e envia para o aluno que esta sendo compartilhado (CodigoGps)
+        public async void locator_PositionChanged(object sender, PositionEventArgs e)
+        {
+            var latitude = e.Position.Latitude.ToString(CultureInfo.InvariantCulture);
+            var longitude = e.Position.Longitude.ToString(CultureInfo.InvariantCulture);
+            Application.Current.Properties["Latitude"] = latitude;
+            Application.Current.Properties["Longitude"] = longitude;
+
+            await GetAsync(latitude, longitude, Application.Current.Properties["Token"].ToString(), Application.Current.Properties["Escola"].ToString(), Application.Current.Properties["CodigoGps"].ToString(), "1");
+        }
+
+        //avisa que o compartilhamento terminou
+        public async void desativarGps(string latitude, string longitude, string token, string escola, string codigo)
+        {
+            await GetAsync(latitude, longitude, token, escola, codigo, "0");
+        }
+
+        public async Task GetAsync(string latitude, string longitude, string token, string escola, string codigo, string ativo)
+        {
+            try
+            {
+                var client = new HttpClient();
+                client.DefaultRequestHeaders.Add("User-Agent", "Other");
+                var response = await client.GetAsync("https://api.escola-app.example/EscolaAPI/Aluno/EstouChegando/json?token=" + token + "&escola=" + escola + "&codigo=" + codigo + "&latitude=" + latitude + "&longitude=" + longitude + "&ativo=" + ativo);
+                response.EnsureSuccessStatusCode();
+            }
+            catch
+            {
+
+            }
+        }
+    }
+}
