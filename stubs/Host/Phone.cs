@@ -26,6 +26,7 @@ namespace Host
         static ClipBoard clipBoard;
         static readonly StringBuilder log = new StringBuilder();
         static readonly List<object> dialogs = new List<object>();
+        static readonly object subscriber = new object();
         static readonly ConditionalWeakTable<Cell, object> appeared = new ConditionalWeakTable<Cell, object>();
         static readonly ConditionalWeakTable<ListView, StrongBox<int>> firstRow = new ConditionalWeakTable<ListView, StrongBox<int>>();
 
@@ -34,6 +35,30 @@ namespace Host
 
         /// <summary>Requests the school's API stand-in still has to answer; the phone is settled only when none is left.</summary>
         public static Func<int> PendingRequests = () => 0;
+
+        static int requests;
+
+        /// <summary>Counts the app's HTTP requests still waiting for their answer.</summary>
+        class Requests : IObserver<System.Diagnostics.DiagnosticListener>, IObserver<KeyValuePair<string, object>>
+        {
+            public void OnNext(System.Diagnostics.DiagnosticListener listener)
+            {
+                if (listener.Name == "HttpHandlerDiagnosticListener")
+                    listener.Subscribe(this, (name, a, b) => true);
+            }
+
+            public void OnNext(KeyValuePair<string, object> e)
+            {
+                if (e.Key == "System.Net.Http.HttpRequestOut.Start")
+                    Interlocked.Increment(ref requests);
+                else if (e.Key == "System.Net.Http.HttpRequestOut.Stop")
+                    Interlocked.Decrement(ref requests);
+            }
+
+            public void OnCompleted() { }
+
+            public void OnError(Exception error) { }
+        }
 
         public App1.App App { get; private set; }
 
@@ -44,26 +69,31 @@ namespace Host
         {
             if (loop == null)
             {
+                ThreadPool.SetMinThreads(16, 16);
+                System.Diagnostics.DiagnosticListener.AllListeners.Subscribe(new Requests());
                 loop = new MainLoop();
                 store = new PropertiesStore(propertiesFile);
                 clipBoard = new ClipBoard(Print);
                 Device.PlatformServices = new Platform(loop, Print);
+                Device.Info = new PhoneScreen();
+                Device.SetIdiom(TargetIdiom.Phone);
                 DependencyService.RegisterSingleton<ISystemResourcesProvider>(new SystemResources());
                 DependencyService.RegisterSingleton<IDeserializer>(store);
                 DependencyService.RegisterSingleton<App1.IClipBoard>(clipBoard);
-                MessagingCenter.Subscribe<Page, AlertArguments>(this, "Xamarin.SendAlert", (page, alert) => Open(alert));
-                MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, "Xamarin.ShowActionSheet", (page, sheet) => Open(sheet));
+                MessagingCenter.Subscribe<Page, AlertArguments>(subscriber, "Xamarin.SendAlert", (page, alert) => Open(alert));
+                MessagingCenter.Subscribe<Page, ActionSheetArguments>(subscriber, "Xamarin.ShowActionSheet", (page, sheet) => Open(sheet));
             }
             store = new PropertiesStore(propertiesFile);
             DependencyService.RegisterSingleton<IDeserializer>(store);
             dialogs.Clear();
+            Platform.Restart();
             CrossConnectivity.Current.IsConnected = true;
             CrossGeolocator.Current.StopListeningAsync();
             loop.Invoke(() => App = new App1.App(), true);
             Settle();
         }
 
-        static void Print(string text)
+        public static void Print(string text)
         {
             lock (log)
                 log.AppendLine(text);
@@ -102,7 +132,7 @@ namespace Host
             while (clock.ElapsedMilliseconds < maxMs)
             {
                 Thread.Sleep(50);
-                if (loop.Idle(300) && PendingRequests() == 0)
+                if (loop.Idle(300) && PendingRequests() == 0 && Volatile.Read(ref requests) == 0)
                     return;
             }
         }
@@ -361,7 +391,7 @@ namespace Host
             ReadNames();
             if (top.FindByName(what) is T named)
                 return named;
-            var found = Visible(Shown()).OfType<T>().FirstOrDefault(e => Name(e) == what || Text(e) == what);
+            var found = Visible(Shown()).OfType<T>().FirstOrDefault(e => Name(e) == what || Shows(e, what));
             return found ?? throw new InvalidOperationException("nothing shown is " + what);
         }
 
@@ -374,6 +404,13 @@ namespace Host
                 case Image i: return Source(i.Source);
                 default: return null;
             }
+        }
+
+        /// <summary>An image is found by its file name, with or without the extension.</summary>
+        static bool Shows(Element element, string what)
+        {
+            var text = Text(element);
+            return text == what || (element is Image && text != null && System.IO.Path.GetFileNameWithoutExtension(text) == what);
         }
 
         static void Tap(string what)

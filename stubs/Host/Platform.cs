@@ -59,16 +59,22 @@ namespace Host
 
         public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => new HttpClient().GetStreamAsync(uri, cancellationToken);
 
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("the app's storage is the properties store");
+        public IIsolatedStorageFile GetUserStoreForApplication() => new AppStorage(Path.Combine(Path.GetTempPath(), "app1-storage"));
 
         public void OpenUriAction(Uri uri) => print("open " + uri);
+
+        static int run;
+
+        /// <summary>The app starts again, as after the process ended: the timers of the run before stop.</summary>
+        public static void Restart() => Interlocked.Increment(ref run);
 
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {
             Timer timer = null;
+            var started = run;
             timer = new Timer(_ => BeginInvokeOnMainThread(() =>
             {
-                if (!callback())
+                if (started != run || !callback())
                     timer.Dispose();
                 else
                     timer.Change(interval, Timeout.InfiniteTimeSpan);
@@ -80,6 +86,16 @@ namespace Host
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(new Size(100, 20));
     }
 
+    /// <summary>A phone's screen, 360 by 640, in portrait.</summary>
+    public class PhoneScreen : DeviceInfo
+    {
+        public override Size PixelScreenSize => new Size(720, 1280);
+
+        public override Size ScaledScreenSize => new Size(360, 640);
+
+        public override double ScalingFactor => 2;
+    }
+
     /// <summary>The system has animations off: every animation ends at once.</summary>
     public class StillTicker : Ticker
     {
@@ -88,6 +104,32 @@ namespace Host
         protected override void EnableTimer() { }
 
         protected override void DisableTimer() { }
+    }
+
+    /// <summary>The app's own files on the device (Forms keeps its image cache there).</summary>
+    public class AppStorage : IIsolatedStorageFile
+    {
+        readonly string root;
+
+        public AppStorage(string root)
+        {
+            this.root = root;
+            Directory.CreateDirectory(root);
+        }
+
+        string Full(string path) => Path.Combine(root, path);
+
+        public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
+
+        public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+
+        public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => OpenFileAsync(path, mode, access, FileShare.Read);
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
     }
 
     public class SystemResources : ISystemResourcesProvider

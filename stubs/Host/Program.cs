@@ -1,4 +1,5 @@
-// The stand-in for the phone (stubs/Host): starts the real App and reads the person's commands, one a line.
+// The stand-in for the phone (stubs/Host): starts the school's API stand-in, then the real App, and reads
+// the person's commands, one a line.
 using System;
 using System.IO;
 
@@ -8,6 +9,8 @@ namespace Host
     {
         public static void Main(string[] args)
         {
+            var escola = new Api.Escola { Log = Phone.Print }.Start();
+            Phone.PendingRequests = () => escola.Pending;
             var phone = new Phone(Path.Combine(AppContext.BaseDirectory, "properties.json"));
             Console.Write(phone.Screen());
             string line;

@@ -6,15 +6,18 @@ using Xunit;
 
 namespace App1.Tests
 {
-    /// <summary>A new start of the app on the phone's stand-in, with an empty app storage.</summary>
+    /// <summary>A new start of the app on the phone's stand-in, with an empty app storage and a new school API stand-in.</summary>
     public abstract class Tela
     {
-        protected readonly Phone phone;
+        protected readonly string propriedades = Path.GetTempFileName();
+        protected readonly Api.Escola escola;
+        protected Phone phone;
 
         protected Tela()
         {
-            var propriedades = Path.GetTempFileName();
             File.Delete(propriedades);
+            escola = new Api.Escola { Log = Phone.Print }.Start();
+            Phone.PendingRequests = () => escola.Pending;
             phone = new Phone(propriedades);
             Phone.TakeLog();
         }
@@ -25,6 +28,16 @@ namespace App1.Tests
             foreach (var comando in comandos)
                 tela = phone.Run(comando);
             return tela;
+        }
+
+        protected string Entrar(string codigo = "1001", string senha = "1234") =>
+            Run("type txtLogin " + codigo, "type txtSenha " + senha, "tap entrar");
+
+        /// <summary>Logs in and leaves the tutorial overlay behind.</summary>
+        protected string EntrarSemTutorial(string codigo = "1001", string senha = "1234")
+        {
+            Entrar(codigo, senha);
+            return Run("tap OK");
         }
     }
 }

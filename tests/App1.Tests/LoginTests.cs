@@ -1,0 +1,93 @@
+using System.Linq;
+using Host;
+using Xunit;
+
+namespace App1.Tests
+{
+    public class LoginTests : Tela
+    {
+        [Fact]
+        public void EntrarAbreInicialDoAlunoComAcessosEContagens()
+        {
+            var tela = Entrar();
+
+            Assert.StartsWith("== Inicial", tela);
+            Assert.Contains("Label: Ana Pereira", tela);
+            Assert.Contains("Label: Ensino Fundamental", tela);
+            Assert.Contains("Label: 5º Ano A", tela);
+            Assert.Contains("Label: 1001", tela);
+            Assert.Contains("Label txtnot: 3", tela);
+            Assert.Contains("Label txtnotCare: 4", tela);
+            Assert.Contains("Image Aul: aulas.png", tela);
+            Assert.DoesNotContain("Aul1", tela);
+        }
+
+        [Fact]
+        public void SenhaErradaAvisaEFicaNoLogin()
+        {
+            var tela = Entrar(senha: "9999");
+
+            Assert.StartsWith("== Login", tela);
+            Assert.Contains("ALERT Erro: Senha ou Login Incorretos", tela);
+        }
+
+        [Fact]
+        public void SemConexaoAvisa()
+        {
+            Run("offline");
+            var tela = Entrar();
+
+            Assert.StartsWith("== Login", tela);
+            Assert.Contains("ALERT Erro: Verifique sua Conexão com a internet", tela);
+        }
+
+        [Fact]
+        public void TutorialApareceNaPrimeiraEntradaEDepoisNaoMais()
+        {
+            Assert.Contains("StackLayout LaytutIni", Entrar());
+            Run("tap imgCheck");
+            Assert.DoesNotContain("LaytutIni", Run("tap OK"));
+
+            phone = new Phone(propriedades);
+            Assert.DoesNotContain("LaytutIni", Entrar());
+        }
+
+        [Fact]
+        public void MenuTrocaOAluno()
+        {
+            EntrarSemTutorial();
+
+            var tela = Run("menu", "select 2");
+
+            Assert.Contains("Label: Bruno Pereira", tela);
+            Assert.Contains("Label: 1002", tela);
+            Assert.Contains("Label txtnot: 0", tela);
+            Assert.Contains("Image Aul1: salavirtual.png", tela);
+            Assert.DoesNotContain("Image Fin", tela);
+            Assert.DoesNotContain("txtnotCare", tela);
+        }
+
+        [Fact]
+        public void SairVoltaAoLoginSozinho()
+        {
+            EntrarSemTutorial();
+
+            var tela = Run("menu", "tap sair");
+
+            Assert.StartsWith("== Login", tela);
+            Assert.Single(phone.App.MainPage.Navigation.NavigationStack);
+        }
+
+        [Fact]
+        public void TokenExpiradoVoltaAoLogin()
+        {
+            EntrarSemTutorial();
+            escola.EsquecerTokens();
+
+            var tela = Run("menu", "select 2");
+            Assert.Contains("ALERT O Token é inválido: Reiniciar Sessão [OK]", tela);
+
+            Assert.StartsWith("== Login", Run("answer OK"));
+        }
+    }
+}
