@@ -215,7 +215,7 @@ namespace App1
                 btComunicados.TextColor = Color.White;
 
                 //Estou atribuindo o valor de tipo para saber qual a finalidade da chamda da Api na pagina de Ocorrencias
-                Application.Current.Properties["Tipo"] = "Comunidados";
+                Application.Current.Properties["Tipo"] = "Comunicados";
                 //Atribuo o valor da variavel pagina para inicio das chamadas em cada Evento
                 this.pagina = 1;
 
@@ -734,6 +734,9 @@ namespace App1
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
+
+            //a celula solta da lista fica sem dados
+            if (BindingContext == null) return;
 
             dynamic comunicado = BindingContext;
 

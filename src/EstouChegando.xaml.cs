@@ -302,6 +302,9 @@ namespace App1
         {
             base.OnBindingContextChanged();
 
+            //a celula solta da lista fica sem dados
+            if (BindingContext == null) return;
+
             dynamic aluno = BindingContext;
             string codigo = aluno.Codigo;
 

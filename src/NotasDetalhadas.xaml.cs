@@ -212,6 +212,9 @@ namespace App1
         {
             base.OnBindingContextChanged();
 
+            //a celula solta da lista fica sem dados
+            if (BindingContext == null) return;
+
             dynamic notas = BindingContext;
             string avaliacoes = notas.Avaliacoes;
 

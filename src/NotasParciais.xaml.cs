@@ -602,6 +602,9 @@ namespace App1
         {
             base.OnBindingContextChanged();
 
+            //a celula solta da lista fica sem dados
+            if (BindingContext == null) return;
+
             dynamic disciplina = BindingContext;
 
             View = new StackLayout

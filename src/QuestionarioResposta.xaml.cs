@@ -169,6 +169,9 @@ namespace App1
 		{
 			base.OnBindingContextChanged();
 
+			//a celula solta da lista fica sem dados
+			if (BindingContext == null) return;
+
 			dynamic resposta = BindingContext;
 
 			View = new StackLayout

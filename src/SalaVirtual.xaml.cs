@@ -374,6 +374,9 @@ namespace App1
         {
             base.OnBindingContextChanged();
 
+            //a celula solta da lista fica sem dados
+            if (BindingContext == null) return;
+
             dynamic sala = BindingContext;
 
             View = new StackLayout

@@ -367,6 +367,9 @@ namespace App1
 		{
 			base.OnBindingContextChanged();
 
+			//a celula solta da lista fica sem dados
+			if (BindingContext == null) return;
+
 			dynamic conteudo = BindingContext;
 
 			View = new StackLayout
