@@ -106,6 +106,7 @@ namespace App1
                             nota = disciplinas[position].Value<string>("notaParcial");
                         }
                         NotasList.Add(new Notas(descricao, "", "Nota:" + nota, "", "", "0"));
+                        contador++;
 
 
                         var grupos = item3["grupos"];
