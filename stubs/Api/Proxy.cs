@@ -112,7 +112,7 @@ namespace Api
                 request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
                 var serial = new byte[8];
                 RandomNumberGenerator.Fill(serial);
-                using (var signed = request.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30), serial))
+                using (var signed = request.Create(ca, ca.NotBefore, DateTimeOffset.UtcNow.AddDays(30), serial))
                 using (var withKey = signed.CopyWithPrivateKey(key))
                     return X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pfx), null);
             }

@@ -474,7 +474,16 @@ namespace Host
         static void Back()
         {
             var top = Top();
-            if (top is MasterDetailPage md && md.IsPresented)
+            if (dialogs.Count > 0)
+            {
+                var dialog = dialogs.Last();
+                dialogs.Remove(dialog);
+                if (dialog is AlertArguments alert)
+                    alert.SetResult(false);
+                else
+                    ((ActionSheetArguments)dialog).SetResult(null);
+            }
+            else if (top is MasterDetailPage md && md.IsPresented)
                 md.IsPresented = false;
             else if (Application.Current.MainPage.Navigation.ModalStack.Count > 0)
                 Application.Current.MainPage.Navigation.PopModalAsync();
