@@ -327,6 +327,13 @@ namespace Host
                 Walk(child, text, ref sent);
         }
 
+        /// <summary>The views of the rows the list shows.</summary>
+        static IEnumerable<Element> ShownRows(ListView list)
+        {
+            var first = firstRow.GetOrCreateValue(list).Value;
+            return list.TemplatedItems.Skip(first).Take(RowsShown).OfType<ViewCell>().Select(c => c.View);
+        }
+
         static IEnumerable<Element> Children(Element element)
         {
             switch (element)
@@ -379,7 +386,7 @@ namespace Host
             if (element is VisualElement visual && !visual.IsVisible)
                 yield break;
             yield return element;
-            var children = element is ContentPage page ? new[] { page.Content } : Children(element);
+            var children = element is ContentPage page ? new[] { page.Content } : element is ListView list ? ShownRows(list) : Children(element);
             foreach (var child in children.Where(c => c != null))
                 foreach (var descendant in Visible(child))
                     yield return descendant;
