@@ -559,7 +559,7 @@ namespace App1
                 }
 
 
-                if (tipo == "notificacoes")
+                else if (tipo == "notificacoes")
                 {
                     JArray notificacoesJson = JArray.Parse("[" + Output + "]");
                     var qtdeNot = 0;

@@ -132,7 +132,7 @@ namespace Host
             while (clock.ElapsedMilliseconds < maxMs)
             {
                 Thread.Sleep(50);
-                if (loop.Idle(300) && PendingRequests() == 0 && Volatile.Read(ref requests) == 0)
+                if (loop.Idle(500) && PendingRequests() == 0 && Volatile.Read(ref requests) == 0)
                     return;
             }
         }
@@ -396,7 +396,7 @@ namespace Host
         {
             var top = Top();
             ReadNames();
-            if (top.FindByName(what) is T named)
+            if (top.FindByName(what) is T named && Visible(Shown()).Contains(named))
                 return named;
             var found = Visible(Shown()).OfType<T>().FirstOrDefault(e => Name(e) == what || Shows(e, what));
             return found ?? throw new InvalidOperationException("nothing shown is " + what);

@@ -44,7 +44,7 @@ namespace App1.Tests
             EntrarSemTutorial();
             Assert.Contains("Label txtRodape: Bruno Pereira", Run("tap Aul", "menu", "select 2", "menu"));
 
-            Run("back", "back");
+            Run("select 1", "wait 1.5", "back");
             Assert.Contains("1. 12/11 - Física | Leis de Newton", Run("tap Aul", "tap conteudobt", "menu", "select 2"));
 
             Run("back");
