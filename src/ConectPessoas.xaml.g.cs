@@ -107,7 +107,7 @@ namespace App1 {
                                  string turma = entity2.Value<string> ("turma");
                                  string codDis = entity2.Value<string> ("codDis");
                                  string subDis = entity2.Value<string> ("subDis");
-                                 string nome_professor = entity2.Value<string> ("professor_nome") + ".png";
+                                 string nome_professor = entity2.Value<string> ("professor_nome");
                                 string sexo = entity2.Value<string> ("professor_sexo");
                                 string disciplina_nome = entity2.Value<string> ("disciplina_nome");
                                 string qtd = entity2.Value<string> ("qtde");

@@ -1,11 +1,12 @@
 using System;
+using Host;
 using Xunit;
 
 namespace App1.Tests
 {
     public class CareTests : Tela
     {
-        string AbrirConversa(string professor = "Marta Lima.png")
+        string AbrirConversa(string professor = "Matemática")
         {
             EntrarSemTutorial();
             Run("tap care", "tap Mensagens");
@@ -32,8 +33,8 @@ namespace App1.Tests
         {
             EntrarSemTutorial();
             var tela = Run("tap care", "tap Mensagens");
-            Assert.Contains("Label: Marta Lima.png\nLabel: Matemática\nImage: not2.png\nLabel: 2\n", tela);
-            Assert.Contains("Label: Paulo Reis.png\nLabel: Português\nStackLayout Rodape", tela);
+            Assert.Contains("Label: Marta Lima\nLabel: Matemática\nImage: not2.png\nLabel: 2\n", tela);
+            Assert.Contains("Label: Paulo Reis\nLabel: Português\nStackLayout Rodape", tela);
             Assert.DoesNotContain("StackLayout msg", tela);
 
             Run("back", "back", "menu", "select 2");
@@ -51,10 +52,10 @@ namespace App1.Tests
 
             Run("back");
             tela = Run("back", "tap Mensagens");
-            Assert.Contains("Label: Marta Lima.png\nLabel: Matemática\nImage: M", tela);
+            Assert.Contains("Label: Marta Lima\nLabel: Matemática\nImage: M", tela);
             Assert.DoesNotContain("Image: not2.png", tela);
 
-            tela = Run("tap Paulo Reis.png");
+            tela = Run("tap Português");
             Assert.Contains("Label: A Ana foi muito bem na redação.", tela);
             Assert.DoesNotContain("Editor texto", tela);
             Assert.DoesNotContain("Button Enviar", tela);
@@ -63,7 +64,10 @@ namespace App1.Tests
         [Fact]
         public void EnviarGuardaAMensagemEMostraQuandoOProfessorLe()
         {
-            AbrirConversa();
+            Assert.Contains("Label txtNomeProf: Marta Lima\n", AbrirConversa());
+            Assert.Contains("ALERT ERRO: O campo texto não pode ser vazio [OK]", Run("tap Enviar"));
+            Assert.DoesNotContain("gravarMensagem", Phone.TakeLog());
+            Run("tap OK");
 
             var tela = Run("type texto Ola professora", "tap Enviar");
             Assert.Contains("Label: Ola professora\nLabel: Enviado em " + DateTime.Now.Day + "/" + DateTime.Now.Month + " às ", tela);
