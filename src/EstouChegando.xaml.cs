@@ -335,8 +335,11 @@ namespace App1
                 else
                 {
                     Application.Current.Properties.Remove("GPS" + codigo);
-                    Application.Current.Properties["CodigoGps"] = "";
-                    Application.Current.Properties["retirar"] = "1";
+                    if (!Application.Current.Properties.Keys.Any(k => k.StartsWith("GPS")))
+                    {
+                        Application.Current.Properties["CodigoGps"] = "";
+                        Application.Current.Properties["retirar"] = "1";
+                    }
                 }
             };
 

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Plugin.Geolocator.Abstractions;
@@ -9,7 +10,7 @@ namespace App1
 {
     public class Gps
     {
-        //guarda a posicao e envia para o aluno que esta sendo compartilhado (CodigoGps)
+        //guarda a posicao e envia para cada aluno que esta sendo compartilhado ("GPS" + codigo)
         public async void locator_PositionChanged(object sender, PositionEventArgs e)
         {
             var latitude = e.Position.Latitude.ToString(CultureInfo.InvariantCulture);
@@ -17,7 +18,8 @@ namespace App1
             Application.Current.Properties["Latitude"] = latitude;
             Application.Current.Properties["Longitude"] = longitude;
 
-            await GetAsync(latitude, longitude, Application.Current.Properties["Token"].ToString(), Application.Current.Properties["Escola"].ToString(), Application.Current.Properties["CodigoGps"].ToString(), "1");
+            foreach (var chave in Application.Current.Properties.Keys.Where(k => k.StartsWith("GPS")).ToList())
+                await GetAsync(latitude, longitude, Application.Current.Properties["Token"].ToString(), Application.Current.Properties["Escola"].ToString(), chave.Substring(3), "1");
         }
 
         //avisa que o compartilhamento terminou

@@ -43,6 +43,23 @@ namespace App1.Tests
         }
 
         [Fact]
+        public void DoisAlunosLigadosRecebemCadaPosicaoEDesligamUmDeCadaVez()
+        {
+            LigarAna();
+            Run("tap Bruno Pereira", "gps -23.5 -46.6");
+            Assert.Equal(("-23.5", "-46.6", true), escola.Chegando("1001"));
+            Assert.Equal(("-23.5", "-46.6", true), escola.Chegando("1002"));
+
+            Assert.Contains("Bruno Pereira | Switch on", Run("tap Ana Pereira", "wait 4"));
+            Run("gps -23.7 -46.8");
+            Assert.Equal(("-23.5", "-46.6", true), escola.Chegando("1001"));
+            Assert.Equal(("-23.7", "-46.8", true), escola.Chegando("1002"));
+
+            Run("tap Bruno Pereira", "wait 4", "gps -23.8 -46.9");
+            Assert.Equal(("-23.7", "-46.8", false), escola.Chegando("1002"));
+        }
+
+        [Fact]
         public void FinanceiroListaOsBoletosAbertosEACopiaALinhaDigitavel()
         {
             EntrarSemTutorial();
