@@ -956,6 +956,10 @@ namespace App1
                                 {
                                     btCare.IsVisible = false;
                                 }
+                                else
+                                {
+                                    btCare.IsVisible = true;
+                                }
                             }
 
                             

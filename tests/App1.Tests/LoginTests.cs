@@ -65,6 +65,8 @@ namespace App1.Tests
             Assert.Contains("Image Aul1: salavirtual.png", tela);
             Assert.DoesNotContain("Image Fin", tela);
             Assert.DoesNotContain("txtnotCare", tela);
+
+            Assert.Contains("StackLayout btCare\nLabel txtnotCare: 4", Run("menu", "select 1"));
         }
 
         [Fact]

@@ -24,6 +24,19 @@ namespace App1.Tests
         }
 
         [Fact]
+        public void TutorialDasNotasApareceAteSerMarcado()
+        {
+            EntrarSemTutorial();
+            Assert.Contains("StackLayout LaytutNot", Run("tap Not"));
+            Assert.DoesNotContain("LaytutNot", Run("tap tutOk"));
+
+            Run("back");
+            Assert.Contains("StackLayout LaytutNot", Run("tap Not"));
+            Run("tap imgCheck", "tap tutOk", "back");
+            Assert.DoesNotContain("LaytutNot", Run("tap Not"));
+        }
+
+        [Fact]
         public void NotasDetalhadasMostramGruposEAvaliacoesEOAvisoSoSemNotas()
         {
             EntrarSemTutorial();
