@@ -325,7 +325,7 @@ namespace App1
                 if (items != null && e.Item == items[items.Count - 1])
                 {
                     pagina += 1;
-                    conteudo("False", "Comunidados", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/Comunicados/json?token=" + Token + "&escola=" + Escola + "&etapa=" + Etapa + "&codigo=" + Codigo + "&qtde=30&pagina=" + pagina);
+                    conteudo("False", "Comunidados", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/Comunicados/json?token=" + Token + "&escola=" + Escola + "&etapa=" + Etapa + "&codigo=" + Codigo + "&qtde=100&pagina=" + pagina);
                 }
             }
 

@@ -29,6 +29,7 @@ namespace Host
         static readonly object subscriber = new object();
         static readonly ConditionalWeakTable<Cell, object> appeared = new ConditionalWeakTable<Cell, object>();
         static readonly ConditionalWeakTable<ListView, StrongBox<int>> firstRow = new ConditionalWeakTable<ListView, StrongBox<int>>();
+        static readonly ConditionalWeakTable<ListView, StrongBox<object>> topItem = new ConditionalWeakTable<ListView, StrongBox<object>>();
 
         /// <summary>Whatever the phone printed besides the screens: alerts, addresses opened, clipboard, exceptions.</summary>
         public static Action<string> Output = Console.WriteLine;
@@ -304,8 +305,12 @@ namespace Host
                     text?.AppendLine(label + ":");
                     var rows = list.TemplatedItems;
                     var first = firstRow.GetOrCreateValue(list);
-                    if (first.Value >= rows.Count)
+                    var top = topItem.GetOrCreateValue(list);
+                    // rows replaced from the top are a new list, shown from its first row; rows added at the end keep the place
+                    var item = rows.Count > 0 ? rows[0].BindingContext : null;
+                    if (first.Value >= rows.Count || top.Value != item)
                         first.Value = 0;
+                    top.Value = item;
                     for (int i = first.Value; i < Math.Min(rows.Count, first.Value + RowsShown); i++)
                     {
                         var cell = rows[i];

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace App1.Tests
@@ -18,13 +21,12 @@ namespace App1.Tests
             Assert.Contains("1. 13/10 - Português", tela);
 
             Assert.Contains("1. 16/09 - Atraso na entrada 33 | mail1.png", Run("tap btOcorrencias"));
-            Assert.Contains("1. 21/10 - Reunião de pais 103", Run("tap btComunicados"));
+            Assert.Contains("1. 21/10 - Reunião de pais 103", Run("down", "tap btComunicados"));
         }
 
         [Theory]
         [InlineData("btFaltas", 12, "104. ")]
         [InlineData("btOcorrencias", 3, "(33 rows")]
-        [InlineData("btComunicados", 12, "(130 rows")]
         public void UltimaLinhaVistaPedeAProximaPagina(string aba, int telas, string depois)
         {
             AbrirComunicados();
@@ -33,6 +35,19 @@ namespace App1.Tests
                 Run("down");
 
             Assert.Contains(depois, phone.Screen());
+        }
+
+        [Fact]
+        public void ComunicadosPaginamCadaAvisoUmaVez()
+        {
+            AbrirComunicados();
+            var avisos = new SortedDictionary<int, int>();
+            var tela = Run("tap btComunicados");
+            for (int i = 0; i < 14; i++, tela = Run("down"))
+                foreach (Match linha in Regex.Matches(tela, @"^  (\d+)\. .* (\d+)$", RegexOptions.Multiline))
+                    avisos[int.Parse(linha.Groups[1].Value)] = int.Parse(linha.Groups[2].Value);
+
+            Assert.Equal(Enumerable.Range(1, 103).Reverse(), avisos.Values);
         }
 
         [Fact]
