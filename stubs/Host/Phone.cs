@@ -306,7 +306,7 @@ namespace Host
                     var rows = list.TemplatedItems;
                     var first = firstRow.GetOrCreateValue(list);
                     var top = topItem.GetOrCreateValue(list);
-                    // rows replaced from the top are a new list, shown from its first row; rows added at the end keep the place
+                    // Rows replaced from the top are a new list, shown from its first row; rows added at the end keep the place.
                     var item = rows.Count > 0 ? rows[0].BindingContext : null;
                     if (first.Value >= rows.Count || top.Value != item)
                         first.Value = 0;
