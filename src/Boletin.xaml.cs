@@ -182,7 +182,7 @@ namespace App1
         public async void alunos(string token, string escola)
         {
 
-            await GetAsync("aluno", "", "http://api.portal-escolar.example/ServiceAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola);
+            await GetAsync("aluno", "", "https://api.portal-escolar.example/ServiceAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola);
 
 
 
@@ -192,7 +192,7 @@ namespace App1
         {
             activ.IsRunning = true;
             ActivityIndicatorLayout.IsVisible = true;
-            await GetAsync("boletim", botao, "http://api.portal-escolar.example/ServiceAPI/Aluno/Boletim?token=" + token + "&escola=" + escola + "&etapa=" + etapa + "&curso=" + curso + "&codigo=" + codigo + "&fase=" + fase);
+            await GetAsync("boletim", botao, "https://api.portal-escolar.example/ServiceAPI/Aluno/Boletim?token=" + token + "&escola=" + escola + "&etapa=" + etapa + "&curso=" + curso + "&codigo=" + codigo + "&fase=" + fase);
 
             activ.IsRunning = false;
             ActivityIndicatorLayout.IsVisible = false;
@@ -205,7 +205,7 @@ namespace App1
             activ.IsRunning = true;
             ActivityIndicatorLayout.IsVisible = true;
 
-            await GetAsync("fase", botao, "http://api.portal-escolar.example/ServiceAPI/Aluno/Boletim?token=" + token + "&escola=" + escola + "&etapa=" + etapa + "&curso=" + curso + "&codigo=" + codigo);
+            await GetAsync("fase", botao, "https://api.portal-escolar.example/ServiceAPI/Aluno/Boletim?token=" + token + "&escola=" + escola + "&etapa=" + etapa + "&curso=" + curso + "&codigo=" + codigo);
 
             activ.IsRunning = false;
             ActivityIndicatorLayout.IsVisible = false;
@@ -220,7 +220,7 @@ namespace App1
 
                 string url = String.Format(endereco);
 
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 HttpResponseMessage response = new HttpResponseMessage();
 
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
@@ -354,7 +354,7 @@ namespace App1
                         ((ListView)sender).SelectedItem = null; // de-select the row
                     };
 
-                    if ((listaAngendamentos[0].Value<string>("tokenValido") == "False"))
+                    if (listaAngendamentos.Count > 0 && (listaAngendamentos[0].Value<string>("tokenValido") == "False"))
                     {
 
                         if (await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK") == false)

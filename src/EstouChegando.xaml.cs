@@ -35,8 +35,8 @@ namespace App1
                 var data = locator.IsListening;
 
                 // Every second, a non-empty CodigoGps swaps Lig and Lig1 so the indicator blinks,
-                // and an empty one shows only Des. Returning false would stop the timer, which
-                // happens only if the key is removed.
+                // and an empty one shows only Des. The timer stops once the key is removed or the
+                // page has left the navigation stack.
                 Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                 {
                     if (Application.Current.Properties.ContainsKey("CodigoGps"))
@@ -71,7 +71,7 @@ namespace App1
                             Lig1.IsVisible = false;
                         }
 
-                        return true;
+                        return Navigation.NavigationStack.Contains(this);
                     }
                     else
                     {
@@ -103,7 +103,8 @@ namespace App1
 
                 // Every three seconds a "retirar" key asks for a refresh; the list is reloaded,
                 // and if no code is left, listening stops and the shutdown is reported. The key is
-                // then removed so each request runs once.
+                // then removed so each request runs once. A request made just before the page is
+                // left is still handled on the next tick, then the timer stops.
                 Device.StartTimer(TimeSpan.FromSeconds(3), () =>
                 {
                     if (Application.Current.Properties.ContainsKey("retirar"))
@@ -134,7 +135,7 @@ namespace App1
 
                     }
 
-                    return true;
+                    return Navigation.NavigationStack.Contains(this);
                 });
 
 
@@ -152,15 +153,21 @@ namespace App1
         }
 
         /// <summary>
-        /// Async void, so a failed request or parse escapes to the synchronization context and
-        /// cannot be caught by the caller.
+        /// Async void, so a failed request or parse is caught here and told to the user.
         /// </summary>
         public async void alunos(String token, String escola)
         {
 
 
             // Token and school go into the query string without escaping.
-            await GetAsync("aluno", "https://api.escola-app.example/EscolaAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola + "" ?? "");
+            try
+            {
+                await GetAsync("aluno", "https://api.escola-app.example/EscolaAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola + "" ?? "");
+            }
+            catch
+            {
+                DisplayAlert("Erro", "Opps aconteceu um erro inesperado, tente novamente !", "OK");
+            }
         }
 
         public class NomeAlunoEstouChegando
@@ -191,11 +198,8 @@ namespace App1
 
         public async Task<List<string>> GetAsync(string tipo, string endereco)
         {
-            // Two overlapping calls, one from the constructor and one from the timer, share this
-            // list and can mix their entries.
-            AlunosListEstouchegando.Clear();
             var uri = string.Format(endereco);
-            HttpClient hc = new HttpClient();
+            using HttpClient hc = new HttpClient();
             HttpResponseMessage response = new HttpResponseMessage();
             hc.DefaultRequestHeaders.Add("User-Agent", "Other");
 
@@ -204,6 +208,9 @@ namespace App1
             var body = await response.Content.ReadAsStringAsync();
             // The body must be a JSON array; an object or an error page makes JArray.Parse throw.
             var parsed = JArray.Parse(body);
+            // A new list each load, filled with no await in between: the ListView sees a new source,
+            // and a load that overlaps another does not add to its rows.
+            AlunosListEstouchegando = new List<NomeAlunoEstouChegando>();
             List<string> aparelho = new List<string>();
             bool complete = false;
 

@@ -32,7 +32,7 @@ namespace App1
         {
             try
             {
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
                 var response = await client.GetAsync("https://api.escola-app.example/EscolaAPI/Aluno/EstouChegando/json?token=" + token + "&escola=" + escola + "&codigo=" + codigo + "&latitude=" + latitude + "&longitude=" + longitude + "&ativo=" + ativo);
                 response.EnsureSuccessStatusCode();

@@ -197,7 +197,7 @@ namespace App1
 
             Device.StartTimer(TimeSpan.FromSeconds(5), () =>
             {
-                return true;
+                return Navigation.NavigationStack.Contains(this);
             });
             Device.StartTimer(TimeSpan.FromSeconds(3), () =>
             {
@@ -211,7 +211,7 @@ namespace App1
                     }
                 }
                 catch { }
-                return true;
+                return Navigation.NavigationStack.Contains(this);
             });
 
             Device.StartTimer(TimeSpan.FromSeconds(1), () =>
@@ -228,7 +228,7 @@ namespace App1
                     }
                 }
                 catch { }
-                return true;
+                return Navigation.NavigationStack.Contains(this);
             });
 
             var tapDados = new TapGestureRecognizer();
@@ -422,7 +422,7 @@ namespace App1
             {
                 await Bol.ScaleTo(0.5, 100);
                 await Bol.ScaleTo(1, 100);
-                Not.IsEnabled = false;
+                Bol.IsEnabled = false;
                 ActivityIndicatorLayout.IsVisible = true;
                 activ.IsRunning = true;
                 try
@@ -439,7 +439,7 @@ namespace App1
                 catch { }
                 ActivityIndicatorLayout.IsVisible = false;
                 activ.IsRunning = false;
-                Not.IsEnabled = true;
+                Bol.IsEnabled = true;
             };
 
             lyBol.GestureRecognizers.Add(tapBol);
@@ -527,7 +527,7 @@ namespace App1
         {
             ActivityIndicatorLayout.IsVisible = true;
             activ.IsRunning = true;
-            await GetFinanc("http://api.escola.example/BrilaRexAPI/Aluno/Financeiro/json?token=" + token + "&escola=" + escola + "&codigo=" + codigo + "" ?? "");
+            await GetFinanc("https://api.escola.example/BrilaRexAPI/Aluno/Financeiro/json?token=" + token + "&escola=" + escola + "&codigo=" + codigo + "" ?? "");
             ActivityIndicatorLayout.IsVisible = false;
             activ.IsRunning = false;
         }
@@ -538,7 +538,7 @@ namespace App1
             {
                 endereco = String.Format(endereco);
 
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 var httpResponse = new HttpResponseMessage();
 
                 httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
@@ -567,7 +567,7 @@ namespace App1
             }
             catch
             {
-
+                DisplayAlert("Erro", "Opps aconteceu um erro inesperado, tente novamente !", "OK");
             }
             return collection;
         }
@@ -576,21 +576,21 @@ namespace App1
         {
             ActivityIndicatorLayout.IsVisible = true;
             activ.IsRunning = true;
-            await GetAsync("acesso", escola, "0", "http://api.escola.example/BrilaRexAPI/Aluno/Acessos?token=" + token + "&codigo=" + Application.Current.Properties["Codigo"].ToString() + "" ?? "");
+            await GetAsync("acesso", escola, "0", "https://api.escola.example/BrilaRexAPI/Aluno/Acessos?token=" + token + "&codigo=" + Application.Current.Properties["Codigo"].ToString() + "" ?? "");
             ActivityIndicatorLayout.IsVisible = false;
             activ.IsRunning = false;
         }
         public async void alunos(string token, string escola)
         {
-            await GetAsync("aluno", "", "0,", "http://api.escola.example/BrilaRexAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola + "" ?? "");
+            await GetAsync("aluno", escola, "0,", "https://api.escola.example/BrilaRexAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola + "" ?? "");
         }
         public async void notificacoes(string token, string escola, string codigo)
         {
-            await GetAsync("notificacoes", "", "0", "http://api.escola.example/BrilaRexAPI/Aluno/AvisoComunicados?token="+ token + "&Escola=" + escola + "&Codigo=" + codigo + "" ?? "");
+            await GetAsync("notificacoes", "", "0", "https://api.escola.example/BrilaRexAPI/Aluno/AvisoComunicados?token="+ token + "&Escola=" + escola + "&Codigo=" + codigo + "" ?? "");
         }
         public async void notificacoesCare(string token, string escola, string codigo, string id)
         {
-            await GetAsync("notificacoesCare", "", "1", "http://api.escola.example/BrilaRexAPI/Mensagens/listarNotificacoes/json?token=" + token + "&escola=" + escola + "&codigo=" + codigo + "" ?? "");
+            await GetAsync("notificacoesCare", "", "1", "https://api.escola.example/BrilaRexAPI/Mensagens/listarNotificacoes/json?token=" + token + "&escola=" + escola + "&codigo=" + codigo + "" ?? "");
         }
 
         public async Task<List<string>> GetAsync(string tipo, string escola, string id, string endereco)
@@ -600,6 +600,10 @@ namespace App1
 
             endereco = String.Format(endereco);
 
+            if (CrossConnectivity.Current.IsConnected)
+            {
+                conexao = 0;
+            }
             if (conexao == 0)
             {
                 if (CrossConnectivity.Current.IsConnected)
@@ -609,7 +613,7 @@ namespace App1
                     {
                         string req = "";
 
-                        HttpClient httpClient = new HttpClient();
+                        using HttpClient httpClient = new HttpClient();
                         var httpResponse = new HttpResponseMessage();
 
                         httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");

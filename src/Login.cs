@@ -87,7 +87,7 @@ namespace App1
             List<string> tokenmotorista = new List<string>();
 			try
 			{
-				var text = string.Format("http://api.brilarex.example/BrilaRexAPI/Aluno/LoginGet/json?escola=" + Uri.EscapeDataString(escola ?? "") + "&login=" + Uri.EscapeDataString(codigo ?? "") + "&senha=" + Uri.EscapeDataString(senha ?? ""));
+				var text = string.Format("https://api.brilarex.example/BrilaRexAPI/Aluno/LoginGet/json?escola=" + Uri.EscapeDataString(escola ?? "") + "&login=" + Uri.EscapeDataString(codigo ?? "") + "&senha=" + Uri.EscapeDataString(senha ?? ""));
 
 				using (var searchClient = new HttpClient())
 				{

@@ -42,7 +42,7 @@ namespace App1
         {
             activ.IsRunning = true;
             ActivityIndicatorLayout.IsVisible = true;
-            await GetAsync(position, "http://api.gradesportal.example/GradesApi/Aluno/NotasParciais?token=" + token + "&escola=" + colegio + "&etapa=" + etapa + "&curso=" + curso + "&codigo=" + codigo + "&fase=" + fase);
+            await GetAsync(position, "https://api.gradesportal.example/GradesApi/Aluno/NotasParciais?token=" + token + "&escola=" + colegio + "&etapa=" + etapa + "&curso=" + curso + "&codigo=" + codigo + "&fase=" + fase);
             activ.IsRunning = false;
             ActivityIndicatorLayout.IsVisible = false;
         }
@@ -73,7 +73,7 @@ namespace App1
         {
 
             var uri = string.Format(endereco);
-            var httpClient = new HttpClient(); var response = new HttpResponseMessage();
+            using var httpClient = new HttpClient(); var response = new HttpResponseMessage();
 
             httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
             List<string> ret = new List<string>();
@@ -163,6 +163,7 @@ namespace App1
                             Application.Current.Properties.Clear();
                             Navigation.InsertPageBefore(new Login("0"), Navigation.NavigationStack.First());
                             Navigation.PopToRootAsync(true);
+                            return ret;
                         }
                     }
                 }

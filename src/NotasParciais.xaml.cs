@@ -286,7 +286,7 @@ namespace App1
 			{
 				endereco = string.Format(endereco, new object[0]);
 
-				HttpClient user = new HttpClient();
+				using HttpClient user = new HttpClient();
 				HttpResponseMessage response = new HttpResponseMessage();
 
 				user.DefaultRequestHeaders.Add("User-Agent", "Other");
@@ -397,7 +397,7 @@ namespace App1
 						}
 					};
 
-					if (array[0].Value<string>("tokenValido") == "False")
+					if (array.Count > 0 && array[0].Value<string>("tokenValido") == "False")
 					{
 						if (await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK") == false)
 						{
@@ -530,7 +530,7 @@ namespace App1
 
 								int count = Navigation.NavigationStack.Count();
 
-								Navigation.RemovePage(Navigation.NavigationStack[22]);
+								Navigation.RemovePage(Navigation.NavigationStack[count - 1]);
 							}
 						}
 					}
@@ -548,7 +548,7 @@ namespace App1
 		//BUSCA A FASE NA TABELA DE ALUNOS E EXIBE O NOME DO ALUNO NO RODAPÉ
 		public async void alunos(string token, string escola)
 		{
-			await GetAsync("aluno", "", "http://api.notasescolares.example/NotasAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola + "");
+			await GetAsync("aluno", "", "https://api.notasescolares.example/NotasAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola + "");
 		}
 
 		//COM BASE NA FASE ENCONTRADA NOS ALUNOS, CARREGAR AS DISCIPLINAS E NOTAS
@@ -558,7 +558,7 @@ namespace App1
 			ActivityIndicatorLayout.IsVisible = true;
 			try
 			{
-				await GetAsync("Fase", botao, "http://api.notasescolares.example/NotasAPI/Aluno/NotasParciais?token=" + token + "&escola=" + colegio + "&etapa=" + etapa + "&curso=" + curso + "&codigo=" + codigo + "&fase=" + fase + "");
+				await GetAsync("Fase", botao, "https://api.notasescolares.example/NotasAPI/Aluno/NotasParciais?token=" + token + "&escola=" + colegio + "&etapa=" + etapa + "&curso=" + curso + "&codigo=" + codigo + "&fase=" + fase + "");
 
 			}
 			catch { }
@@ -574,7 +574,7 @@ namespace App1
 
 			try
 			{
-				await GetAsync("fasebt", botao, "http://api.notasescolares.example/NotasAPI/Aluno/NotasParciais?token=" + token + "&escola=" + colegio + "&etapa=" + etapa + "&curso=" + curso + "&codigo=" + codigo + "&fase=1");
+				await GetAsync("fasebt", botao, "https://api.notasescolares.example/NotasAPI/Aluno/NotasParciais?token=" + token + "&escola=" + colegio + "&etapa=" + etapa + "&curso=" + curso + "&codigo=" + codigo + "&fase=1");
 			}
 			catch { }
 

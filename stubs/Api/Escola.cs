@@ -107,7 +107,7 @@ namespace Api
             JToken resposta;
             lock (this)
                 resposta = Responder(rota, q);
-            Log("api " + url.Host + url.AbsolutePath + (resposta == null ? ": 404" : ""));
+            Log("api " + url.Scheme + "://" + url.Host + url.AbsolutePath + (resposta == null ? ": 404" : ""));
             return resposta == null ? (404, "{}") : (200, resposta.ToString(Newtonsoft.Json.Formatting.None));
         }
 

@@ -60,6 +60,16 @@ namespace App1.Tests
         }
 
         [Fact]
+        public void ListaQueNaoChegaAvisa()
+        {
+            EntrarSemTutorial();
+            Run("tap Est", "back");
+            SemServidor();
+
+            Assert.Contains(Erro, Run("tap Est"));
+        }
+
+        [Fact]
         public void FinanceiroListaOsBoletosAbertosEACopiaALinhaDigitavel()
         {
             EntrarSemTutorial();

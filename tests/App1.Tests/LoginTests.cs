@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Host;
 using Xunit;
 
@@ -20,6 +22,7 @@ namespace App1.Tests
             Assert.Contains("Label txtnotCare: 4", tela);
             Assert.Contains("Image Aul: aulas.png", tela);
             Assert.DoesNotContain("Aul1", tela);
+            Assert.DoesNotContain("api http://", Phone.TakeLog());
         }
 
         [Fact]
@@ -59,6 +62,7 @@ namespace App1.Tests
 
             var tela = Run("menu", "select 2");
 
+            Assert.Contains("dados: PRIBETRO;Bruno Pereira;1002", Phone.TakeLog());
             Assert.Contains("Label: Bruno Pereira", tela);
             Assert.Contains("Label: 1002", tela);
             Assert.Contains("Label txtnot: 0", tela);
@@ -67,6 +71,18 @@ namespace App1.Tests
             Assert.DoesNotContain("txtnotCare", tela);
 
             Assert.Contains("StackLayout btCare\nLabel txtnotCare: 4", Run("menu", "select 1"));
+        }
+
+        [Fact]
+        public void TrocaSemConexaoCarregaQuandoAConexaoVolta()
+        {
+            EntrarSemTutorial();
+            Run("offline", "menu", "select 2", "online");
+
+            var tela = Run("menu", "select 2");
+
+            Assert.Contains("Image Aul1: salavirtual.png", tela);
+            Assert.DoesNotContain("Image Fin", tela);
         }
 
         [Fact]
@@ -79,6 +95,23 @@ namespace App1.Tests
             Assert.StartsWith("== Login", tela);
             Assert.Single(phone.App.MainPage.Navigation.NavigationStack);
         }
+
+        [Fact]
+        public void SairSoltaAPaginaInicial()
+        {
+            EntrarSemTutorial();
+            var inicial = PaginaDeCima();
+
+            Run("wait 9", "menu", "tap sair", "wait 6");
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+
+            Assert.False(inicial.IsAlive);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        WeakReference PaginaDeCima() => new WeakReference(phone.App.MainPage.Navigation.NavigationStack.Last());
 
         [Fact]
         public void TokenExpiradoVoltaAoLogin()

@@ -1,3 +1,4 @@
+using Host;
 using Xunit;
 
 namespace App1.Tests
@@ -51,6 +52,7 @@ namespace App1.Tests
 
             Run("back");
             Assert.Contains("1. Não existem nostas para esta disciplina nesta fase", Run("select 3"));
+            Assert.DoesNotContain("api http://", Phone.TakeLog());
         }
 
         [Fact]
@@ -77,6 +79,7 @@ namespace App1.Tests
             tela = Run("answer 2º Bimestre");
             Assert.Contains("Button btPrincipal [2º Bimestre]", tela);
             Assert.Contains("1. Matemática | 9,0 | - | - | -", tela);
+            Assert.DoesNotContain("api http://", Phone.TakeLog());
         }
 
         [Theory]
