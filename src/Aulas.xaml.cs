@@ -81,7 +81,11 @@ namespace App1
 		//metodo que vai pegar os parametros da url e armazenar na lista
 		public async void alunos (string token, string escola)
 		{
-			await GetAsync ("aluno","http://api.escola.example/EscolaAPI/Aluno/Lista/json?token="+token+"&escola="+escola+"" ?? "");
+			try{
+				await GetAsync ("aluno","https://api.escola.example/EscolaAPI/Aluno/Lista/json?token="+token+"&escola="+escola+"" ?? "");
+			}catch{
+				DisplayAlert ("Erro", "Opps aconteceu um erro inesperado, tente novamente !", "OK");
+			}
 		}
 
 		//metodo que retorna os parametros da url
@@ -91,7 +95,7 @@ namespace App1
 			var BuscaUrl = string.Format (endereco);
 
 			//Cria um Cliente HTTP
-			System.Net.Http.HttpClient client = new System.Net.Http.HttpClient ();
+			using System.Net.Http.HttpClient client = new System.Net.Http.HttpClient ();
 			var response = new System.Net.Http.HttpResponseMessage ();
 
 			client.DefaultRequestHeaders.Add ("User-Agent", "Other");
@@ -207,7 +211,7 @@ namespace App1
 				}
 			};
 			//verifica se o token é valido. se o retorno for false é recolocado o search page e zerado o token no sistema. um alerta aparece quando isso acontece.
-			if (json [0].Value<string> ("tokenValido") == "False") {
+			if (json.Count > 0 && json [0].Value<string> ("tokenValido") == "False") {
 				
 				var action = await this.DisplayAlert("O Token é inválido", "Reiniciar Sessão",null, "OK");
 				

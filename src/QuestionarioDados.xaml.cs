@@ -149,90 +149,97 @@ namespace App1
             // Every value goes through Encode, so a null field is sent as an empty parameter. The
             // student code is sent both as mat and as aluno.
             var url = string.Format("https://api.escolar.example/QuestionarioAPI/questionario/dadosQuestionario/json?token=" + Encode(token) + "&escola=" + Encode(escola) + "&etapa=" + Encode(etapa) + "&curso=" + Encode(curso) + "&serie=&mat=" + Encode(codigo) + "&turma=" + Encode(turma) + "&req=0&aluno=" + Encode(codigo) + "");
-            var client = new HttpClient();
-
-            var response = new HttpResponseMessage();
-            client.DefaultRequestHeaders.Add("User-Agent", "Other");
-
-            response = await client.GetAsync(url);
-            response.StatusCode.ToString();
-            // Throws on any non-success status before the body is read, so a failed response never
-            // reaches the JSON parsing.
-            response.EnsureSuccessStatusCode();
-            var feed = await response.Content.ReadAsStringAsync();
-
-            JArray array = JArray.Parse(feed);
-
-            int index = 0;
-            int x = 0;
-            // Each array element is one question block. All elements carry the same questionnaire
-            // title and phase list, so only the first element is read for those.
-            foreach (var repository in array)
+            try
             {
-                var fases = repository["fases"];
-                var dadosQuestionario = new
-                {
-                    titulo = repository.Value<string>("titulo"),
-                    descricao = repository.Value<string>("descricao"),
-                    tokenValido = repository.Value<string>("tokenValido"),
-                    idQuestionario = repository.Value<string>("idQuestionario"),
-                    indImagem = repository.Value<string>("indImagem"),
-                    indTexto = repository.Value<string>("textoResp"),
-                    indPeriodo = repository.Value<string>("indPeriodo"),
-                    idBloco = repository.Value<string>("idBloco"),
-                    tituloBloco = repository.Value<string>("tituloBloco"),
-                    descricaoBloco = repository.Value<string>("descricaoBloco"),
-                    indDivisao = repository.Value<string>("indDivisao")
+                using var client = new HttpClient();
 
-                };
+                var response = new HttpResponseMessage();
+                client.DefaultRequestHeaders.Add("User-Agent", "Other");
 
-                // The phase list is filled only from the first element; reading it from every
-                // element would add each phase once per block.
-                if (index == 0)
+                response = await client.GetAsync(url);
+                response.StatusCode.ToString();
+                // Throws on any non-success status before the body is read, so a failed response never
+                // reaches the JSON parsing; the catch below tells the user.
+                response.EnsureSuccessStatusCode();
+                var feed = await response.Content.ReadAsStringAsync();
+
+                JArray array = JArray.Parse(feed);
+
+                int index = 0;
+                int x = 0;
+                // Each array element is one question block. All elements carry the same questionnaire
+                // title and phase list, so only the first element is read for those.
+                foreach (var repository in array)
                 {
-                    foreach (var repositoryInterno in (fases))
+                    var fases = repository["fases"];
+                    var dadosQuestionario = new
                     {
+                        titulo = repository.Value<string>("titulo"),
+                        descricao = repository.Value<string>("descricao"),
+                        tokenValido = repository.Value<string>("tokenValido"),
+                        idQuestionario = repository.Value<string>("idQuestionario"),
+                        indImagem = repository.Value<string>("indImagem"),
+                        indTexto = repository.Value<string>("textoResp"),
+                        indPeriodo = repository.Value<string>("indPeriodo"),
+                        idBloco = repository.Value<string>("idBloco"),
+                        tituloBloco = repository.Value<string>("tituloBloco"),
+                        descricaoBloco = repository.Value<string>("descricaoBloco"),
+                        indDivisao = repository.Value<string>("indDivisao")
 
-                        var fasesDados = new
+                    };
+
+                    // The phase list is filled only from the first element; reading it from every
+                    // element would add each phase once per block.
+                    if (index == 0)
+                    {
+                        foreach (var repositoryInterno in (fases))
                         {
-                            descricao = repositoryInterno.Value<string>("descricao"),
-                            fase = repositoryInterno.Value<string>("fase")
-                        };
 
-                        // After the loop this holds the last phase description, while the button
-                        // shows the first one; the list handler replaces both with the phase that
-                        // matches the button.
-                        descriFase = fasesDados.descricao;
-                        descriFases.Add(new DescriFases(fasesDados.descricao, fasesDados.fase));
+                            var fasesDados = new
+                            {
+                                descricao = repositoryInterno.Value<string>("descricao"),
+                                fase = repositoryInterno.Value<string>("fase")
+                            };
 
-                        // x keeps the button text, title and description set from the first phase
-                        // only. If the first element has no phases, the title is never set.
-                        if (x == 0)
-                        {
+                            // After the loop this holds the last phase description, while the button
+                            // shows the first one; the list handler replaces both with the phase that
+                            // matches the button.
+                            descriFase = fasesDados.descricao;
+                            descriFases.Add(new DescriFases(fasesDados.descricao, fasesDados.fase));
 
-                            btPrincipal.Text = fasesDados.descricao;
+                            // x keeps the button text, title and description set from the first phase
+                            // only. If the first element has no phases, the title is never set.
+                            if (x == 0)
+                            {
+
+                                btPrincipal.Text = fasesDados.descricao;
 
 
-                            this.tituloQuest.Text = dadosQuestionario.titulo;
-                            this.descricaoTitulo.Text = dadosQuestionario.descricao;
+                                this.tituloQuest.Text = dadosQuestionario.titulo;
+                                this.descricaoTitulo.Text = dadosQuestionario.descricao;
 
-                            x++;
+                                x++;
+                            }
                         }
-                    }
 
-                  }
-                index++;
+                      }
+                    index++;
 
-                dadosList.Add(new DadosQuestionario(dadosQuestionario.tokenValido, dadosQuestionario.idQuestionario, dadosQuestionario.titulo, dadosQuestionario.descricao, dadosQuestionario.indImagem, dadosQuestionario.indTexto,
-                                                    dadosQuestionario.indPeriodo, dadosQuestionario.idBloco, dadosQuestionario.tituloBloco, dadosQuestionario.descricaoBloco, dadosQuestionario.indDivisao));
+                    dadosList.Add(new DadosQuestionario(dadosQuestionario.tokenValido, dadosQuestionario.idQuestionario, dadosQuestionario.titulo, dadosQuestionario.descricao, dadosQuestionario.indImagem, dadosQuestionario.indTexto,
+                                                        dadosQuestionario.indPeriodo, dadosQuestionario.idBloco, dadosQuestionario.tituloBloco, dadosQuestionario.descricaoBloco, dadosQuestionario.indDivisao));
+                }
+
+                // The list source and template are set only after every block has been added. A List
+                // does not notify the view of changes, so setting them earlier would miss later
+                // additions.
+                list.ItemsSource = dadosList;
+                list.HasUnevenRows = true;
+                list.ItemTemplate = new DataTemplate(typeof(QuartionarioDadosLayout));
             }
-
-            // The list source and template are set only after every block has been added. A List
-            // does not notify the view of changes, so setting them earlier would miss later
-            // additions.
-            list.ItemsSource = dadosList;
-            list.HasUnevenRows = true;
-            list.ItemTemplate = new DataTemplate(typeof(QuartionarioDadosLayout));
+            catch
+            {
+                DisplayAlert("Erro", "Opps aconteceu um erro inesperado, tente novamente !", "OK");
+            }
             activ.IsRunning = false;
             ActivityIndicatorLayout.IsVisible = false;
         }

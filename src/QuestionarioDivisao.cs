@@ -54,52 +54,58 @@ namespace App1
 		public async void GetAsync(string token, string escola, string etapa, string codigo, string idQuestionario, string idBloc, string fase, string pg)
 		{
 			// Values are joined into the query as they are, without URL escaping.
-			var query = "http://api.school-portal.example/SchoolApi/" + "questionario/Questoes/json?token=&escola=" + escola + "&idQuestionario=" + idQuestionario + "&idBloco=" + idBloc + "&divisao=1&relativo=0&codigo=" + codigo + "&etapa=" + etapa + "&fase=" + fase + "&pg=" + pg;
+			var query = "https://api.school-portal.example/SchoolApi/" + "questionario/Questoes/json?token=" + token + "&escola=" + escola + "&idQuestionario=" + idQuestionario + "&idBloco=" + idBloc + "&divisao=1&relativo=0&codigo=" + codigo + "&etapa=" + etapa + "&fase=" + fase + "&pg=" + pg;
 
-			var ht = new HttpClient();
-			var Resposta = new HttpResponseMessage();
-			ht.DefaultRequestHeaders.Add("User-Agent", "Other");
-			Resposta = await ht.GetAsync(query);
-
-			int statusCode = (int)Resposta.StatusCode;
-
-			// A non-success status throws here, so the list is never filled and the indicator
-			// keeps running.
-			Resposta.EnsureSuccessStatusCode();
-
-			var appResult = await Resposta.Content.ReadAsStringAsync();
-
-			// The body must be a JSON array. A field missing from an item becomes null in the row.
-			foreach (var item in JArray.Parse(appResult))
+			try
 			{
-				var tokenValido = item.Value<string>("tokenValido");
-				var idQuestao = item.Value<string>("idQuestao");
-				var idBloco = item.Value<string>("idBloco");
-				var titulo = item.Value<string>("titulo");
-				var descricao = item.Value<string>("descricao");
-				var indDivi = item.Value<string>("indDivisao");
+				using var ht = new HttpClient();
+				var Resposta = new HttpResponseMessage();
+				ht.DefaultRequestHeaders.Add("User-Agent", "Other");
+				Resposta = await ht.GetAsync(query);
 
-				var relativo = item.Value<string>("relativoID");
-				var tituloResp = item.Value<string>("tituloResp");
-				var imagemResp = item.Value<string>("imagemResp");
+				int statusCode = (int)Resposta.StatusCode;
 
-				dadosList.Add(new DadosQuestionarioDivisao(tokenValido, idQuestao, titulo, descricao, relativo, tituloResp, idBloco, imagemResp, indDivi));
+				// A non-success status throws here, so the list is never filled; the catch below tells
+				// the user and the indicator is hidden.
+				Resposta.EnsureSuccessStatusCode();
+
+				var appResult = await Resposta.Content.ReadAsStringAsync();
+
+				// The body must be a JSON array. A field missing from an item becomes null in the row.
+				foreach (var item in JArray.Parse(appResult))
+				{
+					var tokenValido = item.Value<string>("tokenValido");
+					var idQuestao = item.Value<string>("idQuestao");
+					var idBloco = item.Value<string>("idBloco");
+					var titulo = item.Value<string>("titulo");
+					var descricao = item.Value<string>("descricao");
+					var indDivi = item.Value<string>("indDivisao");
+
+					var relativo = item.Value<string>("relativoID");
+					var tituloResp = item.Value<string>("tituloResp");
+					var imagemResp = item.Value<string>("imagemResp");
+
+					dadosList.Add(new DadosQuestionarioDivisao(tokenValido, idQuestao, titulo, descricao, relativo, tituloResp, idBloco, imagemResp, indDivi));
+				}
+
+				// With no rows the list is hidden and the "no data" area is shown. The empty list is
+				// still bound below.
+				if (dadosList.Count == 0) {
+
+					dadosList.Clear ();
+
+					list.IsVisible = false;
+					semDados.IsVisible = true;
+				}
+
+				list.ItemsSource = dadosList;
+				list.HasUnevenRows = true;
+				list.ItemTemplate = new DataTemplate(typeof(DadosLayout));
 			}
-
-			// With no rows the list is hidden and the "no data" area is shown. The empty list is
-			// still bound below.
-			if (dadosList.Count == 0) {
-
-				dadosList.Clear ();
-
-				list.IsVisible = false;
-				semDados.IsVisible = true;
+			catch
+			{
+				DisplayAlert("Erro", "Opps aconteceu um erro inesperado, tente novamente !", "OK");
 			}
-
-			list.ItemsSource = dadosList;
-			list.HasUnevenRows = true;
-			list.ItemTemplate = new DataTemplate(typeof(DadosLayout));
-
 			activ.IsRunning = false;
 			ActivityIndicatorLayout.IsVisible = false;
 		}

@@ -89,75 +89,81 @@ namespace App1
 		}
 
 		/// <summary>
-		/// The page calls this as async void. An exception thrown here ends the method before the
-		/// indicator is hidden.
+		/// The page calls this as async void. An exception thrown while loading is told to the user,
+		/// and the indicator is hidden all the same.
 		/// </summary>
 		public async void GetAsync(string token, string escola, string idQuestionario, string idBloco, string divisao, string relativo, 
 		                    string codigo, string etapa, string fase, string indImg, string indTexo, string pg)
 		{
-			var uri = string.Format("http://api.schoolportal.example/SchoolPortalAPI/questionario/Questoes/json?token=&escola={0}&idQuestionario={1}&idBloco={2}&divisao={3}&relativo={4}&codigo={5}&etapa={6}&fase={7}&pg={8}", escola, idQuestionario, idBloco, "1", relativo, codigo,etapa,fase, pg);
+			var uri = string.Format("https://api.schoolportal.example/SchoolPortalAPI/questionario/Questoes/json?token={9}&escola={0}&idQuestionario={1}&idBloco={2}&divisao={3}&relativo={4}&codigo={5}&etapa={6}&fase={7}&pg={8}", escola, idQuestionario, idBloco, divisao, relativo, codigo,etapa,fase, pg, token);
 
 
-			HttpClient httpClient = new HttpClient();
-			HttpResponseMessage responseMessage = new HttpResponseMessage(); 
-			httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
-			var httpResponse = await httpClient.GetAsync(uri);
-			HttpStatusCode statusCode = httpResponse.StatusCode;
-			// A non-success status throws here, so nothing after this line runs.
-			httpResponse.EnsureSuccessStatusCode(); 
-			string stringData = await httpResponse.Content.ReadAsStringAsync(); 
-			DisplayAlert("",idQuestionario + "-" + idBloco + "-" + divisao + "-" + relativo + "-" + pg, "OK");
-
-			// The response must be a top-level JSON array, or parsing throws.
-			JArray array = JArray.Parse(stringData);
-			int quantidade = 0;
-			foreach (var item in array)
+			try
 			{
-				string tokenValido = item.Value<string>("tokenValido");  
-				string idQuestao = item.Value<string>("idQuestao");
-			    // This replaces the idBloco argument with each item's own block id.
-			    idBloco = item.Value<string>("idBloco");   
-				string titulo = item.Value<string>("titulo");
-				string descricao = item.Value<string>("descricao");
-				string indDivisao = item.Value<string>("indDivisao");
-				string relativoID = item.Value<string>("relativoID");
-				string tituloResp = item.Value<string>("tituloResp");
-				// The file name is appended to the school's folder. A missing imagemResp leaves
-				// the URL ending in "/".
-				string imagemResp = "http://docs.schoolportal.example/colegios/" + escola + "/" + item.Value<string>("imagemResp");
+				using HttpClient httpClient = new HttpClient();
+				HttpResponseMessage responseMessage = new HttpResponseMessage(); 
+				httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
+				var httpResponse = await httpClient.GetAsync(uri);
+				HttpStatusCode statusCode = httpResponse.StatusCode;
+				// A non-success status throws here, so nothing after this line runs but the catch below.
+				httpResponse.EnsureSuccessStatusCode(); 
+				string stringData = await httpResponse.Content.ReadAsStringAsync(); 
+				DisplayAlert("",idQuestionario + "-" + idBloco + "-" + divisao + "-" + relativo + "-" + pg, "OK");
+
+				// The response must be a top-level JSON array, or parsing throws.
+				JArray array = JArray.Parse(stringData);
+				int quantidade = 0;
+				foreach (var item in array)
+				{
+					string tokenValido = item.Value<string>("tokenValido");  
+					string idQuestao = item.Value<string>("idQuestao");
+				    // This replaces the idBloco argument with each item's own block id.
+				    idBloco = item.Value<string>("idBloco");   
+					string titulo = item.Value<string>("titulo");
+					string descricao = item.Value<string>("descricao");
+					string indDivisao = item.Value<string>("indDivisao");
+					string relativoID = item.Value<string>("relativoID");
+					string tituloResp = item.Value<string>("tituloResp");
+					// The file name is appended to the school's folder. A missing imagemResp leaves
+					// the URL ending in "/".
+					string imagemResp = "http://docs.schoolportal.example/colegios/" + escola + "/" + item.Value<string>("imagemResp");
 							 
-				// Only answered items are counted. A null tituloResp also counts, because null is
-				// not equal to "".
-				if(tituloResp != "")
-                {
-					quantidade = (quantidade + 1);
-                }
+					// Only answered items are counted. A null tituloResp also counts, because null is
+					// not equal to "".
+					if(tituloResp != "")
+	                {
+						quantidade = (quantidade + 1);
+	                }
 
-				// Convert.ToBoolean turns null into false. Any text other than "True" or "False"
-				// (any letter case) throws FormatException.
-				respList.Add(new RespostaQuestionarioDivisao(tokenValido, idQuestao, titulo, descricao, relativoID, "Resposta: "+tituloResp, idBloco, imagemResp,
-				                                             indDivisao, Convert.ToBoolean(indImg), Convert.ToBoolean(indTexo)));
-			}
-			if(respList.Count == 0){
-				respList.Clear();
-				list.IsVisible = false;
-				semDados.IsVisible = true;
-			}
-			// If nothing was answered, no rows are shown, even when the service returned
-			// questions. This test also covers an empty array.
-			if(quantidade == 0){
-				respList.Clear();
-				list.IsVisible = false;
-				semDados.IsVisible = true;
-			}
+					// Convert.ToBoolean turns null into false. Any text other than "True" or "False"
+					// (any letter case) throws FormatException.
+					respList.Add(new RespostaQuestionarioDivisao(tokenValido, idQuestao, titulo, descricao, relativoID, "Resposta: "+tituloResp, idBloco, imagemResp,
+					                                             indDivisao, Convert.ToBoolean(indImg), Convert.ToBoolean(indTexo)));
+				}
+				if(respList.Count == 0){
+					respList.Clear();
+					list.IsVisible = false;
+					semDados.IsVisible = true;
+				}
+				// If nothing was answered, no rows are shown, even when the service returned
+				// questions. This test also covers an empty array.
+				if(quantidade == 0){
+					respList.Clear();
+					list.IsVisible = false;
+					semDados.IsVisible = true;
+				}
 
-			// The list is bound even when it is empty, so the notice is shown instead of rows.
-			list.ItemsSource = respList;
-			list.HasUnevenRows = true;
-			list.ItemTemplate = new DataTemplate(typeof(RespLayout));
-			list.SeparatorColor = Color.Black;
-			GC.Collect();
-
+				// The list is bound even when it is empty, so the notice is shown instead of rows.
+				list.ItemsSource = respList;
+				list.HasUnevenRows = true;
+				list.ItemTemplate = new DataTemplate(typeof(RespLayout));
+				list.SeparatorColor = Color.Black;
+				GC.Collect();
+			}
+			catch
+			{
+				DisplayAlert("Erro", "Opps aconteceu um erro inesperado, tente novamente !", "OK");
+			}
 			activ.IsRunning = false;
 			this.ActivityIndicatorLayout.IsVisible = false;
 		}

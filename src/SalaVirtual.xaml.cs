@@ -20,6 +20,8 @@ namespace App1
         /*ALUNOS USADOS*/
         List<NomeAlunoSalaV> AlunosListConteudo = new List<NomeAlunoSalaV>();
         List<SalaVirtualList> salavirtualListCont = new List<SalaVirtualList>();
+        //a lista da sala virtual ganha o evento de selecao uma vez so, na primeira carga
+        bool listaLigada;
 
         public SalaVirtual(string token)
         {
@@ -64,7 +66,7 @@ namespace App1
 
         public async void alunos(string token, string escola)
         {
-            await GetAsync("aluno", "http://api.portalescolar.example/PortalAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola ?? "");
+            await GetAsync("aluno", "https://api.portalescolar.example/PortalAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola ?? "");
         }
 
         public async void sVirtual(string token, string escola, string etapa, string turma, string codigo)
@@ -72,7 +74,7 @@ namespace App1
             
             activ.IsRunning = true;
             ActivityIndicatorLayout.IsVisible = true;
-            await GetAsync("SalaVirtual", "http://api.portalescolar.example/PortalAPI/Aluno/SalaVirtual/json?token="
+            await GetAsync("SalaVirtual", "https://api.portalescolar.example/PortalAPI/Aluno/SalaVirtual/json?token="
                 + token + "&escola="
                 + escola + "&etapa="
                 + etapa + "&turma="
@@ -90,7 +92,7 @@ namespace App1
             try
             {
                 var url = string.Format(endereco);
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 HttpResponseMessage response = new HttpResponseMessage();
 
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
@@ -230,7 +232,7 @@ namespace App1
 
                     };
 
-                    if (array[0].Value<string>("tokenValido") == "False")
+                    if (array.Count > 0 && array[0].Value<string>("tokenValido") == "False")
                     {
                         if (!await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK"))
                         {
@@ -279,25 +281,27 @@ namespace App1
                 list.HasUnevenRows = true;
                 list.ItemTemplate = new DataTemplate(typeof(salaVirtualLayout));
 
-                    list.ItemSelected += async (sender, e) =>
-                    {
-                        if (e.SelectedItem != null)
+                    if (!listaLigada)
+                        list.ItemSelected += async (sender, e) =>
                         {
-                            SalaVirtualList temp = (SalaVirtualList)e.SelectedItem;
-                            if (temp.Url != "")
+                            if (e.SelectedItem != null)
                             {
-                                await Navigation.PushAsync(new Web(temp.Url));
+                                SalaVirtualList temp = (SalaVirtualList)e.SelectedItem;
+                                if (temp.Url != "")
+                                {
+                                    await Navigation.PushAsync(new Web(temp.Url));
+                                }
+
+                                ((ListView)sender).SelectedItem = null; //DESELECIONAR ITEM
+
                             }
 
-                            ((ListView)sender).SelectedItem = null; //DESELECIONAR ITEM
-
-                        }
-
-                    };
+                        };
+                    listaLigada = true;
 
                     if(Device.OS == TargetPlatform.WinPhone)
                     {
-                        if (array[0].Value<string>("tokenValido") == "False")
+                        if (array.Count > 0 && array[0].Value<string>("tokenValido") == "False")
                         {
                             if (!await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK"))
                             {

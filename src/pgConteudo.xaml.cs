@@ -54,6 +54,8 @@ namespace App1
 
 		List<NomeAlunoConteudo> AlunosListConteudo = new List<NomeAlunoConteudo>();
 		List<conteudoList> conteudoListConteudo = new List<conteudoList>();
+		//a lista de conteudo ganha o evento de selecao uma vez so, na primeira carga
+		bool listaLigada;
 
 
 
@@ -88,14 +90,14 @@ namespace App1
 
 		public async void alunos (string token , string escola)
 		{
-			await GetAsync("aluno", "http://api.portalescolar.example/EscolaAPI/Aluno/Lista/json?token="+token+"&escola="+escola+"");
+			await GetAsync("aluno", "https://api.portalescolar.example/EscolaAPI/Aluno/Lista/json?token="+token+"&escola="+escola+"");
 		}
 
 		public async void cont(string token, string escola, string etapa, string turma, string codigo)
 		{
 			activ.IsRunning = true;
 			ActivityIndicatorLayout.IsVisible = true;
-			await GetAsync("conteudo", "http://api.portalescolar.example/EscolaAPI/Aluno/Aulas/json?token=" + token + "&escola=" + escola + "&etapa=" + etapa + "&turma=" + turma + "&codigo=" + codigo + "&qtde=50&pagina=1");
+			await GetAsync("conteudo", "https://api.portalescolar.example/EscolaAPI/Aluno/Aulas/json?token=" + token + "&escola=" + escola + "&etapa=" + etapa + "&turma=" + turma + "&codigo=" + codigo + "&qtde=50&pagina=1");
 			activ.IsRunning = false;
 			ActivityIndicatorLayout.IsVisible = false;
 		}
@@ -108,7 +110,7 @@ namespace App1
 			{
 				var Link = string.Format(endereco);
 
-				var php = new HttpClient();
+				using var php = new HttpClient();
 				var response = new HttpResponseMessage();
 
 				php.DefaultRequestHeaders.Add("User-Agent", "Other");
@@ -231,7 +233,7 @@ namespace App1
 						}
 					};
 
-					if (o[0].Value<string>("tokenValido") == "False")
+					if (o.Count > 0 && o[0].Value<string>("tokenValido") == "False")
 					{
 						bool reiniciar = await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK");
 						if (reiniciar == false)
@@ -285,7 +287,7 @@ namespace App1
 
 							if (data != "" && data != null)
 						{
-							conteudoListConteudo.Add(new conteudoList(data.Substring(0, 5) + " - " + disciplina, conteudoDesc, tarefa, item.Value<string>("conteudo").ToString().Replace("<BR>", "\r\n")));
+							conteudoListConteudo.Add(new conteudoList(data.Substring(0, 5) + " - " + disciplina, conteudoDesc, tarefa, (conteudoString ?? "").Replace("<BR>", "\r\n")));
 							}
 							
 						}
@@ -303,6 +305,7 @@ namespace App1
 					list.HasUnevenRows = true;
 					list.ItemTemplate = new DataTemplate(typeof(ConteudotualLayout));
 
+							if (!listaLigada)
 								list.ItemSelected += async (sender, e) =>
 								{
 
@@ -322,10 +325,11 @@ namespace App1
 									}
 
 								};
+							listaLigada = true;
 
 							if (Device.OS == TargetPlatform.WinPhone)
 							{
-								if (o[0].Value<string>("tokenValido") == "False")
+								if (o.Count > 0 && o[0].Value<string>("tokenValido") == "False")
 								{
 									bool reiniciar = await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK");
 									if (reiniciar == false)

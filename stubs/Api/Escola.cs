@@ -211,7 +211,8 @@ namespace Api
                 }
                 case "questionario/questoes":
                 {
-                    var questionario = Aluno(P("codigo"))?["questionario"];
+                    if (familia == null) return invalidoLista;
+                    var questionario = aluno?["questionario"];
                     if (questionario == null || questionario.Type == JTokenType.Null || (string)questionario["idQuestionario"] != P("idQuestionario")) return new JArray();
                     return new JArray(questionario["questoes"].Where(x => (string)x["idBloco"] == P("idBloco") && (string)x["relativoID"] == P("relativo")).Select(x => new JObject
                     {

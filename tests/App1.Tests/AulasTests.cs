@@ -1,3 +1,4 @@
+using Host;
 using Xunit;
 
 namespace App1.Tests
@@ -13,6 +14,17 @@ namespace App1.Tests
             Assert.StartsWith("== SalaVirtual", Run("tap salaVirtualbt"));
             Run("back");
             Assert.StartsWith("== pgConteudo", Run("tap conteudobt"));
+            Assert.DoesNotContain("api http://", Phone.TakeLog());
+        }
+
+        [Fact]
+        public void AlunosQueNaoChegamAvisam()
+        {
+            EntrarSemTutorial();
+            Run("tap Aul", "back");
+            SemServidor();
+
+            Assert.Contains(Erro, Run("tap Aul"));
         }
 
         [Fact]
@@ -36,6 +48,26 @@ namespace App1.Tests
             Assert.StartsWith("== ConteudoPage", tela);
             Assert.Contains("Label conteudop: Frações equivalentes e simplificação\r\nExercícios da página 42", tela);
             Assert.Contains("Label tarefap: Lista de frações\r\nEntregar na sexta", tela);
+        }
+
+        [Fact]
+        public void AulaSemConteudoAbreComATarefa()
+        {
+            EntrarSemTutorial("2001", "abcd");
+
+            Assert.Contains("1. 19/11 - Educação Física", Run("tap Aul", "tap conteudobt"));
+            Assert.Contains("Label tarefap: Trazer tênis", Run("select 1"));
+        }
+
+        [Fact]
+        public void DepoisDeTrocarOAlunoCadaToqueAbreUmaPagina()
+        {
+            EntrarSemTutorial();
+            Run("tap Aul", "tap conteudobt", "menu", "select 2", "menu", "select 1", "select 1");
+            Assert.StartsWith("== pgConteudo", Run("back"));
+
+            Run("back", "tap salaVirtualbt", "menu", "select 2", "menu", "select 1", "select 1");
+            Assert.StartsWith("== SalaVirtual", Run("back"));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using Host;
 using Xunit;
 
 namespace App1.Tests
@@ -48,6 +49,29 @@ namespace App1.Tests
             tela = Run("back", "back", "select 1", "answer OK");
             Assert.StartsWith("== QuestionarioResposta", tela);
             Assert.Contains("1. Relaciona-se bem com os colegas? | Resposta: Sim, com todos", tela);
+            Assert.DoesNotContain("api http://", Phone.TakeLog());
+        }
+
+        [Fact]
+        public void CadaTelaQueNaoCarregaAvisaETiraOIndicador()
+        {
+            AbrirQuestionario();
+            SemServidor();
+
+            var tela = Run("select 2");
+            Assert.StartsWith("== QuestionarioDivisao", tela);
+            Assert.Contains(Erro, tela);
+            Assert.DoesNotContain("ActivityIndicatorLayout", tela);
+
+            tela = Run("answer OK", "back", "select 1");
+            Assert.StartsWith("== QuestionarioResposta", tela);
+            Assert.Contains(Erro, tela);
+            Assert.DoesNotContain("ActivityIndicatorLayout", tela);
+
+            tela = Run("answer OK", "back", "back", "tap Rel");
+            Assert.StartsWith("== QuestionarioDados", tela);
+            Assert.Contains(Erro, tela);
+            Assert.DoesNotContain("ActivityIndicatorLayout", tela);
         }
 
         [Fact]
