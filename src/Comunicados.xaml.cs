@@ -122,7 +122,7 @@ namespace App1
             if (Conexao == true)
             {
                 //Chama o metodo que contem o get das Api's e Faltas
-                conteudo("True", "Faltas", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/Aulas/JSON?token=" + token + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + Application.Current.Properties["Etapa"] + "&turma=" + Application.Current.Properties["Turma"] + "&codigo=" + Application.Current.Properties["Codigo"] + "&qtde=100&pagina=1");
+                conteudo("True", "Faltas", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/Aulas/JSON?token=" + token + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + Application.Current.Properties["Etapa"] + "&turma=" + Application.Current.Properties["Turma"] + "&codigo=" + Application.Current.Properties["Codigo"] + "&qtde=100&pagina=1");
             }
             else
             {
@@ -154,7 +154,7 @@ namespace App1
                 if (Conexao == true)
                 {
                     //Chama o metodo que contem o get das Api's e Faltas
-                    conteudo("True", "Faltas", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/Aulas/JSON?token=" + token + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + Application.Current.Properties["Etapa"] + "&turma=" + Application.Current.Properties["Turma"] + "&codigo=" + Application.Current.Properties["Codigo"] + "&qtde=100&pagina=1");
+                    conteudo("True", "Faltas", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/Aulas/JSON?token=" + token + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + Application.Current.Properties["Etapa"] + "&turma=" + Application.Current.Properties["Turma"] + "&codigo=" + Application.Current.Properties["Codigo"] + "&qtde=100&pagina=1");
                 }
                 else
                 {
@@ -185,7 +185,7 @@ namespace App1
                 if (Conexao == true)
                 {
                     //Chama o metodo que contem o get das Api's e Ocorrencias
-                    conteudo("True", "Ocorrencias", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/Ocorrencias/json?token=" + token + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + Application.Current.Properties["Etapa"] + "&codigo=" + Application.Current.Properties["Codigo"] + "&qtde=30&pagina=1");
+                    conteudo("True", "Ocorrencias", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/Ocorrencias/json?token=" + token + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + Application.Current.Properties["Etapa"] + "&codigo=" + Application.Current.Properties["Codigo"] + "&qtde=30&pagina=1");
                 }
                 else
                 {
@@ -224,7 +224,7 @@ namespace App1
                 if (Conexao == true)
                 {
                     //Chama o metodo que contem o get das Api's e Comunicados
-                    conteudo("True", "Comunidados", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/Comunicados/json?token=" + token + "&escola=" + Escola + "&etapa=" + Etapa + "&codigo=" + Codigo + "&qtde=100&pagina=1");
+                    conteudo("True", "Comunidados", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/Comunicados/json?token=" + token + "&escola=" + Escola + "&etapa=" + Etapa + "&codigo=" + Codigo + "&qtde=100&pagina=1");
                 }
                 else
                 {
@@ -308,7 +308,7 @@ namespace App1
                 if (items != null && e.Item == items[items.Count - 1])
                 {
                     pagina += 1;
-                    conteudo("False", "Ocorrencias", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/Ocorrencias/json?token=" + Token + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + Application.Current.Properties["Etapa"] + "&codigo=" + Application.Current.Properties["Codigo"] + "&qtde=30&pagina=" + pagina);
+                    conteudo("False", "Ocorrencias", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/Ocorrencias/json?token=" + Token + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + Application.Current.Properties["Etapa"] + "&codigo=" + Application.Current.Properties["Codigo"] + "&qtde=30&pagina=" + pagina);
                 }
             }
             else if (Application.Current.Properties["Tipo"] == "Faltas")
@@ -317,7 +317,7 @@ namespace App1
                 if (items != null && e.Item == items[items.Count - 1])
                 {
                     pagina += 1;
-                    conteudo("False", "Faltas", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/Aulas/JSON?token=" + Token + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + Application.Current.Properties["Etapa"] + "&turma=" + Application.Current.Properties["Turma"] + "&codigo=" + Application.Current.Properties["Codigo"] + "&qtde=100&pagina=" + pagina);
+                    conteudo("False", "Faltas", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/Aulas/JSON?token=" + Token + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + Application.Current.Properties["Etapa"] + "&turma=" + Application.Current.Properties["Turma"] + "&codigo=" + Application.Current.Properties["Codigo"] + "&qtde=100&pagina=" + pagina);
                 }
             }
             else if (Application.Current.Properties["Tipo"] == "Comunicados")
@@ -325,7 +325,7 @@ namespace App1
                 if (items != null && e.Item == items[items.Count - 1])
                 {
                     pagina += 1;
-                    conteudo("False", "Comunidados", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/Comunicados/json?token=" + Token + "&escola=" + Escola + "&etapa=" + Etapa + "&codigo=" + Codigo + "&qtde=100&pagina=" + pagina);
+                    conteudo("False", "Comunidados", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/Comunicados/json?token=" + Token + "&escola=" + Escola + "&etapa=" + Etapa + "&codigo=" + Codigo + "&qtde=100&pagina=" + pagina);
                 }
             }
 
@@ -345,7 +345,7 @@ namespace App1
         //Metodo para chamar apiAlunos
         async public void aluno(string token, string escola)
         {
-            await GetAsync("True", "aluno", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola + "");
+            await GetAsync("True", "aluno", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/Lista/json?token=" + token + "&escola=" + escola + "");
         }
 
 
@@ -354,7 +354,7 @@ namespace App1
         {
             try
             {
-                await GetAsync("True", "notificacoes", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/AvisoComunicados?token=" + token + "&Escola=" + escola + "&Codigo=" + codigo + "");
+                await GetAsync("True", "notificacoes", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/AvisoComunicados?token=" + token + "&Escola=" + escola + "&Codigo=" + codigo + "");
             }
             catch
             {
@@ -406,7 +406,7 @@ namespace App1
             List<string> lista = new List<string>();
             try
             {
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 var postData = new HttpResponseMessage();
                 string Output;
 
@@ -550,7 +550,7 @@ namespace App1
                             Application.Current.Properties["Tipo"] = "Faltas";
                             pagina = 1;
                             //Faltas
-                            conteudo("True", "Faltas", "http://api.portalescolar.example/PortalEscolarAPI/Aluno/Aulas/JSON?token=" + Application.Current.Properties["Token"].ToString() + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + NomeAluno1.Etapa + "&turma=" + NomeAluno1.Turma + "&codigo=" + NomeAluno1.Codigo + "&qtde=100&pagina=1");
+                            conteudo("True", "Faltas", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/Aulas/JSON?token=" + Application.Current.Properties["Token"].ToString() + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + NomeAluno1.Etapa + "&turma=" + NomeAluno1.Turma + "&codigo=" + NomeAluno1.Codigo + "&qtde=100&pagina=1");
                             #endregion
                             //Limpando a lista
                             ((ListView)sender).SelectedItem = null;
@@ -675,6 +675,10 @@ namespace App1
 
 
                     }
+                    //os outros botoes voltam mesmo quando a lista vem vazia
+                    btFaltas.IsEnabled = true;
+                    btOcorrencias.IsEnabled = true;
+                    btComunicados.IsEnabled = true;
 
                     if (litsComunicado.Count == 0)
                     {
@@ -689,7 +693,7 @@ namespace App1
 
                     if (Device.OS == TargetPlatform.WinPhone)
                     {
-                        if (postsJson[0].Value<string>("tokenValido") == "False")
+                        if (postsJson.Count > 0 && postsJson[0].Value<string>("tokenValido") == "False")
                         {
                             bool answer = await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK");
 

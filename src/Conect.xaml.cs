@@ -3,6 +3,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.Net.Http;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Plugin.Connectivity;
 using Newtonsoft.Json;
@@ -47,6 +48,11 @@ namespace App1
 		/// </summary>
 		string ListaLido = "";
 		string retorno = "";
+		/// <summary>
+		/// Empty view added below the chat while the reply box has the focus (not on iOS), and taken
+		/// off again by Handle_Completed.
+		/// </summary>
+		ScrollView scrollResposta;
 
 		/// <summary>
 		/// indResposta is compared as the text "False". That value hides the reply box and send
@@ -63,6 +69,7 @@ namespace App1
 
 			ScrollView scroll = new ScrollView ();
 			scroll.Orientation = ScrollOrientation.Vertical;
+			scrollResposta = scroll;
 
 			//Preenche o nome e o código do aluno que vai para tela
 			txtNome.Text = nomeAluno;
@@ -145,7 +152,7 @@ namespace App1
 
 				if (CrossConnectivity.Current.IsConnected) {
 						if (texto.Text != "") {
-							Enviar.IsEnabled = true;
+							Enviar.IsEnabled = false;
 							await carremarMy (nomeAluno, nomeProf, foto, curso, escola, codigo, token, turma, codDis, subDis,idUsuario.ToString(),idProfessor.ToString());
 						} else {
 							await DisplayAlert ("ERRO", "O campo texto não pode ser vazio", "OK");
@@ -163,7 +170,7 @@ namespace App1
 				if (CrossConnectivity.Current.IsConnected) {
 					ListaLido = "";
 					if(texto.Text != ""){
-						Enviar.IsEnabled = true;
+						Enviar.IsEnabled = false;
 						await carremarMy (nomeAluno, nomeProf, foto, curso, escola, codigo, token, turma, codDis, subDis,idUsuario.ToString(),idProfessor.ToString());
 
 					}else{
@@ -178,9 +185,9 @@ namespace App1
 
 
 			// Polls every 3 seconds with novas=1. The timer keeps running only while "retorno"
-			// exists and is not "False". If the first response has not stored "retorno" by the
-			// first tick, the timer stops there. Exceptions are swallowed so they cannot end the
-			// timer by themselves.
+			// exists and is not "False", and while this page is on the navigation stack. If the
+			// first response has not stored "retorno" by the first tick, the timer stops there.
+			// Exceptions are swallowed so they cannot end the timer by themselves.
 			Xamarin.Forms.Device.StartTimer (TimeSpan.FromSeconds (3), () => {
 				try{
 				CarregarLista(nomeAluno,nomeProf,foto,curso,escola, codigo, token,turma,codDis,subDis,idProfessor,idUsuario,"nova","0","1");
@@ -192,7 +199,7 @@ namespace App1
 					if (Application.Current.Properties ["retorno"].ToString () == "False") {
 						return false;
 					}else{
-						return true;
+						return Navigation.NavigationStack.Contains(this);
 					}
 				}else{
 					return false;
@@ -209,7 +216,7 @@ namespace App1
 			if (Device.OS == TargetPlatform.iOS) {
 				LayoutResposta.TranslateTo( 0, 0, 300);
 			} else {
-				LayPrincipal.Children.Remove (scroll);
+				LayPrincipal.Children.Remove (scrollResposta);
 			}
 		}
 	
@@ -244,6 +251,7 @@ namespace App1
 				if (ListaLido != "") {
 					ListaLido = ListaLido.Remove (ListaLido.Length - 1);
 					GravarLido(Application.Current.Properties ["Escola"].ToString (),Application.Current.Properties ["Codigo"].ToString (),Application.Current.Properties ["Token"].ToString (),Application.Current.Properties ["Turma"].ToString () ,Application.Current.Properties ["CodDis"].ToString () ,Application.Current.Properties ["SubDis"].ToString () ,ListaLido);
+					ListaLido = "";
 				}
 			} else {
 				barra=0;
@@ -258,6 +266,7 @@ namespace App1
 		public async Task<List<string>> CarregarLista(string nomeAluno,string nomeProf,string foto,string curso,string escola, string codigo, string token,string turma,string codDis,string subDis,int idProfessor, int idUsuario, string tipo,string IdMensagem,string nova)
 		{
 			var _items = new List<string>();
+			int falha = 0;
 
 			// Rebuilt on every load, so only ids from this response get marked read.
 			ListaLido="";
@@ -266,7 +275,7 @@ namespace App1
 			try{
 			string url = string.Format(("https://api.school-portal.example/PortalAPI/Mensagens/listarMensagens/json?token="+token+"&escola="+escola+"&turma="+turma+"&codigo="+codigo+"&coddis="+codDis+"&subdis="+subDis+"&pagina=0&idMensagemPag="+IdMensagem+"&novas="+nova),"");
 			index=0;
-			var httpClient = new HttpClient();
+			using var httpClient = new HttpClient();
 			var respon = new HttpResponseMessage();
 			httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
 			respon = await httpClient.GetAsync(url);
@@ -376,10 +385,10 @@ namespace App1
 							} else {
 								if (Xamarin.Forms.Device.OS == Xamarin.Forms.TargetPlatform.iOS) {
 									Navigation.InsertPageBefore(new Login("1"), this);
-									await Navigation.PopAsync().ConfigureAwait(false);
+									await Navigation.PopAsync();
 								} else {
 									Navigation.InsertPageBefore(new Login("1"), this);
-									await Navigation.PopAsync().ConfigureAwait(false);
+									await Navigation.PopAsync();
 								}
 							}
 						}
@@ -405,10 +414,11 @@ namespace App1
 								ListaLido = ListaLido.Remove (ListaLido.Length -1);
 
 								GravarLido(escola, codigo, token,turma, codDis, subDis, ListaLido);
+								ListaLido = "";
 							}
 							}
 			}catch{
-
+				falha = 1;
 			}
 
 			ActivityIndicatorLayout.IsVisible = false;
@@ -416,7 +426,9 @@ namespace App1
 
 
 
-				if(ListConect.Count == 0){
+				if(falha == 1 && nova == "0"){
+					DisplayAlert ("Erro", "Opps aconteceu um erro inesperado, tente novamente !", "OK");
+				}else if(ListConect.Count == 0){
 					txtAnt.Text = "Não existem mensagens";
 					CarregarAnt.IsEnabled = false;
 				}
@@ -643,7 +655,7 @@ namespace App1
 			try{
 			// Only the message text is escaped. A null text is sent as empty.
 			string url = string.Format(("https://api.school-portal.example/PortalAPI/Mensagens/gravarMensagem/json?token="+token+"&escola="+escola+"&turma="+turma+"&coddis="+codDis+"&subdis="+subDis+"&codigo="+codigo+"&idUsuario="+idUsuario+"&de_idUsuario="+idUsuario+"&para_idUsuario="+idProfessor+"&mensagem="+Uri.EscapeDataString(texto.Text ?? "")+""),"");
-			var httpClient = new HttpClient();
+			using var httpClient = new HttpClient();
 			var resopn = new HttpResponseMessage();
 			httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
 			resopn = await httpClient.GetAsync(url);
@@ -690,7 +702,9 @@ namespace App1
 			activ.IsRunning = false;
 
 			// Every 3 seconds the server is asked again until this message has a non-empty read
-			// time. That time is then shown as "Lido em" and the timer stops.
+			// time. That time is then shown as "Lido em" and the timer stops. A message the server
+			// did not save has no read time to wait for, and the poll ends with the page.
+			if (codigoMensagen != "" && codigoMensagen != "Null")
 			Device.StartTimer (TimeSpan.FromSeconds (3), () => {
 
 					Lido(codigoMensagen,nomeAluno, nomeProf, foto, curso, escola, codigo, token,turma, codDis, subDis, idUsuario, idProfessor);
@@ -702,7 +716,7 @@ namespace App1
 
 						return false;
 					} else {
-						return true;
+						return Navigation.NavigationStack.Contains(this);
 					}
 			});
 			return _items;
@@ -716,7 +730,7 @@ namespace App1
 
 			try{
 				string url = string.Format(("https://api.school-portal.example/PortalAPI/Mensagens/gravarLido/json?token="+token+"&escola="+escola+"&turma="+turma+"&codigo="+codigo+"&coddis="+codDis+"&subdis="+subDis+"&lista="+ListaLido+""),"");
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 				var resopn = new HttpResponseMessage();
 				httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
 				resopn = await httpClient.GetAsync(url);
@@ -735,7 +749,7 @@ namespace App1
 
 			try{
 			string url = string.Format(("https://api.school-portal.example/PortalAPI/Mensagens/listarMensagens/json?token="+token+"&escola="+escola+"&turma="+turma+"&codigo="+codigo+"&coddis="+codDis+"&subdis="+subDis+"&pagina=0&idMensagemPag=0"),"");
-					var httpClient = new HttpClient();
+					using var httpClient = new HttpClient();
 					var resopn = new HttpResponseMessage();
 					httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
 					resopn = await httpClient.GetAsync(url);
@@ -816,6 +830,7 @@ namespace App1
 					ListaLido = ListaLido.Remove (ListaLido.Length - 1);
 
 					GravarLido(Application.Current.Properties ["Escola"].ToString (),Application.Current.Properties ["Codigo"].ToString (),Application.Current.Properties ["Token"].ToString (),Application.Current.Properties ["Turma"].ToString () ,Application.Current.Properties ["CodDis"].ToString () ,Application.Current.Properties ["SubDis"].ToString () ,ListaLido);
+					ListaLido = "";
 				}
 				barra = 0;
 			}

@@ -80,8 +80,8 @@ namespace App1
                 String foto1 = foto;
                 String token1 = token;
 
-            String url = string.Format("http://api.schoolportal.example/PortalAPI/Mensagens/listarNotificacoes/json?token="+ token1 + "&escola="+escola1+"&codigo="+codigo1+"");
-            HttpClient client = new HttpClient();
+            String url = string.Format("https://api.schoolportal.example/PortalAPI/Mensagens/listarNotificacoes/json?token="+ token1 + "&escola="+escola1+"&codigo="+codigo1+"");
+            using HttpClient client = new HttpClient();
             HttpResponseMessage responseMessage = new HttpResponseMessage();
 
             client.DefaultRequestHeaders.Add("User-Agent", "Other");
@@ -265,18 +265,21 @@ namespace App1
                     if (Device.OS == TargetPlatform.iOS)
                     {
                         Navigation.InsertPageBefore(new Login("1"), this);
-                        await Navigation.PopAsync().ConfigureAwait(false);
+                        await Navigation.PopAsync();
                     }
 
                     else
                     {
                         Navigation.InsertPageBefore(new Login("1"), this);
-                        await Navigation.PopAsync().ConfigureAwait(false);
+                        await Navigation.PopAsync();
                     }
                 }
             }
             }
-            catch { }
+            catch
+            {
+                DisplayAlert("Erro", "Opps aconteceu um erro inesperado, tente novamente !", "OK");
+            }
             ActivityIndicatorLayout.IsVisible = false;
             activ.IsVisible = false;
             activ.IsRunning = false;

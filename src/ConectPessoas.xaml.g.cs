@@ -83,7 +83,7 @@ namespace App1 {
 
                 List<string> Lista = new List<string> ();
                 string uri2 = string.Format ("https://api.escola.example/EscolaAPI/Mensagens/listarDisciplinas/json?escola=" + escola + "&codigo=" + codigo + "&token=" + token, string.Empty);
-                var client = new HttpClient { };
+                using var client = new HttpClient { };
                 var response = new HttpResponseMessage { };
                 client.DefaultRequestHeaders.Add ("User-Agent", "Other");
                 response = await client.GetAsync (uri2.ToString ());
@@ -141,6 +141,7 @@ namespace App1 {
                 
             }
             catch {
+                DisplayAlert ("Erro", "Opps aconteceu um erro inesperado, tente novamente !", "OK");
             }
             
             this.ActivityIndicatorLayout.IsVisible = false;
@@ -346,7 +347,7 @@ namespace App1 {
             try {
                 string disciplina = turma + codDis + subDis;
                 string uri2 = string.Format("https://api.escola.example/EscolaAPI/Mensagens/listarDisciplinas/json?escola=" + escola + "&codigo=" + codigo + "&token=" + token, string.Empty);
-                var client = new HttpClient { };
+                using var client = new HttpClient { };
                 var response = new HttpResponseMessage { };
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
                 response = await client.GetAsync(uri2.ToString());

@@ -26,6 +26,7 @@ namespace App1.Tests
             Assert.Contains("WebView: http://atividades.schoolportal.example/atividades/atividades_pais.html?escola=PRIBETRO&etapa=2026&curso=Ensino Fundamental&mat=Ensino Fundamental&turma=5A&req=0&aluno=1001", Run("tap Atividades"));
             Run("back");
             Assert.StartsWith("== ConectPessoas", Run("tap Mensagens"));
+            Assert.DoesNotContain("api http://", Phone.TakeLog());
         }
 
         [Fact]
@@ -46,6 +47,9 @@ namespace App1.Tests
         {
             var tela = AbrirConversa();
             Assert.StartsWith("== Conect", tela);
+            Assert.Contains("gravarLido", Phone.TakeLog());
+            Run("down");
+            Assert.DoesNotContain("gravarLido", Phone.TakeLog());
             Assert.Contains("Label: Obrigado, professora. Lista 4 conferida.\nLabel: Enviado em 04/09/2026 08:03\nLabel: Lido em 04/09/2026 12:00", tela);
             Assert.Contains("Label: Mensagens Não Lidas\nImage: m.png\nLabel: Marta Lima\nLabel: A prova será na próxima terça.", tela);
             Assert.Contains("Button Enviar", tela);
@@ -77,6 +81,39 @@ namespace App1.Tests
             Assert.Contains("Lido em " + DateTime.Now.ToString("dd/MM/yyyy"), Depois(Run("wait 6.5"), "Ola professora"));
 
             Assert.Contains("ALERT ERRO: O campo texto não pode ser vazio [OK]", Run("type texto", "tap Enviar"));
+        }
+
+        [Fact]
+        public void ConversaFechadaParaDeConsultar()
+        {
+            AbrirConversa();
+            Run("back", "wait 4");
+            Phone.TakeLog();
+
+            Run("wait 4");
+
+            Assert.DoesNotContain("listarMensagens", Phone.TakeLog());
+        }
+
+        [Fact]
+        public void CadaTelaQueNaoCarregaAvisa()
+        {
+            EntrarSemTutorial();
+            Run("tap care", "back");
+            var volta = SemServidor();
+            Assert.Contains(Erro, Run("tap care"));
+
+            volta();
+            Run("answer OK", "back", "tap care");
+            volta = SemServidor();
+            Assert.Contains(Erro, Run("tap Mensagens"));
+
+            volta();
+            Run("answer OK", "back", "tap Mensagens");
+            SemServidor();
+            var tela = Run("tap Matemática");
+            Assert.Contains(Erro, tela);
+            Assert.DoesNotContain("Não existem mensagens", tela);
         }
 
         [Fact]

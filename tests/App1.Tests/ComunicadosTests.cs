@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Host;
 using Xunit;
 
 namespace App1.Tests
@@ -22,6 +23,7 @@ namespace App1.Tests
 
             Assert.Contains("1. 16/09 - Atraso na entrada 33 | mail1.png", Run("tap btOcorrencias"));
             Assert.Contains("1. 21/10 - Reunião de pais 103", Run("down", "tap btComunicados"));
+            Assert.DoesNotContain("api http://", Phone.TakeLog());
         }
 
         [Theory]
