@@ -13,8 +13,6 @@ namespace App1
 {
     public partial class NotasParciais : MasterDetailPage
     {
-		//BEGIN NotasParciais
-
 		public class NomeAlunoFinan
 		{
 			public string Name { get; private set; }
@@ -620,4 +618,3 @@ namespace App1
         }
     }
 }
-//END NotasParciais
