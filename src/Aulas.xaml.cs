@@ -37,16 +37,16 @@ namespace App1
 			var btSalaVirtual = new TapGestureRecognizer();
 			btSalaVirtual.Tapped +=async (sender, e) => {
 
-				await this.salaVirtualbt.ScaleTo (0.5, (uint)(100));
-				await this.salaVirtualbt.ScaleTo (1, (uint)(100));
+				await this.salaVirtualbt.ScaleTo (0.5, 100);
+				await this.salaVirtualbt.ScaleTo (1, 100);
 				await Navigation.PushAsync (new SalaVirtual(token));
 			};
 			salaVirtualbt.GestureRecognizers.Add (btSalaVirtual);
 			var btconteudo = new TapGestureRecognizer();
 			btconteudo.Tapped +=async (sender, e) => {
 
-				await this.conteudobt.ScaleTo (0.5, (uint)(100));
-				await this.conteudobt.ScaleTo (1, (uint)(100));
+				await this.conteudobt.ScaleTo (0.5, 100);
+				await this.conteudobt.ScaleTo (1, 100);
 				await Navigation.PushAsync (new pgConteudo(token));
 			};
 			conteudobt.GestureRecognizers.Add (btconteudo); 

@@ -299,7 +299,7 @@ namespace App1
                     tapAbrirAposta.Tapped += async (sender, e) =>
                     {
 
-                        (Application.Current.Properties as IDictionary<string, object>).Clear();
+                        Application.Current.Properties.Clear();
                         await Application.Current.SavePropertiesAsync();
                         await Plugin.Geolocator.CrossGeolocator.Current.StopListeningAsync();
                         try
@@ -360,7 +360,7 @@ namespace App1
                         if (await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK") == false)
                         {
 
-                            (Application.Current.Properties as IDictionary<string, object>).Clear();
+                            Application.Current.Properties.Clear();
                             if (true)
                             {
                                 try
@@ -635,7 +635,7 @@ namespace App1
                         if (await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK") == false)
                         {
 
-                            (Application.Current.Properties as IDictionary<string, object>).Clear();
+                            Application.Current.Properties.Clear();
                             if (true)
                             {
                                 int count = Navigation.NavigationStack.Count();

@@ -378,7 +378,7 @@ namespace App1
 							// With a null accept button, the single "OK" button returns false.
 							// Pressing it therefore takes the else branch, which puts Login in
 							// place of this page and pops back to it.
-							var ans = await DisplayAlert ("O Token é inválido", "Reiniciar Sessão", (string)null, "OK");
+							var ans = await DisplayAlert ("O Token é inválido", "Reiniciar Sessão", null, "OK");
 
 							if (ans == true) {
 
