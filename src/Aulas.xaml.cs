@@ -96,13 +96,12 @@ namespace App1
 
 			//Cria um Cliente HTTP
 			using System.Net.Http.HttpClient client = new System.Net.Http.HttpClient ();
-			var response = new System.Net.Http.HttpResponseMessage ();
 
 			client.DefaultRequestHeaders.Add ("User-Agent", "Other");
 		
 		
 			//é aqui que acontece a requisiçao a url passada
-			response = await client.GetAsync (BuscaUrl);
+			var response = await client.GetAsync (BuscaUrl);
 			//armazena o resultado em uma variavel geral
 			var jsonAsString = await response.Content.ReadAsStringAsync ();
 

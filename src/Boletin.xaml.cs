@@ -221,10 +221,9 @@ namespace App1
                 string url = String.Format(endereco);
 
                 using HttpClient client = new HttpClient();
-                HttpResponseMessage response = new HttpResponseMessage();
 
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
-                response = await client.GetAsync(url);
+                HttpResponseMessage response = await client.GetAsync(url);
 
 
                 response.EnsureSuccessStatusCode();

@@ -407,7 +407,6 @@ namespace App1
             try
             {
                 using var client = new HttpClient();
-                var postData = new HttpResponseMessage();
                 string Output;
 
                 //Define o User-Agent do cabeçalho.
@@ -415,7 +414,7 @@ namespace App1
 
 
                 //Armazena os dados da API na variavel cod Status converte para String e plota na tela.
-                postData = await client.GetAsync(endereco);
+                var postData = await client.GetAsync(endereco);
                 var Status = postData.StatusCode.ToString();
 
 

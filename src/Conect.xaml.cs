@@ -276,9 +276,8 @@ namespace App1
 			string url = string.Format(("https://api.school-portal.example/PortalAPI/Mensagens/listarMensagens/json?token="+token+"&escola="+escola+"&turma="+turma+"&codigo="+codigo+"&coddis="+codDis+"&subdis="+subDis+"&pagina=0&idMensagemPag="+IdMensagem+"&novas="+nova),"");
 			index=0;
 			using var httpClient = new HttpClient();
-			var respon = new HttpResponseMessage();
 			httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
-			respon = await httpClient.GetAsync(url);
+			var respon = await httpClient.GetAsync(url);
 				var statuscode = respon.StatusCode;
 			respon.EnsureSuccessStatusCode();
 			string data = await respon.Content.ReadAsStringAsync();
@@ -656,9 +655,8 @@ namespace App1
 			// Only the message text is escaped. A null text is sent as empty.
 			string url = string.Format(("https://api.school-portal.example/PortalAPI/Mensagens/gravarMensagem/json?token="+token+"&escola="+escola+"&turma="+turma+"&coddis="+codDis+"&subdis="+subDis+"&codigo="+codigo+"&idUsuario="+idUsuario+"&de_idUsuario="+idUsuario+"&para_idUsuario="+idProfessor+"&mensagem="+Uri.EscapeDataString(texto.Text ?? "")+""),"");
 			using var httpClient = new HttpClient();
-			var resopn = new HttpResponseMessage();
 			httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
-			resopn = await httpClient.GetAsync(url);
+			var resopn = await httpClient.GetAsync(url);
 			var statuscode = resopn.StatusCode;
 			resopn.EnsureSuccessStatusCode();
 				string data = await resopn.Content.ReadAsStringAsync ();
@@ -731,9 +729,8 @@ namespace App1
 			try{
 				string url = string.Format(("https://api.school-portal.example/PortalAPI/Mensagens/gravarLido/json?token="+token+"&escola="+escola+"&turma="+turma+"&codigo="+codigo+"&coddis="+codDis+"&subdis="+subDis+"&lista="+ListaLido+""),"");
 				using var httpClient = new HttpClient();
-				var resopn = new HttpResponseMessage();
 				httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
-				resopn = await httpClient.GetAsync(url);
+				var resopn = await httpClient.GetAsync(url);
 				var statuscode = resopn.StatusCode;
 				resopn.EnsureSuccessStatusCode();
 				await resopn.Content.ReadAsStringAsync ();
@@ -750,9 +747,8 @@ namespace App1
 			try{
 			string url = string.Format(("https://api.school-portal.example/PortalAPI/Mensagens/listarMensagens/json?token="+token+"&escola="+escola+"&turma="+turma+"&codigo="+codigo+"&coddis="+codDis+"&subdis="+subDis+"&pagina=0&idMensagemPag=0"),"");
 					using var httpClient = new HttpClient();
-					var resopn = new HttpResponseMessage();
 					httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
-					resopn = await httpClient.GetAsync(url);
+					var resopn = await httpClient.GetAsync(url);
 					var statuscode = resopn.StatusCode;
 					resopn.EnsureSuccessStatusCode();
 					var data = await resopn.Content.ReadAsStringAsync();

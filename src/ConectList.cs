@@ -82,7 +82,6 @@ namespace App1
 
             String url = string.Format("https://api.schoolportal.example/PortalAPI/Mensagens/listarNotificacoes/json?token="+ token1 + "&escola="+escola1+"&codigo="+codigo1+"");
             using HttpClient client = new HttpClient();
-            HttpResponseMessage responseMessage = new HttpResponseMessage();
 
             client.DefaultRequestHeaders.Add("User-Agent", "Other");
             HttpResponseMessage response = await client.GetAsync(url);

@@ -84,9 +84,8 @@ namespace App1 {
                 List<string> Lista = new List<string> ();
                 string uri2 = string.Format ("https://api.escola.example/EscolaAPI/Mensagens/listarDisciplinas/json?escola=" + escola + "&codigo=" + codigo + "&token=" + token, string.Empty);
                 using var client = new HttpClient { };
-                var response = new HttpResponseMessage { };
                 client.DefaultRequestHeaders.Add ("User-Agent", "Other");
-                response = await client.GetAsync (uri2.ToString ());
+                var response = await client.GetAsync (uri2.ToString ());
                 var statusCode = response.StatusCode;
                 response.EnsureSuccessStatusCode ();
                 string json1 = await response.Content.ReadAsStringAsync ();
@@ -348,9 +347,8 @@ namespace App1 {
                 string disciplina = turma + codDis + subDis;
                 string uri2 = string.Format("https://api.escola.example/EscolaAPI/Mensagens/listarDisciplinas/json?escola=" + escola + "&codigo=" + codigo + "&token=" + token, string.Empty);
                 using var client = new HttpClient { };
-                var response = new HttpResponseMessage { };
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
-                response = await client.GetAsync(uri2.ToString());
+                var response = await client.GetAsync(uri2.ToString());
                 var statusCode = response.StatusCode;
                 response.EnsureSuccessStatusCode();
                 string json1 = await response.Content.ReadAsStringAsync();

@@ -200,10 +200,9 @@ namespace App1
         {
             var uri = string.Format(endereco);
             using HttpClient hc = new HttpClient();
-            HttpResponseMessage response = new HttpResponseMessage();
             hc.DefaultRequestHeaders.Add("User-Agent", "Other");
 
-            response = await hc.GetAsync(uri);
+            HttpResponseMessage response = await hc.GetAsync(uri);
 
             var body = await response.Content.ReadAsStringAsync();
             // The body must be a JSON array; an object or an error page makes JArray.Parse throw.

@@ -539,7 +539,6 @@ namespace App1
                 endereco = String.Format(endereco);
 
                 using HttpClient httpClient = new HttpClient();
-                var httpResponse = new HttpResponseMessage();
 
                 httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
                 HttpResponseMessage response = await httpClient.GetAsync(endereco);
@@ -614,7 +613,6 @@ namespace App1
                         string req = "";
 
                         using HttpClient httpClient = new HttpClient();
-                        var httpResponse = new HttpResponseMessage();
 
                         httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
                         HttpResponseMessage response = await httpClient.GetAsync(endereco);

@@ -73,7 +73,7 @@ namespace App1
         {
 
             var uri = string.Format(endereco);
-            using var httpClient = new HttpClient(); var response = new HttpResponseMessage();
+            using var httpClient = new HttpClient();
 
             httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
             List<string> ret = new List<string>();
@@ -81,7 +81,7 @@ namespace App1
             {
 
                 //**** HTTP GET
-                response = await httpClient.GetAsync(uri);
+                var response = await httpClient.GetAsync(uri);
                 // **** resposta texto   
                 var responseText = await response.Content.ReadAsStringAsync();
                 String resp = "[" + responseText + "]";

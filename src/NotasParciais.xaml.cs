@@ -285,7 +285,6 @@ namespace App1
 				endereco = string.Format(endereco, new object[0]);
 
 				using HttpClient user = new HttpClient();
-				HttpResponseMessage response = new HttpResponseMessage();
 
 				user.DefaultRequestHeaders.Add("User-Agent", "Other");
 

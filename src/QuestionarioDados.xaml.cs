@@ -153,10 +153,9 @@ namespace App1
             {
                 using var client = new HttpClient();
 
-                var response = new HttpResponseMessage();
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
 
-                response = await client.GetAsync(url);
+                var response = await client.GetAsync(url);
                 response.StatusCode.ToString();
                 // Throws on any non-success status before the body is read, so a failed response never
                 // reaches the JSON parsing; the catch below tells the user.

@@ -59,9 +59,8 @@ namespace App1
 			try
 			{
 				using var ht = new HttpClient();
-				var Resposta = new HttpResponseMessage();
 				ht.DefaultRequestHeaders.Add("User-Agent", "Other");
-				Resposta = await ht.GetAsync(query);
+				var Resposta = await ht.GetAsync(query);
 
 				int statusCode = (int)Resposta.StatusCode;
 

@@ -101,7 +101,6 @@ namespace App1
 			try
 			{
 				using HttpClient httpClient = new HttpClient();
-				HttpResponseMessage responseMessage = new HttpResponseMessage(); 
 				httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
 				var httpResponse = await httpClient.GetAsync(uri);
 				HttpStatusCode statusCode = httpResponse.StatusCode;

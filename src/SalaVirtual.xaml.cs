@@ -93,11 +93,10 @@ namespace App1
             {
                 var url = string.Format(endereco);
                 using var client = new HttpClient();
-                HttpResponseMessage response = new HttpResponseMessage();
 
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
 
-                response = await client.GetAsync(url);
+                HttpResponseMessage response = await client.GetAsync(url);
                 var content = await response.Content.ReadAsStringAsync();
 
 

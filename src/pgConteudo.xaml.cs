@@ -111,10 +111,9 @@ namespace App1
 				var Link = string.Format(endereco);
 
 				using var php = new HttpClient();
-				var response = new HttpResponseMessage();
 
 				php.DefaultRequestHeaders.Add("User-Agent", "Other");
-				response = await php.GetAsync(Link);
+				var response = await php.GetAsync(Link);
 				var resultado = await response.Content.ReadAsStringAsync();
 
 				JArray o = JArray.Parse(resultado);
