@@ -415,7 +415,6 @@ namespace App1
 
                 //Armazena os dados da API na variavel cod Status converte para String e plota na tela.
                 var postData = await client.GetAsync(endereco);
-                var Status = postData.StatusCode.ToString();
 
 
                 //Busca a "lista de dados recebidos pela api esta passando a response.
@@ -614,14 +613,12 @@ namespace App1
                     {
                         var data = post.Value<string>("data");
                         var title = "";
-                        var description = "";
                         var url = "";
                         if (tipo == "Faltas")
                         {
                             if (post.Value<string>("faltas") != "")
                             {
                                 title = post.Value<string>("disciplina");
-                                description = "";
                             }
 
                             btOcorrencias.IsEnabled = true;

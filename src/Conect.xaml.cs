@@ -278,7 +278,6 @@ namespace App1
 			using var httpClient = new HttpClient();
 			httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
 			var respon = await httpClient.GetAsync(url);
-				var statuscode = respon.StatusCode;
 			respon.EnsureSuccessStatusCode();
 			string data = await respon.Content.ReadAsStringAsync();
 
@@ -503,7 +502,6 @@ namespace App1
 						if (cont == 0) {
 							LayChat.Children.Add (naoLido);
 							Device.StartTimer (TimeSpan.FromMilliseconds (200), () => {
-								var anchor = naoLido.AnchorY;
 								scroll.ScrollToAsync (naoLido, ScrollToPosition.Center, false);
 								return false;
 							});
@@ -657,7 +655,6 @@ namespace App1
 			using var httpClient = new HttpClient();
 			httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
 			var resopn = await httpClient.GetAsync(url);
-			var statuscode = resopn.StatusCode;
 			resopn.EnsureSuccessStatusCode();
 				string data = await resopn.Content.ReadAsStringAsync ();
 
@@ -731,7 +728,6 @@ namespace App1
 				using var httpClient = new HttpClient();
 				httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
 				var resopn = await httpClient.GetAsync(url);
-				var statuscode = resopn.StatusCode;
 				resopn.EnsureSuccessStatusCode();
 				await resopn.Content.ReadAsStringAsync ();
 			}catch{
@@ -749,7 +745,6 @@ namespace App1
 					using var httpClient = new HttpClient();
 					httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
 					var resopn = await httpClient.GetAsync(url);
-					var statuscode = resopn.StatusCode;
 					resopn.EnsureSuccessStatusCode();
 					var data = await resopn.Content.ReadAsStringAsync();
 

@@ -71,21 +71,11 @@ namespace App1
 
             try{
 
-                String escola1 = escola;
-                String etapa1 = etapa;
-                String curso1 = curso;
-                String turma1 = turma;
-                String codigo1 = codigo;
-                String nomeAluno1 = nomeAluno;
-                String foto1 = foto;
-                String token1 = token;
-
-            String url = string.Format("https://api.schoolportal.example/PortalAPI/Mensagens/listarNotificacoes/json?token="+ token1 + "&escola="+escola1+"&codigo="+codigo1+"");
+            String url = string.Format("https://api.schoolportal.example/PortalAPI/Mensagens/listarNotificacoes/json?token="+ token + "&escola="+escola+"&codigo="+codigo+"");
             using HttpClient client = new HttpClient();
 
             client.DefaultRequestHeaders.Add("User-Agent", "Other");
             HttpResponseMessage response = await client.GetAsync(url);
-            HttpStatusCode statusCode = response.StatusCode;
             response.EnsureSuccessStatusCode();
 
             string result = await response.Content.ReadAsStringAsync();
@@ -167,12 +157,11 @@ namespace App1
 
                         };
 
-                        bool a = true;
                         var NotStack = new StackLayout
                         {
                             HorizontalOptions = LayoutOptions.EndAndExpand,
                             Orientation = StackOrientation.Horizontal,
-                            IsVisible = a,
+                            IsVisible = true,
                             Children =
                             {
                             LaySobNot
@@ -197,14 +186,6 @@ namespace App1
                         };
 
 
-                        var layPrincipal = new StackLayout
-                        {
-                            BackgroundColor = Color.Gray,
-                            Padding = 1,
-                            Children = {
-                            BGpadding
-                        }
-                        };
                         var LaybordasArr = new Frame
                         {
                             BackgroundColor = Color.FromHex("#E6E6E6"),
@@ -226,7 +207,7 @@ namespace App1
                             {
                                 try
                                 {
-                                    await Navigation.PushAsync(new Web("http://atividades.schoolportal.example/atividades/atividades_pais.html?escola="+escola +"&etapa="+etapa +"&curso="+ curso +"&mat="+curso +"&turma="+turma +"&req=0&aluno="+ codigo1 +""));
+                                    await Navigation.PushAsync(new Web("http://atividades.schoolportal.example/atividades/atividades_pais.html?escola="+escola +"&etapa="+etapa +"&curso="+ curso +"&mat="+curso +"&turma="+turma +"&req=0&aluno="+ codigo +""));
                                 }
                                 catch { }
 

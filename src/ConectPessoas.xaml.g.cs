@@ -86,7 +86,6 @@ namespace App1 {
                 using var client = new HttpClient { };
                 client.DefaultRequestHeaders.Add ("User-Agent", "Other");
                 var response = await client.GetAsync (uri2.ToString ());
-                var statusCode = response.StatusCode;
                 response.EnsureSuccessStatusCode ();
                 string json1 = await response.Content.ReadAsStringAsync ();
                 string json = "[" + json1 + "]";
@@ -288,13 +287,6 @@ namespace App1 {
                     }
                 };
                 
-                var mainStackProgram2 = new StackLayout
-                {
-                    BackgroundColor = Color.Gray, 
-                    Padding = new Thickness (2, 2, 2, 2), 
-                    Children = { mainStackProgram }
-                };
-                
                 var frame = new Frame
                 {
                     BackgroundColor = Color.FromHex("#E6E6E6"),
@@ -349,7 +341,6 @@ namespace App1 {
                 using var client = new HttpClient { };
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
                 var response = await client.GetAsync(uri2.ToString());
-                var statusCode = response.StatusCode;
                 response.EnsureSuccessStatusCode();
                 string json1 = await response.Content.ReadAsStringAsync();
                 

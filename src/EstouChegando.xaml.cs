@@ -32,7 +32,6 @@ namespace App1
                     Application.Current.Properties["CodigoGps"] = "";
                 }
                 var locator = CrossGeolocator.Current;
-                var data = locator.IsListening;
 
                 // Every second, a non-empty CodigoGps swaps Lig and Lig1 so the indicator blinks,
                 // and an empty one shows only Des. The timer stops once the key is removed or the
@@ -124,7 +123,6 @@ namespace App1
                             Gps gpsDesativar = new Gps();
                             gpsDesativar.desativarGps(Latitude, Longitude, Token1, Escola1, Application.Current.Properties["CodigoGps"].ToString());
 
-                            Label label = new Label();
 
                         }
 
@@ -295,7 +293,6 @@ namespace App1
 
                     });
                 }
-                Gps gps = new Gps();
 
 
             }, TaskScheduler.FromCurrentSynchronizationContext());

@@ -470,10 +470,6 @@ namespace App1
             msgLay.GestureRecognizers.Add(tapMsg);
             msgLayout.GestureRecognizers.Add(tapMsg);
 
-            Label txt = new Label { Text = "" };
-
-            txt.HorizontalOptions = LayoutOptions.CenterAndExpand;
-            txt.TextColor = Color.White;
             ActivityIndicatorLayout.IsVisible = false;
             activ.IsRunning = false;
         }
@@ -560,7 +556,6 @@ namespace App1
                         ListFinanceiroIni.Add(new Financeiro.FinanceiroList(tipo, vencimento, valor, valorPago, linhaDigitavel, situacao));
                     }
                 }
-                var tes = new List<string>();
 
                 await Navigation.PushAsync(new Financeiro(ListFinanceiroIni));
             }
@@ -889,7 +884,6 @@ namespace App1
                                     if (e.SelectedItem != null)
                                     {
                                         var NomeAlunoIni = e.SelectedItem as NomeAlunoInicial;
-                                        var cat = sender.GetHashCode();
                                         Application.Current.Properties["NomeAluno"] = NomeAlunoIni.Name;
                                         Application.Current.Properties["Codigo"] = NomeAlunoIni.Codigo;
                                         Application.Current.Properties["Curso"] = NomeAlunoIni.Curso;
@@ -920,13 +914,11 @@ namespace App1
                                             {
                                                 try
                                                 {
-                                                    var primeiraPag = Navigation.NavigationStack.First();
 
                                                     Navigation.RemovePage(Navigation.NavigationStack.Last());
                                                 }
                                                 catch { }
                                             }
-                                            int quan = Navigation.NavigationStack.Count;
                                         }
                                     }
                                 };

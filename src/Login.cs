@@ -94,7 +94,6 @@ namespace App1
 					searchClient.DefaultRequestHeaders.Add("User-Agent", "Other");
 					var response = await searchClient.
 						GetAsync(text);
-					var HttpStatusCode = response.StatusCode;
 					response.EnsureSuccessStatusCode();
 					var result = await response.Content.ReadAsStringAsync();
 					var result2 = "[" + result + "]";

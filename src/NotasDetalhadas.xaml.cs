@@ -111,7 +111,6 @@ namespace App1
 
                         var grupos = item3["grupos"];
 
-                        int aux = 0;
 
 
                         foreach (var itemn in grupos)
@@ -140,7 +139,6 @@ namespace App1
 
                                 NotasList.Add(new Notas(descricaoav, "", notaav, pesoav, notamaxav, ""));
 
-                                aux++;
                             }
                         }
                     }

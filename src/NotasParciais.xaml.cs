@@ -114,7 +114,7 @@ namespace App1
                 var Codigo = Application.Current.Properties["Codigo"];
                 var Curso = Application.Current.Properties["Curso"];
                 var Etapa = Application.Current.Properties["Etapa"];
-				var Fase = Application.Current.Properties["Fase"] = "1";
+				Application.Current.Properties["Fase"] = "1";
 				var fase = Application.Current.Properties["Fase"].ToString();
 
 				if (CrossConnectivity.Current.IsConnected)
@@ -369,18 +369,18 @@ namespace App1
 						{
 							NomeAlunoFinan item = e.SelectedItem as NomeAlunoFinan;
 
-							var NomeAluno = Application.Current.Properties["NomeAluno"] = item.Name;
+							Application.Current.Properties["NomeAluno"] = item.Name;
 							var Codigo = Application.Current.Properties["Codigo"] = item.Codigo;
 							var Curso = Application.Current.Properties["Curso"] = item.Curso;
 							var Etapa = Application.Current.Properties["Etapa"] = item.Etapa;
-							var Turma = Application.Current.Properties["Turma"] = item.Turma;
-							var Foto = Application.Current.Properties["Foto"] = item.Image;
-							var NomeCurso = Application.Current.Properties["NomeCurso"] = item.NomeCurso;
-							var NomeTurma = Application.Current.Properties["NomeTurma"] = item.NomeTurma;
+							Application.Current.Properties["Turma"] = item.Turma;
+							Application.Current.Properties["Foto"] = item.Image;
+							Application.Current.Properties["NomeCurso"] = item.NomeCurso;
+							Application.Current.Properties["NomeTurma"] = item.NomeTurma;
 
 							var Escola = Application.Current.Properties["Escola"];
 							var Token = Application.Current.Properties["Token"];
-							var Fase = Application.Current.Properties["Fase"] = "1";
+							Application.Current.Properties["Fase"] = "1";
 
 							var fase = Application.Current.Properties["Fase"].ToString();
 							fases(Token.ToString(), Escola.ToString(), Etapa.ToString(), Curso.ToString(), Codigo.ToString(), fase, "1");
@@ -415,7 +415,6 @@ namespace App1
 
 						JToken fases = item["fases"];
 
-						item.Value<string>("tokenValido");
 
 						foreach (JToken item1 in fases)
 						{

@@ -156,7 +156,6 @@ namespace App1
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
 
                 var response = await client.GetAsync(url);
-                response.StatusCode.ToString();
                 // Throws on any non-success status before the body is read, so a failed response never
                 // reaches the JSON parsing; the catch below tells the user.
                 response.EnsureSuccessStatusCode();

@@ -62,7 +62,6 @@ namespace App1
 				ht.DefaultRequestHeaders.Add("User-Agent", "Other");
 				var Resposta = await ht.GetAsync(query);
 
-				int statusCode = (int)Resposta.StatusCode;
 
 				// A non-success status throws here, so the list is never filled; the catch below tells
 				// the user and the indicator is hidden.

@@ -103,7 +103,6 @@ namespace App1
 				using HttpClient httpClient = new HttpClient();
 				httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
 				var httpResponse = await httpClient.GetAsync(uri);
-				HttpStatusCode statusCode = httpResponse.StatusCode;
 				// A non-success status throws here, so nothing after this line runs but the catch below.
 				httpResponse.EnsureSuccessStatusCode(); 
 				string stringData = await httpResponse.Content.ReadAsStringAsync(); 

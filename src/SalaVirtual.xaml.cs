@@ -255,7 +255,6 @@ namespace App1
                             string titulo = o.Value<string>("titulo");
                             string nomeDisciplina = o.Value<string>("nomeDisciplina");
                             string link = o.Value<string>("url");
-                            string url2 = o.Value<string>("titulo");
                             string prazo = o.Value<string>("prazo");
 
                         if (dataPublicacao != "" && dataPublicacao != null)
