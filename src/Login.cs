@@ -84,15 +84,15 @@ namespace App1
         //VERIFICA SE O LOGIN É VALIDO
         public async Task<List<string>> GetAsync(string escola, string codigo, string senha)
         {
-            List<string> tokenmotorista = new List<string>();
+            List<string> tokens = new List<string>();
 			try
 			{
 				var text = string.Format("https://api.brilarex.example/BrilaRexAPI/Aluno/LoginGet/json?escola=" + Uri.EscapeDataString(escola ?? "") + "&login=" + Uri.EscapeDataString(codigo ?? "") + "&senha=" + Uri.EscapeDataString(senha ?? ""));
 
-				using (var searchClient = new HttpClient())
+				using (var client = new HttpClient())
 				{
-					searchClient.DefaultRequestHeaders.Add("User-Agent", "Other");
-					var response = await searchClient.
+					client.DefaultRequestHeaders.Add("User-Agent", "Other");
+					var response = await client.
 						GetAsync(text);
 					response.EnsureSuccessStatusCode();
 					var result = await response.Content.ReadAsStringAsync();
@@ -106,7 +106,7 @@ namespace App1
 
 						Application.Current.Properties["Token"] = token;
                         Application.Current.SavePropertiesAsync();
-                        tokenmotorista.Add(token);
+                        tokens.Add(token);
 
 						if (autenticado == true)
 						{
@@ -123,7 +123,7 @@ namespace App1
 			{
 				DisplayAlert("Erro", "Opps aconteceu um erro inesperado, tente novamente !", "OK");
 			}
-			return tokenmotorista;
+			return tokens;
 
 		}
     }
