@@ -96,14 +96,14 @@ namespace App1
                 activ.HorizontalOptions = LayoutOptions.FillAndExpand;
 
             //Chama a abertura da janela da política de privacidade
-            var tapAbrirAposta = new TapGestureRecognizer();
-            tapAbrirAposta.Tapped += async (sender, e) =>
+            var tapPrivacidade = new TapGestureRecognizer();
+            tapPrivacidade.Tapped += async (sender, e) =>
             {
 
                 await Navigation.PushAsync(new Web("http://www.portal-escolar.example/politica-privacidade/"));
 
             };
-            layPriv.GestureRecognizers.Add(tapAbrirAposta);
+            layPriv.GestureRecognizers.Add(tapPrivacidade);
 
 
             if (Device.OS == TargetPlatform.Android)
@@ -127,14 +127,14 @@ namespace App1
 
 
             Application.Current.Properties["Fase"] = "1";
-            string Faset = Application.Current.Properties["Fase"].ToString();
+            string fase = Application.Current.Properties["Fase"].ToString();
 
             if (CrossConnectivity.Current.IsConnected)
             {
                 //metodos para acesso e preenchimento
 
                 alunos(Token.ToString(), Escola.ToString());
-                componentes(Token.ToString(), Faset, Escola.ToString(), Etapa.ToString(), Curso.ToString(), Codigo.ToString(), "1");
+                componentes(Token.ToString(), fase, Escola.ToString(), Etapa.ToString(), Curso.ToString(), Codigo.ToString(), "1");
             }
             else
             {
@@ -233,19 +233,19 @@ namespace App1
                 if (tipo == "aluno")
                 {
 
-                    JArray listaAngendamentos = JArray.Parse(content);
+                    JArray alunosJson = JArray.Parse(content);
 
-                    foreach (var testAgendamentos in listaAngendamentos)
+                    foreach (var aluno in alunosJson)
                     {
 
-                        string NomeAluno = testAgendamentos.Value<string>("nome");
-                        string Codigo = testAgendamentos.Value<string>("codigo");
-                        string Image = "http://api.portal-escolar.example/ServiceAPI/AlunoFoto/appFoto?encryptURL=" + testAgendamentos.Value<string>("encryptURL");
-                        string Etapa = testAgendamentos.Value<string>("etapa");
-                        string Curso = testAgendamentos.Value<string>("curso");
-                        string Turma = testAgendamentos.Value<string>("turma");
-                        string NomeCurso = testAgendamentos.Value<string>("nomeCurso");
-                        string NomeTurma = testAgendamentos.Value<string>("nomeTurma");
+                        string NomeAluno = aluno.Value<string>("nome");
+                        string Codigo = aluno.Value<string>("codigo");
+                        string Image = "http://api.portal-escolar.example/ServiceAPI/AlunoFoto/appFoto?encryptURL=" + aluno.Value<string>("encryptURL");
+                        string Etapa = aluno.Value<string>("etapa");
+                        string Curso = aluno.Value<string>("curso");
+                        string Turma = aluno.Value<string>("turma");
+                        string NomeCurso = aluno.Value<string>("nomeCurso");
+                        string NomeTurma = aluno.Value<string>("nomeTurma");
                         AlunosListFinan.Add(new NomeAlunoFinan(NomeAluno, Codigo, Image, Etapa, Curso, Turma, NomeCurso, NomeTurma));
 
                     }
@@ -294,8 +294,8 @@ namespace App1
                     Menu.Children.Add(listAluno);
                     Menu.Children.Add(layoutSai);
 
-                    var tapAbrirAposta = new TapGestureRecognizer();
-                    tapAbrirAposta.Tapped += async (sender, e) =>
+                    var tapSair = new TapGestureRecognizer();
+                    tapSair.Tapped += async (sender, e) =>
                     {
 
                         Application.Current.Properties.Clear();
@@ -313,7 +313,7 @@ namespace App1
                         }
 
                     };
-                    sair.GestureRecognizers.Add(tapAbrirAposta);
+                    sair.GestureRecognizers.Add(tapSair);
 
 
 
@@ -337,12 +337,12 @@ namespace App1
                         Object Token = Application.Current.Properties["Token"];
                         Object Escola = Application.Current.Properties["Escola"];
                         Object Fase = "1";
-                        Object Etapar = nomeAlunoFinan.Etapa;
-                        Object Cursor = nomeAlunoFinan.Curso;
+                        Object Etapa = nomeAlunoFinan.Etapa;
+                        Object Curso = nomeAlunoFinan.Curso;
                         Object Codigo = nomeAlunoFinan.Codigo;
 
 
-                        componentes(Token.ToString(), Fase.ToString(), Escola.ToString(), Etapar.ToString(), Cursor.ToString(), Codigo.ToString(), "1");
+                        componentes(Token.ToString(), Fase.ToString(), Escola.ToString(), Etapa.ToString(), Curso.ToString(), Codigo.ToString(), "1");
 
                         OnAppearing();
 
@@ -353,7 +353,7 @@ namespace App1
                         ((ListView)sender).SelectedItem = null; // de-select the row
                     };
 
-                    if (listaAngendamentos.Count > 0 && (listaAngendamentos[0].Value<string>("tokenValido") == "False"))
+                    if (alunosJson.Count > 0 && (alunosJson[0].Value<string>("tokenValido") == "False"))
                     {
 
                         if (await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK") == false)
@@ -379,16 +379,16 @@ namespace App1
                 }
                 if (tipo == "fase")
                 {
-                    foreach (var testAgendamentos in JArray.Parse("[" + content + "]"))
+                    foreach (var boletim in JArray.Parse("[" + content + "]"))
                     {
                         layoutBotoes.Children.Clear();
-                        JToken fases = testAgendamentos["fases"];
-                        string tokenvalido = testAgendamentos.Value<string>("tokenValido");
+                        JToken fases = boletim["fases"];
+                        string tokenvalido = boletim.Value<string>("tokenValido");
 
-                        foreach (var testFase in fases)
+                        foreach (var fase in fases)
                         {
-                            string descricao = testFase.Value<string>("descricao");
-                            string idfase = testFase.Value<string>("fase");
+                            string descricao = fase.Value<string>("descricao");
+                            string idfase = fase.Value<string>("fase");
 
 
                             if (botao == descricao)
@@ -403,7 +403,7 @@ namespace App1
                 if (tipo == "boletim")
                 {
 
-                    JArray listaAngendamentos = JArray.Parse("[" + content + "]");
+                    JArray boletimJson = JArray.Parse("[" + content + "]");
 
                     //Cria Cabecalho com Apelido dos Compoentes
                     int cab = 0;
@@ -428,17 +428,17 @@ namespace App1
                     {
                         CabecalhoLabel.FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label));
                     }
-                    foreach (var testAgendamentos in listaAngendamentos)
+                    foreach (var boletim in boletimJson)
                     {
 
                         layoutBotoes.Children.Clear();
-                        JToken fases = testAgendamentos["fases"];
-                        string tokenvalido = testAgendamentos.Value<string>("tokenValido");
+                        JToken fases = boletim["fases"];
+                        string tokenvalido = boletim.Value<string>("tokenValido");
                         descriFases.Clear();
-                        foreach (var testFase in fases)
+                        foreach (var fase in fases)
                         {
-                            string descricao = testFase.Value<string>("descricao");
-                            string idfase = testFase.Value<string>("fase");
+                            string descricao = fase.Value<string>("descricao");
+                            string idfase = fase.Value<string>("fase");
 
                             descriFases.Add(new DescriFases(descricao));
 
@@ -481,10 +481,10 @@ namespace App1
 
                         }
 
-                        JToken disciplinas = testAgendamentos["componentes"];
+                        JToken componentesJson = boletim["componentes"];
                         int y = 0;
 
-                        foreach (var testFase in disciplinas)
+                        foreach (var componente in componentesJson)
                         {
                             if (y != 0)
                             {
@@ -503,7 +503,7 @@ namespace App1
 
                                 Label cabLabel = new Label
                                 {
-                                    Text = testFase.Value<string>("componente"),
+                                    Text = componente.Value<string>("componente"),
                                     HorizontalOptions = LayoutOptions.Center,
                                     VerticalOptions = LayoutOptions.Center,
                                     TextColor = Color.Black,
@@ -528,12 +528,12 @@ namespace App1
 
                     }
 
-                    foreach (var testAgendamentos in listaAngendamentos)
+                    foreach (var boletim in boletimJson)
                     {
 
-                        JToken disciplinas = testAgendamentos["disciplinas"];
+                        JToken disciplinas = boletim["disciplinas"];
 
-                        foreach (var testNotas in disciplinas)
+                        foreach (var disciplina in disciplinas)
                         {
                             int x = 0;
                             string Nota1 = "";
@@ -545,9 +545,9 @@ namespace App1
                             string Nota7 = "";
                             string Descri = "";
 
-                            Descri = testNotas.Value<string>("descricao");
-                            JToken valores = testNotas["valores"];
-                            foreach (var count3 in valores)
+                            Descri = disciplina.Value<string>("descricao");
+                            JToken valores = disciplina["valores"];
+                            foreach (var valor in valores)
                             {
                                 x++;
                             }
@@ -629,7 +629,7 @@ namespace App1
 
                     }
 
-                    if (((Device.OS == TargetPlatform.WinPhone)) && (listaAngendamentos[0].Value<string>("tokenValido") == "False"))
+                    if (((Device.OS == TargetPlatform.WinPhone)) && (boletimJson[0].Value<string>("tokenValido") == "False"))
                     {
                         if (await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK") == false)
                         {
