@@ -57,7 +57,7 @@ namespace App1
         List<NomeAluno> AlunosList = new List<NomeAluno>();
 
         //Declaro a lista do menu direito
-        List<ComunicadosList> litsComunicado = new List<ComunicadosList>();
+        List<ComunicadosList> listComunicado = new List<ComunicadosList>();
 
         protected int pagina = 1;
 
@@ -247,15 +247,15 @@ namespace App1
                     var Turma = Application.Current.Properties["Turma"];
                     var Token = Application.Current.Properties["Token"].ToString();
 
-                    var ComunicadosList = e.SelectedItem as ComunicadosList;
+                    var comunicado = e.SelectedItem as ComunicadosList;
                     //Enviando para a pagina de Web para abrir a Url
-                    if (ComunicadosList.Url != "")
+                    if (comunicado.Url != "")
                     {
-                        Navigation.PushAsync(new Web(ComunicadosList.Url));
-                        if (ComunicadosList.Image == "mail1.png")
+                        Navigation.PushAsync(new Web(comunicado.Url));
+                        if (comunicado.Image == "mail1.png")
                         {
-                            ComunicadosList.Image = "mail0.png";
-                            list.ItemsSource = litsComunicado;
+                            comunicado.Image = "mail0.png";
+                            list.ItemsSource = listComunicado;
                             //Atualiza a pagina para sumir o email.
                             Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                             {
@@ -414,31 +414,31 @@ namespace App1
 
 
                 //Armazena os dados da API na variavel cod Status converte para String e plota na tela.
-                var postData = await client.GetAsync(endereco);
+                var response = await client.GetAsync(endereco);
 
 
                 //Busca a "lista de dados recebidos pela api esta passando a response.
-                var posts = postData.Content.ReadAsStringAsync();
-                Output = posts.Result;
+                var leitura = response.Content.ReadAsStringAsync();
+                Output = leitura.Result;
 
-                postData.EnsureSuccessStatusCode();
+                response.EnsureSuccessStatusCode();
 
                 if (tipo == "aluno")
                 {
                     JArray alunosJson = JArray.Parse(Output);
 
 
-                    foreach (var posts1 in alunosJson)
+                    foreach (var alunoJson in alunosJson)
                     {
 
-                        var name = posts1.Value<string>("nome");
-                        var codigo = posts1.Value<string>("codigo");
-                        var img = "http://api.portalescolar.example/PortalEscolarAPI/AlunoFoto/appFoto?encryptURL=" + posts1.Value<string>("encryptURL");
-                        var etapa = posts1.Value<string>("etapa");
-                        var curso = posts1.Value<string>("curso");
-                        var turma = posts1.Value<string>("turma");
-                        var nomeCurso = posts1.Value<string>("nomeCurso");
-                        var nomeTurma = posts1.Value<string>("nomeTurma");
+                        var name = alunoJson.Value<string>("nome");
+                        var codigo = alunoJson.Value<string>("codigo");
+                        var img = "http://api.portalescolar.example/PortalEscolarAPI/AlunoFoto/appFoto?encryptURL=" + alunoJson.Value<string>("encryptURL");
+                        var etapa = alunoJson.Value<string>("etapa");
+                        var curso = alunoJson.Value<string>("curso");
+                        var turma = alunoJson.Value<string>("turma");
+                        var nomeCurso = alunoJson.Value<string>("nomeCurso");
+                        var nomeTurma = alunoJson.Value<string>("nomeTurma");
 
 
 
@@ -447,20 +447,20 @@ namespace App1
                     }
 
                     //chamo o Layout
-                    var mydata1 = new DataTemplate(typeof(ImageCell));
+                    var template = new DataTemplate(typeof(ImageCell));
 
                     //aubstituo dentro dos campos do layout as criterios de ligação
-                    mydata1.SetBinding(ImageCell.TextProperty, "Name");
-                    mydata1.SetBinding(ImageCell.DetailProperty, "Codigo");
-                    mydata1.SetValue(TextCell.TextColorProperty, Color.White);
-                    mydata1.SetValue(TextCell.DetailColorProperty, Color.White);
-                    mydata1.SetBinding(ImageCell.ImageSourceProperty, "Image");
+                    template.SetBinding(ImageCell.TextProperty, "Name");
+                    template.SetBinding(ImageCell.DetailProperty, "Codigo");
+                    template.SetValue(TextCell.TextColorProperty, Color.White);
+                    template.SetValue(TextCell.DetailColorProperty, Color.White);
+                    template.SetBinding(ImageCell.ImageSourceProperty, "Image");
 
 
                     //Pego a variavel que esta dentro da pagina list e busco os dados dos alunos
                     Alunos.ItemsSource = AlunosList;
 
-                    Alunos.ItemTemplate = mydata1;
+                    Alunos.ItemTemplate = template;
 
 
                     var imagem = new Image();
@@ -515,19 +515,19 @@ namespace App1
                         {
 
                             //Se caso for escolhido algum aluno é preciso atribuir as informações de acordo com o aluno selecionado.
-                            var NomeAluno1 = e.SelectedItem as NomeAluno;
-                            Application.Current.Properties["NomeAluno"] = NomeAluno1.Name;
-                            Application.Current.Properties["Codigo"] = NomeAluno1.Codigo;
-                            Application.Current.Properties["Curso"] = NomeAluno1.Curso;
-                            Application.Current.Properties["Etapa"] = NomeAluno1.Etapa;
-                            Application.Current.Properties["Turma"] = NomeAluno1.Turma;
-                            Application.Current.Properties["Foto"] = NomeAluno1.Image;
+                            var alunoEscolhido = e.SelectedItem as NomeAluno;
+                            Application.Current.Properties["NomeAluno"] = alunoEscolhido.Name;
+                            Application.Current.Properties["Codigo"] = alunoEscolhido.Codigo;
+                            Application.Current.Properties["Curso"] = alunoEscolhido.Curso;
+                            Application.Current.Properties["Etapa"] = alunoEscolhido.Etapa;
+                            Application.Current.Properties["Turma"] = alunoEscolhido.Turma;
+                            Application.Current.Properties["Foto"] = alunoEscolhido.Image;
 
-                            Application.Current.Properties["NomeCurso"] = NomeAluno1.NomeCurso;
-                            Application.Current.Properties["NomeTurma"] = NomeAluno1.NomeTurma;
+                            Application.Current.Properties["NomeCurso"] = alunoEscolhido.NomeCurso;
+                            Application.Current.Properties["NomeTurma"] = alunoEscolhido.NomeTurma;
 
 
-                            txtRodape.Text = NomeAluno1.Name.ToString();
+                            txtRodape.Text = alunoEscolhido.Name.ToString();
                             //Chama o OnAppearing da pagina.
                             base.OnAppearing();
                             //Fecha o Menu
@@ -542,13 +542,13 @@ namespace App1
                             btComunicados.TextColor = Color.FromHex("#355D90");
                             string tokenStorage = Application.Current.Properties["Token"].ToString();
                             string escolaStorage = Application.Current.Properties["Escola"].ToString();
-                            string codigoStorage = NomeAluno1.Codigo;
+                            string codigoStorage = alunoEscolhido.Codigo;
                             notificacoes(tokenStorage, escolaStorage, codigoStorage);
 
                             Application.Current.Properties["Tipo"] = "Faltas";
                             pagina = 1;
                             //Faltas
-                            conteudo("True", "Faltas", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/Aulas/JSON?token=" + Application.Current.Properties["Token"].ToString() + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + NomeAluno1.Etapa + "&turma=" + NomeAluno1.Turma + "&codigo=" + NomeAluno1.Codigo + "&qtde=100&pagina=1");
+                            conteudo("True", "Faltas", "https://api.portalescolar.example/PortalEscolarAPI/Aluno/Aulas/JSON?token=" + Application.Current.Properties["Token"].ToString() + "&escola=" + Application.Current.Properties["Escola"] + "&etapa=" + alunoEscolhido.Etapa + "&turma=" + alunoEscolhido.Turma + "&codigo=" + alunoEscolhido.Codigo + "&qtde=100&pagina=1");
                             #endregion
                             //Limpando a lista
                             ((ListView)sender).SelectedItem = null;
@@ -603,22 +603,22 @@ namespace App1
 
                 else
                 {
-                    JArray postsJson = JArray.Parse(Output);
+                    JArray listaJson = JArray.Parse(Output);
 
                     if (clear == "True")
                     {
-                        litsComunicado.Clear();
+                        listComunicado.Clear();
                     }
-                    foreach (var post in postsJson)
+                    foreach (var item in listaJson)
                     {
-                        var data = post.Value<string>("data");
+                        var data = item.Value<string>("data");
                         var title = "";
                         var url = "";
                         if (tipo == "Faltas")
                         {
-                            if (post.Value<string>("faltas") != "")
+                            if (item.Value<string>("faltas") != "")
                             {
-                                title = post.Value<string>("disciplina");
+                                title = item.Value<string>("disciplina");
                             }
 
                             btOcorrencias.IsEnabled = true;
@@ -626,10 +626,10 @@ namespace App1
                         }
                         else
                         {
-                            if (post.Value<string>("titulo") != null)
+                            if (item.Value<string>("titulo") != null)
                             {
-                                title = post.Value<string>("titulo");
-                                url = post.Value<string>("url");
+                                title = item.Value<string>("titulo");
+                                url = item.Value<string>("url");
                             }
 
                             btFaltas.IsEnabled = true;
@@ -641,9 +641,9 @@ namespace App1
                         var image = "";
                         if (tipo == "Ocorrencias")
                         {
-                            if (post.Value<string>("titulo") != "")
+                            if (item.Value<string>("titulo") != "")
                             {
-                                if (post.Value<string>("lida") == "True")
+                                if (item.Value<string>("lida") == "True")
                                 {
                                     image = "mail0.png";
                                 }
@@ -660,7 +660,7 @@ namespace App1
                         {
                             if (title != null)
                             {
-                                litsComunicado.Add(new ComunicadosList(data.Substring(0, 5) + " - " + title, title, image, url));
+                                listComunicado.Add(new ComunicadosList(data.Substring(0, 5) + " - " + title, title, image, url));
                             }
                         }
                         else
@@ -676,20 +676,20 @@ namespace App1
                     btOcorrencias.IsEnabled = true;
                     btComunicados.IsEnabled = true;
 
-                    if (litsComunicado.Count == 0)
+                    if (listComunicado.Count == 0)
                     {
-                        litsComunicado.Add(new ComunicadosList("Nenhuma Informação encontrada", "", "", ""));
+                        listComunicado.Add(new ComunicadosList("Nenhuma Informação encontrada", "", "", ""));
                     }
 
 
-                    list.ItemsSource = litsComunicado;
+                    list.ItemsSource = listComunicado;
                     list.HasUnevenRows = true;
 
                     list.ItemTemplate = new DataTemplate(typeof(LayoutDinamico));
 
                     if (Device.OS == TargetPlatform.WinPhone)
                     {
-                        if (postsJson.Count > 0 && postsJson[0].Value<string>("tokenValido") == "False")
+                        if (listaJson.Count > 0 && listaJson[0].Value<string>("tokenValido") == "False")
                         {
                             bool answer = await DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK");
 
@@ -711,7 +711,7 @@ namespace App1
 
                 //Fim
 
-                postData = null;
+                response = null;
 
 
             }
