@@ -153,7 +153,7 @@ namespace App1
 				if (CrossConnectivity.Current.IsConnected) {
 						if (texto.Text != "") {
 							Enviar.IsEnabled = false;
-							await carremarMy (nomeAluno, nomeProf, foto, curso, escola, codigo, token, turma, codDis, subDis,idUsuario.ToString(),idProfessor.ToString());
+							await carregarMy (nomeAluno, nomeProf, foto, curso, escola, codigo, token, turma, codDis, subDis,idUsuario.ToString(),idProfessor.ToString());
 						} else {
 							await DisplayAlert ("ERRO", "O campo texto não pode ser vazio", "OK");
 						}
@@ -171,7 +171,7 @@ namespace App1
 					ListaLido = "";
 					if(texto.Text != ""){
 						Enviar.IsEnabled = false;
-						await carremarMy (nomeAluno, nomeProf, foto, curso, escola, codigo, token, turma, codDis, subDis,idUsuario.ToString(),idProfessor.ToString());
+						await carregarMy (nomeAluno, nomeProf, foto, curso, escola, codigo, token, turma, codDis, subDis,idUsuario.ToString(),idProfessor.ToString());
 
 					}else{
 						await DisplayAlert ("ERRO", "O campo texto não pode ser vazio", "OK");
@@ -277,9 +277,9 @@ namespace App1
 			index=0;
 			using var httpClient = new HttpClient();
 			httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
-			var respon = await httpClient.GetAsync(url);
-			respon.EnsureSuccessStatusCode();
-			string data = await respon.Content.ReadAsStringAsync();
+			var response = await httpClient.GetAsync(url);
+			response.EnsureSuccessStatusCode();
+			string data = await response.Content.ReadAsStringAsync();
 
 				// The response is one JSON object. Wrapping it in brackets lets the same loop
 				// parse it as an array of one element.
@@ -335,14 +335,14 @@ namespace App1
 						}else if(nova=="1"){
 							int repete=0;
 
-							foreach(var newFor in ListaMsgNovas){
-								if(newFor == idMensagem){
+							foreach(var idNova in ListaMsgNovas){
+								if(idNova == idMensagem){
 									repete=1;
 								}
 							}
 
 							// Polling draws only messages sent by the other side that have not
-							// been drawn yet. Own messages are already shown by carremarMy.
+							// been drawn yet. Own messages are already shown by carregarMy.
 							if(repete == 0 && de_idUsuario != idUsuario.ToString ()){
 								
 
@@ -439,7 +439,7 @@ namespace App1
 		/// with "Recebido em"). tipo "nova" appends to LayChat, and anything else inserts at index
 		/// in MsgAnterior.
 		/// </summary>
-		public void carregarMensagens(string codigoMensagen, string foto, string curso, string escola, string codigo, string token, string turma, string codDis, string subDis, string de_idUsuario, string nomeAluno, string nomeProf,string tipo, string data, string mensagem, string idUsuario, string lido, string idProfessor,string de_nome)
+		public void carregarMensagens(string codigoMensagem, string foto, string curso, string escola, string codigo, string token, string turma, string codDis, string subDis, string de_idUsuario, string nomeAluno, string nomeProf,string tipo, string data, string mensagem, string idUsuario, string lido, string idProfessor,string de_nome)
 		{
 			if (de_idUsuario == idUsuario) {
 
@@ -452,7 +452,7 @@ namespace App1
 				}
 			var horarioLido = new StackLayout(){Orientation=StackOrientation.Vertical,HorizontalOptions=LayoutOptions.End,Spacing=-2, Children = {horario,lido1}};
 
-				var mesangem1 = new Label () { Text = mensagem, TextColor=Color.Black };
+				var lblMensagem = new Label () { Text = mensagem, TextColor=Color.Black };
 				var layText = new StackLayout () {
 					HorizontalOptions = LayoutOptions.FillAndExpand,
 					Spacing = 5,
@@ -460,7 +460,7 @@ namespace App1
 					Orientation=StackOrientation.Vertical,
 					Children = {
 						lblNome,
-						mesangem1,
+						lblMensagem,
 						horarioLido
 						}
 				};
@@ -491,7 +491,7 @@ namespace App1
 
 				// Registers the message for read tracking. Lido later overwrites this empty value
 				// with its read time.
-				Application.Current.Properties ["Codigo"+codigoMensagen] = "";
+				Application.Current.Properties ["Codigo"+codigoMensagem] = "";
 			} else if(lido == ""){
 					if (tipo == "nova") {
 						var naoLidoLabel = new Label{Text="Mensagens Não Lidas",TextColor = Color.Gray,HorizontalOptions=LayoutOptions.Center};
@@ -518,7 +518,7 @@ namespace App1
 
 				var horario1 = new Label () { Text = "Enviado em "+data,FontSize=9, TextColor=Color.White, HorizontalOptions = LayoutOptions.End };
 
-				var mesangem1 = new Label () { Text = mensagem, TextColor=Color.White };
+				var lblMensagem = new Label () { Text = mensagem, TextColor=Color.White };
 				var layText = new StackLayout () {
 					HorizontalOptions = LayoutOptions.FillAndExpand,
 					Spacing = 5,
@@ -526,7 +526,7 @@ namespace App1
 					Orientation=StackOrientation.Vertical,
 					Children = {
 						nome,
-						mesangem1,
+						lblMensagem,
 						horario1
 					}
 				};
@@ -559,7 +559,7 @@ namespace App1
 				var recebido = new Label () { Text = "Recebido em " + lido, FontSize = 9, TextColor = Color.White };
 				var horarioRecebido = new StackLayout(){Orientation=StackOrientation.Vertical,HorizontalOptions=LayoutOptions.End,Spacing=-2, Children = {horario1,recebido}};
 
-				var mesangem1 = new Label () { Text = mensagem, TextColor=Color.White };
+				var lblMensagem = new Label () { Text = mensagem, TextColor=Color.White };
 				var layText = new StackLayout () {
 					HorizontalOptions = LayoutOptions.FillAndExpand,
 					Spacing = 5,
@@ -567,7 +567,7 @@ namespace App1
 					Orientation=StackOrientation.Vertical,
 					Children = {
 						nome,
-						mesangem1,
+						lblMensagem,
 						horarioRecebido
 					}
 				};
@@ -600,12 +600,12 @@ namespace App1
 		/// the bubble gets the send time and a poll for its read time starts. On failure the bubble
 		/// is hidden and an alert is shown. The returned list holds the ids the server reported.
 		/// </summary>
-		public async Task<List<string>> carremarMy (string nomeAluno, string nomeProf, string foto, string curso, string escola, string codigo, string token, string turma, string codDis, string subDis,string idUsuario,string idProfessor)
+		public async Task<List<string>> carregarMy (string nomeAluno, string nomeProf, string foto, string curso, string escola, string codigo, string token, string turma, string codDis, string subDis,string idUsuario,string idProfessor)
 		{
 
 			var _items = new List<string>();
 
-			string codigoMensagen = "";
+			string codigoMensagem = "";
 
 			// These parts are not zero-padded, so 9:05 shows as "9:5".
 			var diaAtual = DateTime.Now.Day.ToString ();
@@ -620,7 +620,7 @@ namespace App1
 			var txtLido = new Label () { Text = "", TextColor = Color.Green,FontSize=9};
 			var horarioLido = new StackLayout () { Orientation = StackOrientation.Vertical, HorizontalOptions = LayoutOptions.End, Spacing = -2, Children = { layData, txtLido } };
 
-			var mesangem1 = new Label () { Text = texto.Text, TextColor=Color.Black };
+			var lblMensagem = new Label () { Text = texto.Text, TextColor=Color.Black };
 			var layText = new StackLayout () {
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				Spacing = 5,
@@ -628,7 +628,7 @@ namespace App1
 				Orientation=StackOrientation.Vertical,
 				Children = {
 					lblNome,
-					mesangem1,
+					lblMensagem,
 					horarioLido
 				}
 			};
@@ -654,9 +654,9 @@ namespace App1
 			string url = string.Format(("https://api.school-portal.example/PortalAPI/Mensagens/gravarMensagem/json?token="+token+"&escola="+escola+"&turma="+turma+"&coddis="+codDis+"&subdis="+subDis+"&codigo="+codigo+"&idUsuario="+idUsuario+"&de_idUsuario="+idUsuario+"&para_idUsuario="+idProfessor+"&mensagem="+Uri.EscapeDataString(texto.Text ?? "")+""),"");
 			using var httpClient = new HttpClient();
 			httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
-			var resopn = await httpClient.GetAsync(url);
-			resopn.EnsureSuccessStatusCode();
-				string data = await resopn.Content.ReadAsStringAsync ();
+			var response = await httpClient.GetAsync(url);
+			response.EnsureSuccessStatusCode();
+				string data = await response.Content.ReadAsStringAsync ();
 
 				JArray o = JArray.Parse("[" + data + "]");
 				foreach (JToken item in o) {
@@ -664,15 +664,15 @@ namespace App1
 
 					foreach (JToken item1 in json["lista"]){
 
-					codigoMensagen = item1.Value<string>("idMensagem");
+					codigoMensagem = item1.Value<string>("idMensagem");
 					var de_nome = item1.Value<string>("de_nome");
 					
 					lblNome.Text = de_nome;
-						Application.Current.Properties["Codigo"+codigoMensagen] = "";
+						Application.Current.Properties["Codigo"+codigoMensagem] = "";
 
-						_items.Add (codigoMensagen);
+						_items.Add (codigoMensagem);
 						// The server signals a failed save with the text "Null" as the id.
-						if(codigoMensagen != "Null"){
+						if(codigoMensagem != "Null"){
 						texto.Text = "";
 						data1.Text="Enviado em "+diaAtual+"/"+mesAtual+" às "+horaAtual+":"+minutoAtual;
 						data1.TextColor=Color.Green;
@@ -699,13 +699,13 @@ namespace App1
 			// Every 3 seconds the server is asked again until this message has a non-empty read
 			// time. That time is then shown as "Lido em" and the timer stops. A message the server
 			// did not save has no read time to wait for, and the poll ends with the page.
-			if (codigoMensagen != "" && codigoMensagen != "Null")
+			if (codigoMensagem != "" && codigoMensagem != "Null")
 			Device.StartTimer (TimeSpan.FromSeconds (3), () => {
 
-					Lido(codigoMensagen,nomeAluno, nomeProf, foto, curso, escola, codigo, token,turma, codDis, subDis, idUsuario, idProfessor);
+					Lido(codigoMensagem,nomeAluno, nomeProf, foto, curso, escola, codigo, token,turma, codDis, subDis, idUsuario, idProfessor);
 
-					if (Application.Current.Properties ["Codigo" + codigoMensagen].ToString () != "") {
-						var lido = Application.Current.Properties ["Codigo" + codigoMensagen].ToString ();
+					if (Application.Current.Properties ["Codigo" + codigoMensagem].ToString () != "") {
+						var lido = Application.Current.Properties ["Codigo" + codigoMensagem].ToString ();
 						txtLido.Text = "Lido em " + lido;
 						txtLido.IsVisible = true;
 
@@ -727,26 +727,26 @@ namespace App1
 				string url = string.Format(("https://api.school-portal.example/PortalAPI/Mensagens/gravarLido/json?token="+token+"&escola="+escola+"&turma="+turma+"&codigo="+codigo+"&coddis="+codDis+"&subdis="+subDis+"&lista="+ListaLido+""),"");
 				using var httpClient = new HttpClient();
 				httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
-				var resopn = await httpClient.GetAsync(url);
-				resopn.EnsureSuccessStatusCode();
-				await resopn.Content.ReadAsStringAsync ();
+				var response = await httpClient.GetAsync(url);
+				response.EnsureSuccessStatusCode();
+				await response.Content.ReadAsStringAsync ();
 			}catch{
 			}
 		}
 
 		/// <summary>
-		/// Fetches the first page and copies the "lido" value of codigoMensagen into
-		/// Properties["Codigo"+id], where the timer in carremarMy reads it. It also resets index.
+		/// Fetches the first page and copies the "lido" value of codigoMensagem into
+		/// Properties["Codigo"+id], where the timer in carregarMy reads it. It also resets index.
 		/// </summary>
-		public async void Lido(string codigoMensagen,string nomeAluno, string nomeProf, string foto, string curso, string escola, string codigo, string token,string turma, string codDis, string subDis,string idUsuario,string idProfessor){
+		public async void Lido(string codigoMensagem,string nomeAluno, string nomeProf, string foto, string curso, string escola, string codigo, string token,string turma, string codDis, string subDis,string idUsuario,string idProfessor){
 
 			try{
 			string url = string.Format(("https://api.school-portal.example/PortalAPI/Mensagens/listarMensagens/json?token="+token+"&escola="+escola+"&turma="+turma+"&codigo="+codigo+"&coddis="+codDis+"&subdis="+subDis+"&pagina=0&idMensagemPag=0"),"");
 					using var httpClient = new HttpClient();
 					httpClient.DefaultRequestHeaders.Add("User-Agent", "Other");
-					var resopn = await httpClient.GetAsync(url);
-					resopn.EnsureSuccessStatusCode();
-					var data = await resopn.Content.ReadAsStringAsync();
+					var response = await httpClient.GetAsync(url);
+					response.EnsureSuccessStatusCode();
+					var data = await response.Content.ReadAsStringAsync();
 
 					JArray o = JArray.Parse("[" + data + "]");
 					index = 0;
@@ -756,10 +756,10 @@ namespace App1
 						foreach (JToken item1 in json["lista"]){
 							string idMensagem = item1.Value<string>("idMensagem");
 
-							if(codigoMensagen == idMensagem){
+							if(codigoMensagem == idMensagem){
 								var lido = item1.Value<string>("lido");
 
-								Application.Current.Properties["Codigo"+codigoMensagen] = lido;
+								Application.Current.Properties["Codigo"+codigoMensagem] = lido;
 
 							}
 						}
@@ -787,7 +787,7 @@ namespace App1
 			};
 
 			var horario = new Label () { Text = "Enviado em "+dataEnviado,FontSize=9, TextColor=Color.White, HorizontalOptions = LayoutOptions.End };
-			var mesangem1 = new Label () { Text = text, TextColor=Color.White };
+			var lblMensagem = new Label () { Text = text, TextColor=Color.White };
 			var layText = new StackLayout () {
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				Spacing = 5,
@@ -795,7 +795,7 @@ namespace App1
 				Orientation=StackOrientation.Vertical,
 				Children = {
 					nomeLayout,
-					mesangem1,
+					lblMensagem,
 					horario
 				}
 			};
