@@ -22,7 +22,7 @@ namespace App1
         string retorno = "";
 
         
-        public ConectList(string escola, string nome, string codigo, string foto, string curso, string tokem, string etapa, string turma)
+        public ConectList(string escola, string nome, string codigo, string foto, string curso, string token, string etapa, string turma)
         {
             try
             {
@@ -46,11 +46,11 @@ namespace App1
 
                 Application.Current.Properties["tur"] = turma;
                 Application.Current.Properties["cur"] = curso;
-                string websocketo = removerAcentos.remover(turma);
-                string cursosocketo = removerAcentos.remover(curso);
+                string turmaSemAcento = removerAcentos.remover(turma);
+                string cursoSemAcento = removerAcentos.remover(curso);
              
 
-                montarLista(codigo, tokem, escola, nome, foto, cursosocketo, etapa, websocketo);
+                montarLista(codigo, token, escola, nome, foto, cursoSemAcento, etapa, turmaSemAcento);
                 Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                 {
                     try
@@ -80,14 +80,14 @@ namespace App1
 
             string result = await response.Content.ReadAsStringAsync();
 
-            foreach (var itemx in JArray.Parse("[" + result + "]"))
+            foreach (var resposta in JArray.Parse("[" + result + "]"))
             {
-                var itemp = itemx["resultado"];
-                retorno = itemp.Value<string>("retorno");
+                var resultado = resposta["resultado"];
+                retorno = resultado.Value<string>("retorno");
                 if (retorno != "False")
                 {
 
-                    foreach (var item in itemx["lista"])
+                    foreach (var item in resposta["lista"])
                     {
                         var tipo = item.Value<string>("tipo");
                         var urlImagem = item.Value<string>("urlImagem");
@@ -96,12 +96,12 @@ namespace App1
 
                         ListNotificacoes.Add(new notificacoesList(tipo, urlImagem, descricao, qtde));
 
-                        var imagemCadeado = new Image
+                        var imagem = new Image
                         {
                             Source = urlImagem,
                             WidthRequest = 30
                         };
-                        var descrload = new Label
+                        var lblDescricao = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             Text = descricao,
@@ -116,7 +116,7 @@ namespace App1
                             VerticalOptions = LayoutOptions.Center,
                             Orientation = StackOrientation.Vertical,
                             Children = {
-                            descrload
+                            lblDescricao
                             }
                         };
                         var NotIcon = new Image
@@ -179,14 +179,14 @@ namespace App1
                             Orientation = StackOrientation.Horizontal,
                             Children =
                             {
-                                imagemCadeado,
+                                imagem,
                                 LayDesc,
                                 NotStack
                             }
                         };
 
 
-                        var LaybordasArr = new Frame
+                        var frame = new Frame
                         {
                             BackgroundColor = Color.FromHex("#E6E6E6"),
                             Content = new StackLayout
@@ -198,10 +198,10 @@ namespace App1
                         };
 
 
-                        LayList.Children.Add(LaybordasArr);
+                        LayList.Children.Add(frame);
 
-                        var ClickableImagemCadeado = new TapGestureRecognizer();
-                        ClickableImagemCadeado.Tapped += async (sender, e) =>
+                        var tapNotificacao = new TapGestureRecognizer();
+                        tapNotificacao.Tapped += async (sender, e) =>
                         {
                             if(tipo == "ATV")
                             {
@@ -232,14 +232,14 @@ namespace App1
 
                         };
 
-                        BGpadding.GestureRecognizers.Add(ClickableImagemCadeado);
+                        BGpadding.GestureRecognizers.Add(tapNotificacao);
                     }
                 }
             }
             if (retorno == "False")
             {
-                var voltarROLetras = await this.DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK");
-                if (voltarROLetras == false)
+                var reiniciar = await this.DisplayAlert("O Token é inválido", "Reiniciar Sessão", null, "OK");
+                if (reiniciar == false)
                 {
                     page = 1;
                     if (Device.OS == TargetPlatform.iOS)

@@ -89,14 +89,14 @@ namespace App1 {
                 response.EnsureSuccessStatusCode ();
                 string json1 = await response.Content.ReadAsStringAsync ();
                 string json = "[" + json1 + "]";
-                var JSON1 = JArray.Parse (json);
-                foreach (var JSON in JSON1) {        
-                    var Token = JSON ["resultado"];
-                    var Retorno = Token.Value<string> ("retorno");
+                var array = JArray.Parse (json);
+                foreach (var resposta in array) {        
+                    var resultado = resposta ["resultado"];
+                    var Retorno = resultado.Value<string> ("retorno");
                     App.Current.Properties ["retorno"] = Retorno;
 
                     if (Retorno == "True") {
-                        foreach (var entity in JSON1) {
+                        foreach (var entity in array) {
                             foreach (var entity2 in entity ["lista"]) {
 
                                 int idProfessor = entity2.Value<int> ("idProfessor");
@@ -135,7 +135,7 @@ namespace App1 {
                     this.msg.IsVisible = true;
                 }
                 json = null;
-                JSON1 = null;
+                array = null;
                 
             }
             catch {
@@ -159,7 +159,7 @@ namespace App1 {
                 
                 var img = new Image{ Source = sexo, HeightRequest = 40 };
                      
-                var felLabel1 = new Label
+                var lblProfessor = new Label
                 {
                     Text = nome_professor,
                     FontAttributes = FontAttributes.Bold, 
@@ -168,7 +168,7 @@ namespace App1 {
                     VerticalOptions= LayoutOptions.Center
                 };
 
-                var felLabel2 = new Label
+                var lblDisciplina = new Label
                 {
                     Text = disciplina_nome,  
                     FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
@@ -182,17 +182,17 @@ namespace App1 {
                     Orientation = StackOrientation.Vertical,
                     HorizontalOptions = LayoutOptions.FillAndExpand, 
                     Children = {
-                        felLabel1,
-                        felLabel2
+                        lblProfessor,
+                        lblDisciplina
                     }
                 };
 
-                var felLabel3 = new Image
+                var notIcon = new Image
                 {
                     Source = "not2.png"
                 };
 
-                var felLabel4 = new Label
+                var numNot = new Label
                 {
                     Text = App.Current.Properties[turma + codDis + subDis].ToString(),
                     VerticalOptions= LayoutOptions.CenterAndExpand,
@@ -200,21 +200,21 @@ namespace App1 {
                     FontAttributes = FontAttributes.Bold,
                     TextColor = Color.White
                 };
-                var img1 = new StackLayout
+                var contNot = new StackLayout
                 {
                     VerticalOptions= LayoutOptions.CenterAndExpand,
                     HorizontalOptions= LayoutOptions.CenterAndExpand,
                     Children = {
-                        felLabel3
+                        notIcon
                     }
                 };
 
-                var img2 = new StackLayout
+                var contNumNot = new StackLayout
                 {
                     VerticalOptions= LayoutOptions.CenterAndExpand,
                     HorizontalOptions= LayoutOptions.CenterAndExpand,
                     Children = {
-                        felLabel4
+                        numNot
                     }
                 };
                 
@@ -223,18 +223,18 @@ namespace App1 {
                     VerticalOptions= LayoutOptions.CenterAndExpand,
                     HorizontalOptions= LayoutOptions.CenterAndExpand, 
                     Children = {
-                        { img1, new Rectangle (0, 0, 1, 1), AbsoluteLayoutFlags.All }, 
-                        { img2, new Rectangle (0, 0, 1, 1), AbsoluteLayoutFlags.All }
+                        { contNot, new Rectangle (0, 0, 1, 1), AbsoluteLayoutFlags.All }, 
+                        { contNumNot, new Rectangle (0, 0, 1, 1), AbsoluteLayoutFlags.All }
                     }
                 };
-                bool IsVisi = true;
+                bool visivel = true;
                 Color cor = Color.Red;
                 if (qtd == "0") {
-                    IsVisi = false;
+                    visivel = false;
                     cor = Color.Gray;
 
                 }
-                al.IsVisible = IsVisi;
+                al.IsVisible = visivel;
                 var data = new Label
                 {
                     Text = "",
@@ -302,8 +302,8 @@ namespace App1 {
                 LayList.Children.Add (frame);
 
                 //Ação da lista de mensagem//
-                    var tapGestureRecognizer3 = new TapGestureRecognizer();
-                    tapGestureRecognizer3.Tapped += async (sender, e) =>
+                    var tapGestureRecognizer = new TapGestureRecognizer();
+                    tapGestureRecognizer.Tapped += async (sender, e) =>
                 {
                     this.ActivityIndicatorLayout.IsVisible = true;
                     this.activ.IsRunning = true;
@@ -318,7 +318,7 @@ namespace App1 {
                     this.ActivityIndicatorLayout.IsVisible = false;
                     this.activ.IsRunning = false;
                 };
-                mainStackProgram.GestureRecognizers.Add(tapGestureRecognizer3);
+                mainStackProgram.GestureRecognizers.Add(tapGestureRecognizer);
                     
 
                 //fim da lista//
@@ -345,13 +345,13 @@ namespace App1 {
                 string json1 = await response.Content.ReadAsStringAsync();
                 
                 string json = "[" + json1 + "]";
-                foreach (var JSON in JArray.Parse(json)) {        
-                    var Token = JSON["resultado"];
-                    var Retorno = Token.Value<string>("retorno");
+                foreach (var resposta in JArray.Parse(json)) {        
+                    var resultado = resposta["resultado"];
+                    var Retorno = resultado.Value<string>("retorno");
                     App.Current.Properties["retorno"] = Retorno;
     
                     if (App.Current.Properties["retorno"].ToString() != "False") {
-                        foreach (var entity2 in JSON["lista"]) {
+                        foreach (var entity2 in resposta["lista"]) {
 
                             string turma1 = entity2.Value<string> ("turma");
                             string codDis1 = entity2.Value<string> ("codDis");
