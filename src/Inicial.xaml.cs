@@ -231,8 +231,8 @@ namespace App1
                 return Navigation.NavigationStack.Contains(this);
             });
 
-            var tapDados = new TapGestureRecognizer();
-            tapDados.Tapped += async (sender, e) =>
+            var tapCom = new TapGestureRecognizer();
+            tapCom.Tapped += async (sender, e) =>
             {
                 await Com.ScaleTo(0.5, 100);
                 await Com.ScaleTo(1, 100);
@@ -256,9 +256,9 @@ namespace App1
                 Com.IsEnabled = true;
             };
 
-            lyCom.GestureRecognizers.Add(tapDados);
-            Com.GestureRecognizers.Add(tapDados);
-            btCom.GestureRecognizers.Add(tapDados);
+            lyCom.GestureRecognizers.Add(tapCom);
+            Com.GestureRecognizers.Add(tapCom);
+            btCom.GestureRecognizers.Add(tapCom);
 
             var tapAula = new TapGestureRecognizer();
             tapAula.Tapped += async (sender, e) =>
@@ -316,8 +316,8 @@ namespace App1
             Aul1.GestureRecognizers.Add(tapAula1);
 
 
-            var tapNota = new TapGestureRecognizer();
-            tapNota.Tapped += async (sender, e) =>
+            var tapEst = new TapGestureRecognizer();
+            tapEst.Tapped += async (sender, e) =>
             {
                 await Est.ScaleTo(0.5, 100);
                 await Est.ScaleTo(1, 100);
@@ -339,8 +339,8 @@ namespace App1
                 activ.IsRunning = false;
             };
 
-            lyEst.GestureRecognizers.Add(tapNota);
-            Est.GestureRecognizers.Add(tapNota);
+            lyEst.GestureRecognizers.Add(tapEst);
+            Est.GestureRecognizers.Add(tapEst);
 
             var tapFin = new TapGestureRecognizer();
             tapFin.Tapped += async (sender, e) =>
@@ -351,7 +351,7 @@ namespace App1
                 {
                     if (CrossConnectivity.Current.IsConnected)
                     {
-                        financero(Application.Current.Properties["Token"].ToString(), Application.Current.Properties["Escola"].ToString(), Application.Current.Properties["Codigo"].ToString());
+                        financeiro(Application.Current.Properties["Token"].ToString(), Application.Current.Properties["Escola"].ToString(), Application.Current.Properties["Codigo"].ToString());
                     }
                     else
                     {
@@ -519,7 +519,7 @@ namespace App1
             await imgMenu.TranslateTo(-140, 0, 200);
         }
 
-        public async void financero(string token, string escola, string codigo)
+        public async void financeiro(string token, string escola, string codigo)
         {
             ActivityIndicatorLayout.IsVisible = true;
             activ.IsRunning = true;
@@ -541,9 +541,9 @@ namespace App1
                 response.EnsureSuccessStatusCode();
 
                 string json = await response.Content.ReadAsStringAsync();
-                JArray googleResultJson = JArray.Parse(json);
+                JArray resultadoJson = JArray.Parse(json);
                 ListFinanceiroIni.Clear();
-                foreach (var data in googleResultJson)
+                foreach (var data in resultadoJson)
                 {
                     if(data.Value<string>("situacao") == "AB")
                     {
@@ -619,8 +619,8 @@ namespace App1
                         {
                             req = "[" + req + "]";
                         }
-                        JArray googleResultJson = JArray.Parse(req);
-                        if (googleResultJson[0].Value<string>("tokenValido") == "False")
+                        JArray resultadoJson = JArray.Parse(req);
+                        if (resultadoJson[0].Value<string>("tokenValido") == "False")
                         {
                             if (contToken == 0)
                             {
@@ -639,12 +639,12 @@ namespace App1
                         {
                             if (tipo == "acesso")
                             {
-                                googleResultJson = JArray.Parse(req);
-                                foreach (var da in googleResultJson)
+                                resultadoJson = JArray.Parse(req);
+                                foreach (var da in resultadoJson)
                                 {
-                                    var curso = da.Value<string>("acesso");
+                                    var codigoAcesso = da.Value<string>("acesso");
                                     var permissao = da.Value<bool>("permissao");
-                                    if (curso == "COM")
+                                    if (codigoAcesso == "COM")
                                     {
                                         if (permissao == false)
                                         {
@@ -657,7 +657,7 @@ namespace App1
                                             lyCom.IsVisible = true;
                                         }
                                     }
-                                    else if (curso == "ESC")
+                                    else if (codigoAcesso == "ESC")
                                     {
                                         if (permissao == false)
                                         {
@@ -670,7 +670,7 @@ namespace App1
                                             lyEst.IsVisible = true;
                                         }
                                     }
-                                    else if (curso == "BOL")
+                                    else if (codigoAcesso == "BOL")
                                     {
                                         if (permissao == false)
                                         {
@@ -683,7 +683,7 @@ namespace App1
                                             lyBol.IsVisible = true;
                                         }
                                     }
-                                    else if (curso == "REL")
+                                    else if (codigoAcesso == "REL")
                                     {
                                         if (permissao == false)
                                         {
@@ -696,7 +696,7 @@ namespace App1
                                             lyRel.IsVisible = true;
                                         }
                                     }
-                                    else if (curso == "AUL")
+                                    else if (codigoAcesso == "AUL")
                                     {
                                         if(permissao == true)
                                         {
@@ -713,7 +713,7 @@ namespace App1
                                             lyAul.IsVisible = false;
                                         }
                                     }
-                                    else if (curso == "SV")
+                                    else if (codigoAcesso == "SV")
                                     {
                                         if (permissao == true)
                                         {
@@ -723,7 +723,7 @@ namespace App1
                                             lyAul.IsVisible = false;
                                         }
                                     }
-                                    else if (curso == "NOP")
+                                    else if (codigoAcesso == "NOP")
                                     {
                                         if (permissao == false)
                                         {
@@ -736,7 +736,7 @@ namespace App1
                                             lyNot.IsVisible = true;
                                         }
                                     }
-                                    else if (curso == "FIN")
+                                    else if (codigoAcesso == "FIN")
                                     {
                                         if (permissao == false)
                                         {
@@ -749,7 +749,7 @@ namespace App1
                                             lyFin.IsVisible = true;
                                         }
                                     }
-                                    else if(curso == "CARE")
+                                    else if(codigoAcesso == "CARE")
                                     {
                                         if(permissao == false)
                                         {
@@ -768,10 +768,10 @@ namespace App1
 
                             if (tipo == "aluno")
                             {
-                                googleResultJson = JArray.Parse(req);
+                                resultadoJson = JArray.Parse(req);
                                 int cont = 0;
                                 AlunosListInicial.Clear();
-                                foreach (var data in googleResultJson)
+                                foreach (var data in resultadoJson)
                                 {
 
 
@@ -832,7 +832,7 @@ namespace App1
                                 dataTemplate.SetBinding(TextCell.DetailProperty, "Codigo");
                                 dataTemplate.SetBinding(ImageCell.ImageSourceProperty, "Image");
 
-                                var menuListView1 = new ListView
+                                var menuListView = new ListView
                                 {
                                     ItemsSource = AlunosListInicial,
                                     ItemTemplate = dataTemplate,
@@ -855,7 +855,7 @@ namespace App1
                                 };
 
 
-                                Menu.Children.Add(menuListView1);
+                                Menu.Children.Add(menuListView);
                                 Menu.Children.Add(sairLay);
 
                                 var tapSair = new TapGestureRecognizer();
@@ -879,7 +879,7 @@ namespace App1
                                 sairLay.GestureRecognizers.Add(tapSair);
 
                                 //Se o usuario clicar em algum aluno na lateral, ele vai trocar os dados
-                                menuListView1.ItemSelected += async (sender, e) =>
+                                menuListView.ItemSelected += async (sender, e) =>
                                 {
                                     if (e.SelectedItem != null)
                                     {
@@ -927,7 +927,7 @@ namespace App1
 
                             if (tipo == "notificacoes")
                             {
-                                foreach (var data in googleResultJson)
+                                foreach (var data in resultadoJson)
                                 {
                                     Application.Current.Properties["not"] = data.Value<string>("qtde");
                                     txtnot.Text = Application.Current.Properties["not"].ToString();
@@ -937,12 +937,12 @@ namespace App1
                             if (tipo == "notificacoesCare")
                             {
                                 var nt = 0;
-                                foreach (var data in googleResultJson)
+                                foreach (var data in resultadoJson)
                                 {
                                     foreach (var da in data["lista"])
                                     {
-                                        var codigo = da.Value<int>("qtde");
-                                        nt += codigo;
+                                        var qtde = da.Value<int>("qtde");
+                                        nt += qtde;
                                     }
                                 }
                                 txtnotCare.Text = nt.ToString();
@@ -959,7 +959,7 @@ namespace App1
                             
                         }
                         req = null;
-                        googleResultJson = null;
+                        resultadoJson = null;
                     }
                     catch
                     {
