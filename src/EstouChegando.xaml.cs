@@ -94,11 +94,11 @@ namespace App1
 
                 alunos(Token, Escola.ToString());
 
-                Gps verificar = new Gps();
+                Gps gps = new Gps();
 
                 // A new handler is attached each time this page is built, so the same update can
                 // be handled several times.
-                locator.PositionChanged += verificar.locator_PositionChanged;
+                locator.PositionChanged += gps.locator_PositionChanged;
 
                 // Every three seconds a "retirar" key asks for a refresh; the list is reloaded,
                 // and if no code is left, listening stops and the shutdown is reported. The key is
@@ -208,7 +208,7 @@ namespace App1
             // A new list each load, filled with no await in between: the ListView sees a new source,
             // and a load that overlaps another does not add to its rows.
             AlunosListEstouchegando = new List<NomeAlunoEstouChegando>();
-            List<string> aparelho = new List<string>();
+            List<string> lista = new List<string>();
             bool complete = false;
 
             foreach (var elem in parsed)
@@ -224,8 +224,8 @@ namespace App1
                 // Marked active if a "GPS" + code key exists, whatever value it holds.
                 if (Application.Current.Properties.ContainsKey("GPS" + CODIGO))
                 {
-                    var estar = Application.Current.Properties.ContainsKey("GPS" + CODIGO);
-                    if (estar.ToString() == "True")
+                    var compartilhado = Application.Current.Properties.ContainsKey("GPS" + CODIGO);
+                    if (compartilhado.ToString() == "True")
                     {
 
                         complete = true;
@@ -260,22 +260,22 @@ namespace App1
             }
 
 
-            return aparelho;
+            return lista;
         }
         internal void localizacao()
         {
-            var locator2 = CrossGeolocator.Current;
+            var locator = CrossGeolocator.Current;
 
 
-            locator2.DesiredAccuracy = 50;
+            locator.DesiredAccuracy = 50;
 
             // Neither task is awaited, so errors from starting to listen go unseen.
-            locator2.StartListeningAsync(TimeSpan.FromMilliseconds(20000), 0, false);
+            locator.StartListeningAsync(TimeSpan.FromMilliseconds(20000), 0, false);
 
 
             // The continuation runs on the captured UI context, so DisplayAlert can be called from
             // it.
-            locator2.GetPositionAsync(TimeSpan.FromMilliseconds(20000), null, false).ContinueWith(t =>
+            locator.GetPositionAsync(TimeSpan.FromMilliseconds(20000), null, false).ContinueWith(t =>
             {
 
                 if (t.IsFaulted)
