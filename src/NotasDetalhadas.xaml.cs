@@ -93,12 +93,12 @@ namespace App1
                 foreach (var item in jsonVal)
                 {
                     var disciplinas = item["disciplinas"];
-                    foreach (var item3 in disciplinas[position]["subDisciplinas"])
+                    foreach (var subDisciplina in disciplinas[position]["subDisciplinas"])
                     {
 
 
-                        String descricao = item3.Value<string>("descricao");
-                        String nota = item3.Value<string>("nota");
+                        String descricao = subDisciplina.Value<string>("descricao");
+                        String nota = subDisciplina.Value<string>("nota");
 
                         if (descricao == "")
                         {
@@ -109,32 +109,32 @@ namespace App1
                         contador++;
 
 
-                        var grupos = item3["grupos"];
+                        var grupos = subDisciplina["grupos"];
 
 
 
-                        foreach (var itemn in grupos)
+                        foreach (var grupo in grupos)
                         {
 
 
-                            String Calculo = itemn.Value<string>("calculo");
-                            String Descricao = itemn.Value<string>("descricao");
-                            String Peso = itemn.Value<string>("peso");
-                            String Nota = itemn.Value<string>("nota");
-                            String NotaMax = itemn.Value<string>("notaMax");
+                            String Calculo = grupo.Value<string>("calculo");
+                            String Descricao = grupo.Value<string>("descricao");
+                            String Peso = grupo.Value<string>("peso");
+                            String Nota = grupo.Value<string>("nota");
+                            String NotaMax = grupo.Value<string>("notaMax");
 
 
                             NotasList.Add(new Notas(Descricao, Calculo, Nota, Peso, NotaMax, "1"));
 
 
-                            foreach (var itemc in itemn["avaliacoes"])
+                            foreach (var avaliacao in grupo["avaliacoes"])
                             {
 
 
-                                String descricaoav = itemc.Value<string>("descricao");
-                                String notaav = itemc.Value<string>("nota");
-                                String pesoav = itemc.Value<string>("peso");
-                                String notamaxav = itemc.Value<string>("notaMax");
+                                String descricaoav = avaliacao.Value<string>("descricao");
+                                String notaav = avaliacao.Value<string>("nota");
+                                String pesoav = avaliacao.Value<string>("peso");
+                                String notamaxav = avaliacao.Value<string>("notaMax");
 
 
                                 NotasList.Add(new Notas(descricaoav, "", notaav, pesoav, notamaxav, ""));

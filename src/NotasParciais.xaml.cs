@@ -174,8 +174,8 @@ namespace App1
 
 			txtRodape.Text = NomeAluno.ToString();
 
-			var aluno = Device.OS;
-			switch (aluno)
+			var plataforma = Device.OS;
+			switch (plataforma)
 			{
 				default:
 					btPrincipal.Clicked += async (object sender, EventArgs e) =>
@@ -284,20 +284,20 @@ namespace App1
 			{
 				endereco = string.Format(endereco, new object[0]);
 
-				using HttpClient user = new HttpClient();
+				using HttpClient client = new HttpClient();
 
-				user.DefaultRequestHeaders.Add("User-Agent", "Other");
+				client.DefaultRequestHeaders.Add("User-Agent", "Other");
 
-				var taskResult = await (await user.GetAsync(endereco)).Content.ReadAsStringAsync();
+				var taskResult = await (await client.GetAsync(endereco)).Content.ReadAsStringAsync();
 
-				string jArrayFinan = taskResult;
+				string json = taskResult;
 
 				if (tipo != "aluno")
 				{
-					jArrayFinan = "[" + taskResult + "]";
+					json = "[" + taskResult + "]";
 				}
 
-				JArray array = JArray.Parse(jArrayFinan);
+				JArray array = JArray.Parse(json);
 				int position = 0;
 
 				if (tipo == "aluno")
@@ -406,8 +406,8 @@ namespace App1
 				}
 				else if (tipo == "fasebt")
 				{
-					jArrayFinan = "[" + taskResult + "]";
-					array = JArray.Parse(jArrayFinan);
+					json = "[" + taskResult + "]";
+					array = JArray.Parse(json);
 
 					foreach (JToken item in array)
 					{
