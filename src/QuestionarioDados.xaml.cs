@@ -59,7 +59,7 @@ namespace App1
         private string fase = "0";
         private string descriFase = "";
 
-        public QuestionarioDados(string token, string escola, string etpa, string curso, string serie, string turma, string codigo, string nomeAluno, string fotoAluno)
+        public QuestionarioDados(string token, string escola, string etapa, string curso, string serie, string turma, string codigo, string nomeAluno, string fotoAluno)
         {
             InitializeComponent();
 
@@ -70,7 +70,7 @@ namespace App1
             activ.IsRunning = true;
             ActivityIndicatorLayout.IsVisible = true;
 
-            GetAsync(token, escola, etpa, curso, codigo, turma);
+            GetAsync(token, escola, etapa, curso, codigo, turma);
 
             list.ItemSelected += async (sender, e) =>
             {
@@ -98,11 +98,11 @@ namespace App1
                     // answer screen.
                     if (dados.IndDivisao == "True")
                     {
-                        await Navigation.PushAsync(new QuestionarioDivisao(dados.DescricaoBloco, dados.Titulo, token, escola, etpa, curso, serie, turma, codigo, nomeAluno, fotoAluno, dados.IdQuestionario, dados.IdBloco, dados.IndImagem, dados.IndTexto, fase, descriFase, "1"));
+                        await Navigation.PushAsync(new QuestionarioDivisao(dados.DescricaoBloco, dados.Titulo, token, escola, etapa, curso, serie, turma, codigo, nomeAluno, fotoAluno, dados.IdQuestionario, dados.IdBloco, dados.IndImagem, dados.IndTexto, fase, descriFase, "1"));
                     }
                     else
                     {
-                        await Navigation.PushAsync(new QuestionarioResposta(dados.DescricaoBloco, dados.Titulo, token, escola, etpa, curso, serie, turma, codigo, nomeAluno, fotoAluno, dados.IdQuestionario,
+                        await Navigation.PushAsync(new QuestionarioResposta(dados.DescricaoBloco, dados.Titulo, token, escola, etapa, curso, serie, turma, codigo, nomeAluno, fotoAluno, dados.IdQuestionario,
                                                        dados.IdBloco, "1", "0", dados.IndImagem, dados.IndTexto, fase, descriFase, "0"));
                     }
                     ((ListView)sender).SelectedItem = null;
@@ -159,30 +159,30 @@ namespace App1
                 // Throws on any non-success status before the body is read, so a failed response never
                 // reaches the JSON parsing; the catch below tells the user.
                 response.EnsureSuccessStatusCode();
-                var feed = await response.Content.ReadAsStringAsync();
+                var content = await response.Content.ReadAsStringAsync();
 
-                JArray array = JArray.Parse(feed);
+                JArray array = JArray.Parse(content);
 
                 int index = 0;
                 int x = 0;
                 // Each array element is one question block. All elements carry the same questionnaire
                 // title and phase list, so only the first element is read for those.
-                foreach (var repository in array)
+                foreach (var bloco in array)
                 {
-                    var fases = repository["fases"];
+                    var fases = bloco["fases"];
                     var dadosQuestionario = new
                     {
-                        titulo = repository.Value<string>("titulo"),
-                        descricao = repository.Value<string>("descricao"),
-                        tokenValido = repository.Value<string>("tokenValido"),
-                        idQuestionario = repository.Value<string>("idQuestionario"),
-                        indImagem = repository.Value<string>("indImagem"),
-                        indTexto = repository.Value<string>("textoResp"),
-                        indPeriodo = repository.Value<string>("indPeriodo"),
-                        idBloco = repository.Value<string>("idBloco"),
-                        tituloBloco = repository.Value<string>("tituloBloco"),
-                        descricaoBloco = repository.Value<string>("descricaoBloco"),
-                        indDivisao = repository.Value<string>("indDivisao")
+                        titulo = bloco.Value<string>("titulo"),
+                        descricao = bloco.Value<string>("descricao"),
+                        tokenValido = bloco.Value<string>("tokenValido"),
+                        idQuestionario = bloco.Value<string>("idQuestionario"),
+                        indImagem = bloco.Value<string>("indImagem"),
+                        indTexto = bloco.Value<string>("textoResp"),
+                        indPeriodo = bloco.Value<string>("indPeriodo"),
+                        idBloco = bloco.Value<string>("idBloco"),
+                        tituloBloco = bloco.Value<string>("tituloBloco"),
+                        descricaoBloco = bloco.Value<string>("descricaoBloco"),
+                        indDivisao = bloco.Value<string>("indDivisao")
 
                     };
 
@@ -190,13 +190,13 @@ namespace App1
                     // element would add each phase once per block.
                     if (index == 0)
                     {
-                        foreach (var repositoryInterno in (fases))
+                        foreach (var faseJson in (fases))
                         {
 
                             var fasesDados = new
                             {
-                                descricao = repositoryInterno.Value<string>("descricao"),
-                                fase = repositoryInterno.Value<string>("fase")
+                                descricao = faseJson.Value<string>("descricao"),
+                                fase = faseJson.Value<string>("fase")
                             };
 
                             // After the loop this holds the last phase description, while the button
@@ -232,7 +232,7 @@ namespace App1
                 // additions.
                 list.ItemsSource = dadosList;
                 list.HasUnevenRows = true;
-                list.ItemTemplate = new DataTemplate(typeof(QuartionarioDadosLayout));
+                list.ItemTemplate = new DataTemplate(typeof(QuestionarioDadosLayout));
             }
             catch
             {
@@ -252,7 +252,7 @@ namespace App1
 
     //----------------------------LAYOUT
 
-    public class QuartionarioDadosLayout : ViewCell
+    public class QuestionarioDadosLayout : ViewCell
     {
 
         protected override void OnBindingContextChanged()

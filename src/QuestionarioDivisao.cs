@@ -10,7 +10,7 @@ namespace App1
 	public partial class QuestionarioDivisao : ContentPage
 	{
 
-		public QuestionarioDivisao (string tituloRelatorio, string titulo, string token, string escola, string etpa, string curso, string serie, string turma, string codigo, string nomeAluno, string fotoAluno, string idQuestionario, string idBloco, string indImg, string indTexto, string fase, string descriFase, string pg)
+		public QuestionarioDivisao (string tituloRelatorio, string titulo, string token, string escola, string etapa, string curso, string serie, string turma, string codigo, string nomeAluno, string fotoAluno, string idQuestionario, string idBloco, string indImg, string indTexto, string fase, string descriFase, string pg)
 		{
 			InitializeComponent ();
 
@@ -27,7 +27,7 @@ namespace App1
 
 			// The load is started but not awaited, so the constructor returns at once and the
 			// indicator shown above stays up until the load finishes.
-			GetAsync(token, escola, etpa, codigo, idQuestionario, idBloco, fase, pg);
+			GetAsync(token, escola, etapa, codigo, idQuestionario, idBloco, fase, pg);
 
 			list.ItemSelected += async (sender, e) => 
 			{
@@ -42,7 +42,7 @@ namespace App1
 					{
 						// The block id comes from the tapped row rather than from the page, and
 						// "0" fills the position that comes after it.
-						await Navigation.PushAsync(new QuestionarioResposta(tituloRelatorio, titulo, token, escola, etpa, curso, serie, turma, codigo, nomeAluno, fotoAluno, idQuestionario, da.IdBloco, "0", da.IdQuestao, indImg, indTexto, fase, descriFase, pg));
+						await Navigation.PushAsync(new QuestionarioResposta(tituloRelatorio, titulo, token, escola, etapa, curso, serie, turma, codigo, nomeAluno, fotoAluno, idQuestionario, da.IdBloco, "0", da.IdQuestao, indImg, indTexto, fase, descriFase, pg));
 					}
 					((ListView)sender).SelectedItem = null;
 				}
@@ -58,19 +58,19 @@ namespace App1
 
 			try
 			{
-				using var ht = new HttpClient();
-				ht.DefaultRequestHeaders.Add("User-Agent", "Other");
-				var Resposta = await ht.GetAsync(query);
+				using var client = new HttpClient();
+				client.DefaultRequestHeaders.Add("User-Agent", "Other");
+				var resposta = await client.GetAsync(query);
 
 
 				// A non-success status throws here, so the list is never filled; the catch below tells
 				// the user and the indicator is hidden.
-				Resposta.EnsureSuccessStatusCode();
+				resposta.EnsureSuccessStatusCode();
 
-				var appResult = await Resposta.Content.ReadAsStringAsync();
+				var content = await resposta.Content.ReadAsStringAsync();
 
 				// The body must be a JSON array. A field missing from an item becomes null in the row.
-				foreach (var item in JArray.Parse(appResult))
+				foreach (var item in JArray.Parse(content))
 				{
 					var tokenValido = item.Value<string>("tokenValido");
 					var idQuestao = item.Value<string>("idQuestao");

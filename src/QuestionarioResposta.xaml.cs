@@ -60,7 +60,7 @@ namespace App1
  
 		List<RespostaQuestionarioDivisao> respList = new List<RespostaQuestionarioDivisao>(); 
  
-		public QuestionarioResposta(string tituloRelatorio, string titulo, string token, string escola, string etpa, string curso, string serie, string turma, string codigo, string nomeAluno, 
+		public QuestionarioResposta(string tituloRelatorio, string titulo, string token, string escola, string etapa, string curso, string serie, string turma, string codigo, string nomeAluno, 
 		                            string fotoAluno, string idQuestionario, string idBloco, string divisao, string relativo, string indImg, string indTexto, string fase, string descriFase, string pg)
 		{
 			InitializeComponent();
@@ -85,7 +85,7 @@ namespace App1
 
 			// The constructor does not await this call, so the page appears with the activity
 			// indicator running until the answers arrive.
-			GetAsync(token, escola,idQuestionario, idBloco, divisao, relativo, codigo, etpa, fase, indImg, indTexto, pg); 
+			GetAsync(token, escola,idQuestionario, idBloco, divisao, relativo, codigo, etapa, fase, indImg, indTexto, pg); 
 		}
 
 		/// <summary>
@@ -93,7 +93,7 @@ namespace App1
 		/// and the indicator is hidden all the same.
 		/// </summary>
 		public async void GetAsync(string token, string escola, string idQuestionario, string idBloco, string divisao, string relativo, 
-		                    string codigo, string etapa, string fase, string indImg, string indTexo, string pg)
+		                    string codigo, string etapa, string fase, string indImg, string indTexto, string pg)
 		{
 			var uri = string.Format("https://api.schoolportal.example/SchoolPortalAPI/questionario/Questoes/json?token={9}&escola={0}&idQuestionario={1}&idBloco={2}&divisao={3}&relativo={4}&codigo={5}&etapa={6}&fase={7}&pg={8}", escola, idQuestionario, idBloco, divisao, relativo, codigo,etapa,fase, pg, token);
 
@@ -136,7 +136,7 @@ namespace App1
 					// Convert.ToBoolean turns null into false. Any text other than "True" or "False"
 					// (any letter case) throws FormatException.
 					respList.Add(new RespostaQuestionarioDivisao(tokenValido, idQuestao, titulo, descricao, relativoID, "Resposta: "+tituloResp, idBloco, imagemResp,
-					                                             indDivisao, Convert.ToBoolean(indImg), Convert.ToBoolean(indTexo)));
+					                                             indDivisao, Convert.ToBoolean(indImg), Convert.ToBoolean(indTexto)));
 				}
 				if(respList.Count == 0){
 					respList.Clear();
