@@ -198,27 +198,27 @@ namespace App1
                         {
 
 
-                            NomeAlunoSalaV temp = e.SelectedItem as NomeAlunoSalaV;
+                            NomeAlunoSalaV aluno = e.SelectedItem as NomeAlunoSalaV;
 
 
-                            Application.Current.Properties["NomeAluno"] = temp.Name;
-                            Application.Current.Properties["Codigo"] = temp.Codigo;
-                            Application.Current.Properties["Curso"] = temp.Curso;
-                            Application.Current.Properties["Etapa"] = temp.Etapa;
-                            Application.Current.Properties["Turma"] = temp.Turma;
-                            Application.Current.Properties["Foto"] = temp.Image;
-                            Application.Current.Properties["NomeCurso"] = temp.NomeCurso;
-                            Application.Current.Properties["NomeTurma"] = temp.NomeTurma;
+                            Application.Current.Properties["NomeAluno"] = aluno.Name;
+                            Application.Current.Properties["Codigo"] = aluno.Codigo;
+                            Application.Current.Properties["Curso"] = aluno.Curso;
+                            Application.Current.Properties["Etapa"] = aluno.Etapa;
+                            Application.Current.Properties["Turma"] = aluno.Turma;
+                            Application.Current.Properties["Foto"] = aluno.Image;
+                            Application.Current.Properties["NomeCurso"] = aluno.NomeCurso;
+                            Application.Current.Properties["NomeTurma"] = aluno.NomeTurma;
 
                             sVirtual(
                                 Application.Current.Properties["Token"].ToString(),
                                 Application.Current.Properties["Escola"].ToString(),
-                                temp.Etapa.ToString(),
-                                temp.Turma.ToString(),
-                                temp.Codigo.ToString()
+                                aluno.Etapa.ToString(),
+                                aluno.Turma.ToString(),
+                                aluno.Codigo.ToString()
                                 );
 
-                            txtRodape.Text = temp.Name;
+                            txtRodape.Text = aluno.Name;
 
                             base.OnAppearing();
 
@@ -284,10 +284,10 @@ namespace App1
                         {
                             if (e.SelectedItem != null)
                             {
-                                SalaVirtualList temp = (SalaVirtualList)e.SelectedItem;
-                                if (temp.Url != "")
+                                SalaVirtualList sala = (SalaVirtualList)e.SelectedItem;
+                                if (sala.Url != "")
                                 {
-                                    await Navigation.PushAsync(new Web(temp.Url));
+                                    await Navigation.PushAsync(new Web(sala.Url));
                                 }
 
                                 ((ListView)sender).SelectedItem = null; //DESELECIONAR ITEM

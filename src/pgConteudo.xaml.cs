@@ -108,12 +108,12 @@ namespace App1
 
 			try
 			{
-				var Link = string.Format(endereco);
+				var url = string.Format(endereco);
 
-				using var php = new HttpClient();
+				using var client = new HttpClient();
 
-				php.DefaultRequestHeaders.Add("User-Agent", "Other");
-				var response = await php.GetAsync(Link);
+				client.DefaultRequestHeaders.Add("User-Agent", "Other");
+				var response = await client.GetAsync(url);
 				var resultado = await response.Content.ReadAsStringAsync();
 
 				JArray o = JArray.Parse(resultado);
@@ -302,7 +302,7 @@ namespace App1
 
 					list.ItemsSource = conteudoListConteudo;
 					list.HasUnevenRows = true;
-					list.ItemTemplate = new DataTemplate(typeof(ConteudotualLayout));
+					list.ItemTemplate = new DataTemplate(typeof(ConteudoLayout));
 
 							if (!listaLigada)
 								list.ItemSelected += async (sender, e) =>
@@ -364,7 +364,7 @@ namespace App1
 
 	}
 
-	public class ConteudotualLayout : ViewCell
+	public class ConteudoLayout : ViewCell
 	{
 		protected override void OnBindingContextChanged()
 		{
