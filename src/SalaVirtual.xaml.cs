@@ -18,7 +18,7 @@ namespace App1
     {
 
         /*ALUNOS USADOS*/
-        List<NomeAlunoSalaV> AlunosListConteudo = new List<NomeAlunoSalaV>();
+        List<NomeAlunoSalaV> AlunosListSalaV = new List<NomeAlunoSalaV>();
         List<SalaVirtualList> salavirtualListCont = new List<SalaVirtualList>();
         //a lista da sala virtual ganha o evento de selecao uma vez so, na primeira carga
         bool listaLigada;
@@ -119,7 +119,7 @@ namespace App1
                         string nomeCursoA = o.Value<string>("nomeCurso");
                         string nomeTurmaA = o.Value<string>("nomeTurma");
 
-                        AlunosListConteudo.Add(new NomeAlunoSalaV
+                        AlunosListSalaV.Add(new NomeAlunoSalaV
                         (
                             nomeA, codigoA, 
                             imageA, etapaA, cursoA, turmaA, nomeCursoA, nomeTurmaA)
@@ -136,7 +136,7 @@ namespace App1
 
                     var listView = new ListView
                     {
-                        ItemsSource = AlunosListConteudo,
+                        ItemsSource = AlunosListSalaV,
                         ItemTemplate = template,
                         BackgroundColor = Color.FromHex("#A56501")
                     };
