@@ -85,7 +85,7 @@ namespace App1 {
                 string uri2 = string.Format ("https://api.escola.example/EscolaAPI/Mensagens/listarDisciplinas/json?escola=" + escola + "&codigo=" + codigo + "&token=" + token, string.Empty);
                 using var client = new HttpClient { };
                 client.DefaultRequestHeaders.Add ("User-Agent", "Other");
-                var response = await client.GetAsync (uri2.ToString ());
+                var response = await client.GetAsync (uri2);
                 response.EnsureSuccessStatusCode ();
                 string json1 = await response.Content.ReadAsStringAsync ();
                 string json = "[" + json1 + "]";
@@ -340,7 +340,7 @@ namespace App1 {
                 string uri2 = string.Format("https://api.escola.example/EscolaAPI/Mensagens/listarDisciplinas/json?escola=" + escola + "&codigo=" + codigo + "&token=" + token, string.Empty);
                 using var client = new HttpClient { };
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
-                var response = await client.GetAsync(uri2.ToString());
+                var response = await client.GetAsync(uri2);
                 response.EnsureSuccessStatusCode();
                 string json1 = await response.Content.ReadAsStringAsync();
                 
