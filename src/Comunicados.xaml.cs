@@ -413,7 +413,7 @@ namespace App1
                 client.DefaultRequestHeaders.Add("User-Agent", "Other");
 
 
-                //Armazena os dados da API na variavel cod Status converte para String e plota na tela.
+                //Armazena a resposta da API.
                 var response = await client.GetAsync(endereco);
 
 
